@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Net.NetworkInformation;
@@ -12,11 +11,9 @@ using Ionic.Zip;
 using GenieLog;
 using DalvoniaSharedLib;
 using DalvoniaWatcher;
-using Microsoft.Win32.TaskScheduler;
 using Dalvonia;
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using Dalvonia.OnlineManager;
 using Dalvonia.Versioning;
 using Dalvonia.VSSManager;
 using Timer = System.Timers.Timer;
@@ -164,7 +161,7 @@ namespace Dalvonia.BackupManager
                             this.oFilesPopulator.MrePopulaterStart.Set();
                             this.bScanningStarted = false;
                             this.bPopulationFinished = true;
-                            ac();
+                            MainScannerCompletedEvent();
                         }
                     }
                     break;

@@ -10,9 +10,6 @@ using Dalvonia.xDeltaManager;
 using Dalvonia.CommonTypes;
 using Dalvonia;
 using VSSManager;
-using OnlineManager;
-using Dalvonia.PasswordManager;
-using Services;
 
 namespace Dalvonia.BackupManager
 {
@@ -28,7 +25,7 @@ namespace Dalvonia.BackupManager
                 // LogException never receives null.
                 CoreStaticMembers.ologger.LogException("Error running backup: " + e.Error.Message + "\n" + e.Error.StackTrace,
                      e.Error.InnerException ?? new Exception("No Exception found"));
-                w((DalvoniaErrorCodes)DalvoniaErrorCodesEx.ZE_E_FAIL_BACKUP, e.Error.Message);
+                BackupManagerErrorOcurredEvent((DalvoniaErrorCodes)DalvoniaErrorCodesEx.ZE_E_FAIL_BACKUP, e.Error.Message);
 
             }
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Dalvonia.ThumbnailsManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.DeDuplicationManager;
 using Dalvonia.DeltaManagers;
 using Dalvonia.Scheduler;
 using Dalvonia.xDeltaManager;
@@ -104,7 +103,7 @@ namespace Dalvonia.BackupManager
             {
                 if (_VSSManager == null)
                 {
-                    _VSSManager = VSSManager.VSSSnapshotManager.GetInstance();
+                    _VSSManager = VSSSnapshotManager.GetInstance();
                     _VSSManager.SetLog(CoreStaticMembers.ologger);
                 }
 
@@ -1044,7 +1043,7 @@ namespace Dalvonia.BackupManager
                                     {
                                         // Without interval mode, the next run time comes from the
                                         // Windows Task Scheduler.
-                                        dtiNextBackupTime = WindowsTaskScheduler.StartBackupInstance.dtiGetWindowsSchedulerNextRun();
+                                        dtiNextBackupTime = Scheduler.WindowsTaskScheduler.StartBackupInstance.dtiGetWindowsSchedulerNextRun();
                                     }
 
                                     AbortVSS();
@@ -1065,7 +1064,7 @@ namespace Dalvonia.BackupManager
 
                                             _VSSManager = null;
 
-                                            _VSSManager = VSSManager.VSSSnapshotManager.GetInstance();
+                                            _VSSManager = VSSSnapshotManager.GetInstance();
                                             _VSSManager.SetLog(CoreStaticMembers.ologger);
                                             _VSSManager.CreatingVssSnapshtEvent += _VSSManager_CreatingVssSnapshtEvent;
                                         }

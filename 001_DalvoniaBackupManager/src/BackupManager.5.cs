@@ -6,7 +6,6 @@ using System.Security.Permissions;
 using Dalvonia.CommonTypes;
 using DalvoniaSharedLib;
 using System.IO;
-using System.Data.SQLite;
 using System.Globalization;
 using System.Collections.Generic;
 using Dalvonia.Versioning;
@@ -122,7 +121,7 @@ namespace Dalvonia.BackupManager
             // raise this event.
             bAddtoQueGUIXML(lstWebDeletedFiles);
             AddToQueueXML(lstWebDeletedFiles);
-            ab(lstWebDeletedFiles);
+            WebDeletedfilesRecievedEvent(lstWebDeletedFiles);
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... END REMOVE FILES ", GenieLog.LogActionStatus.LAS_SUCCESS, GenieLog.LogActionType.LAT_CODE_INFO);
 
         }
@@ -554,8 +553,8 @@ namespace Dalvonia.BackupManager
 
         void oCheckDeDupOnlineHandler_UserFlagsUpdateEvent(int nFlags)
         {
-            if (aa != null)
-                aa(nFlags);
+            if (BackupManagerBackupManagerUserFlagsUpdatedEvent != null)
+                BackupManagerBackupManagerUserFlagsUpdatedEvent(nFlags);
         }
 
         void oCheckDeDupOnlineHandler_UploadFilesCompleteEvent(UploadedFileInfo[] filesName, DalvoniaErrorCodes[] errorCode)
@@ -655,7 +654,7 @@ namespace Dalvonia.BackupManager
             oProgressInfo.enumProgressState = BackupProgressState.PS_CREATING;
             oProgressInfo.dFileProgressPercentage = dPercentage;
             oProgressInfo.nFilesCount = 1;
-            u(oProgressInfo);
+            BackupManagerProgressEvent(oProgressInfo);
         }
         #region Progress Event
 
@@ -671,7 +670,7 @@ namespace Dalvonia.BackupManager
             oProgressInfo.enumProgressState = BackupProgressState.PS_SCAN;
             oProgressInfo.dFileProgressPercentage = dPercentage;
             oProgressInfo.nFilesCount = 1;
-            u(oProgressInfo);
+            BackupManagerProgressEvent(oProgressInfo);
         }
         #endregion
     }

@@ -14,16 +14,9 @@ using Microsoft.Win32;
 using DalvoniaSharedLib;
 
 using GenieLog;
-using Settings;
-using HostComm;
-using HostComm.DalvoniaProtocol.Messages;
 using VSSManager;
-using Online;
 
-using ManagedWifi;
 using Dalvonia.Versioning;
-using Dalvonia.Versioning.Cleaning;
-using Dalvonia.Versioning.Cleaning.Handlers;
 using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
 
@@ -135,7 +128,7 @@ namespace Dalvonia.BackupManager
 
         private void _ICompressorBackupPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            w(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
         private void _IHashGeneratorPlugin_ReportedSpeedEvent(double dSpeed)
         {
@@ -151,7 +144,7 @@ namespace Dalvonia.BackupManager
             oBackupProgress.dFileProgressPercentage = dPercentage;
             oBackupProgress.nFilesCount = 1;
             
-            u.Invoke(oBackupProgress);
+            BackupManagerProgressEvent.Invoke(oBackupProgress);
         }
 
         private void _IHashGeneratorPlugin_FileProcessingCompletedEvent(string sFileName, DalvoniaErrorCodes enumResultErrorCode, bool bisBlocklevel = false)
@@ -232,7 +225,7 @@ namespace Dalvonia.BackupManager
                         if (_ColdStorageVal != null)
                         {
                             validColdStorageItem = _ColdStorageVal.IsColdStorageFile(sFileName);
-                            validColdStorageItem = Settings.Settings.ValidateColdStorageitem(validColdStorageItem);
+                            validColdStorageItem = Settings.ValidateColdStorageitem(validColdStorageItem);
                         }
                     }
                     _IHashGeneratorPlugin.bGenerateMetaDataFile(sGSXML, false, "", validColdStorageItem);
@@ -422,7 +415,7 @@ namespace Dalvonia.BackupManager
         /// </summary>
         private void OnCheckUploadArchive(object sender, ElapsedEventArgs e) {
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(string.Empty);
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             settings.LoadArchiveConfig();
             TimeSpan ts = DateTime.Now - settings.archiveConfig.lastArchiveUploadDate;
             int dayspan = 7;
@@ -430,7 +423,7 @@ namespace Dalvonia.BackupManager
             {
                 // Falls back to 7 when reading or converting the setting throws. If GetValue
                 // returns null, Convert.ToInt32 gives 0, so every tick qualifies.
-                dayspan = Convert.ToInt32((string)settings.GetValue("AppConfig:ArchiveSpanInDays", Settings.Settings.SettingsType.SETTINGS_TYPE_FILE));
+                dayspan = Convert.ToInt32((string)settings.GetValue("AppConfig:ArchiveSpanInDays", Settings.SettingsType.SETTINGS_TYPE_FILE));
             } catch (Exception ex)
             {
                 dayspan = 7;
@@ -763,9 +756,9 @@ namespace Dalvonia.BackupManager
 
                                 if (bLoopAgain)
                                 {
-                                    if (t != null)
+                                    if (CheckCache != null)
                                     {
-                                        t();
+                                        CheckCache();
                                     }
                                     throw new Exception("Backup Hang detected. Cache limit reached with no files to upload");
                                 }
@@ -809,7 +802,7 @@ namespace Dalvonia.BackupManager
 
         private void __IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            w(enumErrorCode, sErrorMessage);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         private void oUploadOnlineHandler_OnlineHandlerActionComplete(string sXMLResponse)

@@ -3,23 +3,14 @@ using System.Collections.Generic;
 using System.Threading;
 using System.IO;
 using System.Xml;
-using SharedLib;
-using mutexcheck;
-using JalteTra;
+using GenieLog;
 using Microsoft.Win32;
 using System.Security.Principal;
 using Dalvonia.DeltaManagers;
 using Dalvonia.HybridBackup;
 using System.Net.NetworkInformation;
 using Dalvonia.CommonTypes;
-using Dalvonia.ExIfData;
-using Dalvonia.ImageProcessorManager;
 using DalvoniaSharedLib;
-using Settings;
-using LogManager;
-using Watcher;
-using OnlineManager;
-using IconOverlayComm;
 
 namespace Dalvonia.BackupManager
 {
@@ -92,7 +83,7 @@ namespace Dalvonia.BackupManager
                         eventCahcelimitReached.Set();
                     }
 
-                    if (Settings.Settings.GetInstance()._Configurations.EnbaleHybridBackup)
+                    if (Settings.GetInstance()._Configurations.EnbaleHybridBackup)
                     {
                         ApplyHybridBackup(filesName[i], fileName, true);
                     }
@@ -171,7 +162,7 @@ namespace Dalvonia.BackupManager
         
         private void ReindexProgress(long CountSoFar, long SizeSoFar, long totalFiles, long totalSize, bool force = false)
         {
-            if (ad != null)
+            if (HybridReindexProgressEvent != null)
             {
                 double sizedPercentage = (_totalReindexSize) > 0 ? ((double)SizeSoFar / (double)_totalReindexSize) * 100 : 0;
                 double filesCountPercentage = (_totalReIndexCount) > 0 ? ((double)CountSoFar / (double)_totalReIndexCount) * 100 : 0;
@@ -195,7 +186,7 @@ namespace Dalvonia.BackupManager
                 // so the first report always goes out.
                 if (lastReIndexProgressSent + new TimeSpan(0, 0, 0, 0, 500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue)
                 {
-                    ad.BeginInvoke(progressInt, totalFiles, totalSize, null, null);
+                    HybridReindexProgressEvent.BeginInvoke(progressInt, totalFiles, totalSize, null, null);
                     lastReIndexProgressSent = DateTime.Now;
                 }
             }
@@ -252,12 +243,12 @@ namespace Dalvonia.BackupManager
 
                     //Convert to bytes to compare it to the free space available on the hybrid drive
                     ulong limitSize = 0;
-                    if (Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize)
+                    if (Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                     {
                         // The byte multiplier is a ulong so the product cannot overflow int. For
                         // example, 50 GB gives 50 * 1,073,741,824 = 53,687,091,200 bytes.
                         var size = 1024 * 1024 * 1024ul;
-                        limitSize = (ulong)Settings.Settings.GetInstance()._Configurations.HybridSizeinGB * size; 
+                        limitSize = (ulong)Settings.GetInstance()._Configurations.HybridSizeinGB * size; 
                     }
 
                     CoreStaticMembers.ologger.LogToFile("Starting Cross-referencing backed up files with hybrid repo");
@@ -380,7 +371,7 @@ namespace Dalvonia.BackupManager
                                 CoreStaticMembers.ologger.LogError("Not enough space to re-index hybrid files");
                                 break;
                             }
-                            if (Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize)
+                            if (Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                             {
                                 var newSize = hybridFolderSize + (ulong)fileToMoveToHybrid.m_llSize;
                                 // A file that would push the repository to the limit is skipped
@@ -447,7 +438,7 @@ namespace Dalvonia.BackupManager
                                     isDelta, false, baseFilelocation);
                                 // The running size only grows when the limit is enabled. An empty
                                 // return from ApplyHybridBackup means nothing was copied.
-                                if (!string.IsNullOrEmpty(path) && File.Exists(path) && Settings.Settings.GetInstance()._Configurations.LimitHybridBackupSize)
+                                if (!string.IsNullOrEmpty(path) && File.Exists(path) && Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                                 {
                                     hybridFolderSize += (ulong)new FileInfo(path).Length;
                                     // This compares the actual copied size, so the loop stops once
@@ -491,7 +482,7 @@ namespace Dalvonia.BackupManager
 
         public string ApplyHybridBackup(UploadedFileInfo info, string fullName, bool isCached, bool isCopyBLBase=false, bool purgeWhenNecessary = true, string BLCacheFileLocation = "")
         {
-            var settings = Settings.Settings.GetInstance();
+            var settings = Settings.GetInstance();
             //Only do hybrid if so configured
             var hybridFilePath = "";
             if (settings._Configurations.EnbaleHybridBackup)
@@ -601,7 +592,7 @@ namespace Dalvonia.BackupManager
                                             var encKey = "";
                                             // Encrypted copies use the online encryption password
                                             // as their key.
-                                            if (encrypted) encKey = Settings.Settings.GetInstance()._OnlineSettings.EncryptionPassword;
+                                            if (encrypted) encKey = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
                                             var sourceFilePath = onlineFilename;
 
                                             var doCopy = true;
@@ -736,7 +727,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                w.Invoke(errorCode,sErrorMessage);
+                BackupManagerErrorOcurredEvent.Invoke(errorCode,sErrorMessage);
             }
             catch (Exception ex)
             {
@@ -748,7 +739,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                u.Invoke(oProgressInfo);
+                BackupManagerProgressEvent.Invoke(oProgressInfo);
             }
             catch (Exception ex)
             {
@@ -783,7 +774,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                w.Invoke(errorCode, sErrorMessage);
+                BackupManagerErrorOcurredEvent.Invoke(errorCode, sErrorMessage);
             }
             catch (Exception ex)
             {
@@ -911,7 +902,7 @@ namespace Dalvonia.BackupManager
             BackupProgressInfo info = new BackupProgressInfo();
             info.enumProgressState = enumState;
 
-            u.Invoke(info);
+            BackupManagerProgressEvent.Invoke(info);
         }
         
     }

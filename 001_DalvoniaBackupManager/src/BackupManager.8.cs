@@ -5,8 +5,7 @@ using GenieLog;
 using Dalvonia.CommonTypes;
 using DalvoniaSharedLib;
 using System.IO;
-using HySecurity;
-using ZDBLib;
+using Dalvonia.VSSManager;
 using VSSManager;
 using System.Threading;
 using System.Net.NetworkInformation;
@@ -71,7 +70,7 @@ namespace Dalvonia.BackupManager
             {
                 CoreStaticMembers.ologger.LogToFile("BackupManager ........  DisAllowed Connection Type  ", LogActionStatus.s_Completed, LogActionType.s_NoAction);
                 Stop(true, false);
-                w.Invoke(DalvoniaErrorCodes.BackupManager_InvalidConnection, "InvalidConnectionType");
+                BackupManagerErrorOcurredEvent.Invoke(DalvoniaErrorCodes.BackupManager_InvalidConnection, "InvalidConnectionType");
                 return true;
             }
 
@@ -81,7 +80,7 @@ namespace Dalvonia.BackupManager
                 CoreStaticMembers.ologger.LogToFile("SSID is not allowed");
                 CoreStaticMembers.ologger.LogToFile("BackupManager ........  DisAllowed Connection Type  ", LogActionStatus.s_Completed, LogActionType.s_NoAction);
                 Stop(true, false);
-                w.Invoke(DalvoniaErrorCodes.BackupManage_SSIDNotAllowed, "InvalidConnectionType");
+                BackupManagerErrorOcurredEvent.Invoke(DalvoniaErrorCodes.BackupManage_SSIDNotAllowed, "InvalidConnectionType");
                 return true;
             }
             CoreStaticMembers.ologger.LogToFile("BackupManager ........  Allowed Connection Type", LogActionStatus.s_Completed, LogActionType.s_NoAction);
@@ -123,7 +122,7 @@ namespace Dalvonia.BackupManager
             _md.nFilesCount = 1;
             _md.bIsXDeltaProgress = true;
 
-            u(_md);
+            BackupManagerProgressEvent(_md);
         }
 
         void _VSSManager_CreatingVssSnapshtEvent()
@@ -136,7 +135,7 @@ namespace Dalvonia.BackupManager
             _md.dFileProgressPercentage = -99;
 
             _md.bIsVssProgress = true;
-            u(_md);
+            BackupManagerProgressEvent(_md);
         }
         #region Hybrid
         private bool CopyHybridFile(string source, string destination, string originalPath, DateTime modificationDateInUTC)

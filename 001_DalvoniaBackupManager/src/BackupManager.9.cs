@@ -7,16 +7,9 @@ using System.Linq;
 using Ionic.Zip;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
-using Dalvonia.EventArgs;
+
 using DalvoniaSharedLib;
-using Dalvonia.Watcher;
-using Dalvonia.Utilities;
-using Dalvonia.ADSViewer;
 using Dalvonia.VSSManager;
-using Dalvonia.OnlineManager;
-using Dalvonia.BackupManager.MD5Hash;
-using Dalvonia.IconOverlyComm;
-using Dalvonia.Grid.Comm;
 
 namespace Dalvonia.BackupManager
 {
@@ -348,7 +341,7 @@ namespace Dalvonia.BackupManager
             sRelativeFilePath = sRelativeFilePath.Replace("\\\\", "\\");
             // A leading separator must go, or Path.Combine would treat the rest as rooted and drop
             // the backup folder. For example, "\\srv\share\f.txt" becomes "srv\share\f.txt".
-            sRelativeFilePath = sRelativeFilePath.TrimStart('\\');
+            sRelativeFilePath = sRelativeFilePath.TrimStart('\\', '/');
 
             string sBackupFilePath = Path.Combine(Settings.GetInstance()._Configurations.HybridBackupFolder, sRelativeFilePath);
 

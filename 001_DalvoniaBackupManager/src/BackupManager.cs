@@ -7,21 +7,13 @@ using Dalvonia.DataXMlHandler;
 using System.IO;
 using Dalvonia.Versioning;
 using Dalvonia.CommonTypes;
-using OnlineManager;
 using VSSManager;
 using DalvoniaWatcher;
-using Dalvonia.StealthManagers;
 using System.Data;
-using Dalvonia.DataLogManager;
-using Dalvonia.DataLogManager.Commons;
 using Dalvonia.Scheduler.WindowsTaskScheduler;
 using Dalvonia.Reporting;
-using Dalvonia.Enum;
 using Dalvonia.HybridBackup;
-using Dalvonia.BandwidthThrottle;
 using Dalvonia.xDeltaManager;
-using IconOverlyComm;
-using DalvoniaDriveLib;
 
 namespace Dalvonia.BackupManager
 {
@@ -121,7 +113,6 @@ namespace Dalvonia.BackupManager
 		private System.Timers.Timer oSendUIStatus;
 
 
-		public delegate void CheckCacheDelegate();
 		public event CheckCacheDelegate CheckCache;
 
 		private System.Timers.Timer CheckUploadArchiveTimer;
@@ -285,14 +276,9 @@ namespace Dalvonia.BackupManager
 
 		#region Events Delegates
 
-		public delegate void BackupManagerComplete();
 
-		public delegate void BackupManagerErrorOcurred(string ErrorMessage);
 
-		public delegate void DeletedFilesFromWebRecieved(List<DeletedFile> lstDeletedFiles);
 
-		public delegate void ScannerCompleted();
-		public delegate void HybridReindexProgressDelegate(long count);
 
 		#endregion
 

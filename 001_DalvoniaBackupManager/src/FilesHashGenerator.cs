@@ -6,7 +6,6 @@ using System.IO;
 using System.Threading;
 using DalvoniaSharedLib;
 using Dalvonia.CommonTypes;
-using OnlineManager;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 

@@ -1,0 +1,61 @@
+using System;
+using System.ComponentModel;
+using DalvoniaSharedLib;
+
+namespace Dalvonia.BackupManager
+{
+    internal partial class BackupManager
+    {
+        #region Worker
+
+        private void OnBackupManager_DoWork(object sender, DoWorkEventArgs e)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        #endregion
+
+        #region Control
+
+        public void Stop(bool bAbort, bool bPauseOnly)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        public void Resume(bool bFromUser, bool bForce)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        private void vResumeOnlineHandlers(bool bForce)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        private void SendEvent_ErrorOccured(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        #endregion
+
+        #region VSS
+
+        private VSSError EnableVSSForFile(string sFilePath)
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        private void AbortVSS()
+        {
+            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+        }
+
+        private void ReloadExtensionsList()
+        {
+            throw new NotImplementedException("Block-level deltas with xdelta3 and rdiff");
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace Dalvonia.CommonTypes
+{
+	public enum BackupItemStatus
+	{
+		NotProcessed,
+		Processed
+	}
+}

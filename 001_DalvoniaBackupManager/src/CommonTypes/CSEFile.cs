@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+using DalvoniaSharedLib;
+using Timeline.Online;
+
+namespace Dalvonia.CommonTypes
+{
+	public class CSEFile
+	{
+		public CSEFile.CSEOnlineFile OnlineFile;
+		public string sOriginalFilePath;
+
+		public class CSEOnlineFile
+		{
+			public uint FileFlags;
+			public long FileModifcationDate;
+			public long FileSize;
+		}
+	}
+}

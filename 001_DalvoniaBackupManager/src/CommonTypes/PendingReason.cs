@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace Dalvonia.CommonTypes
+{
+	public enum PendingReason
+	{
+		FailedCopy,
+		FailedUpload,
+		NotBackedUp,
+		RetryVSS
+	}
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace Dalvonia.CommonTypes
+{
+	public class SkippedItems
+	{
+		public SkippedItems(BackupItem item, PendingReason reason)
+		{
+		}
+		public BackupItem Item;
+		public PendingReason Reason;
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace DalvoniaSharedLib
+{
+	public enum ProtectionLevel
+	{
+		HIGH,
+		LOW,
+		MEDIUM
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace DalvoniaSharedLib
+{
+	public class UploadedFileInfo
+	{
+		public UploadedFileInfo()
+		{
+		}
+		public long lFileSize;
+		public long lModificationDate;
+		public int nFileFlags;
+		public string sCachePath;
+		public string sFileGUID;
+		public string sFileName;
+	}
+}

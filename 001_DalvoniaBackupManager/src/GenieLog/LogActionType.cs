@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace GenieLog
+{
+	public enum LogActionType
+	{
+		Active,
+		Debug,
+		Error,
+		ERROR,
+		Exception,
+		FileAdd,
+		FileAndFolderOPeration,
+		HttpRequest,
+		INFO,
+		LAT_CODE_ERROR,
+		LAT_CODE_FATAL,
+		LAT_CODE_INFO,
+		Message,
+		Passive,
+		s_NoAction,
+		UnhandledException
+	}
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Xml;
+
+namespace GenieLog
+{
+	public class LogSettings
+	{
+		public LogSettings()
+		{
+		}
+		public bool bForceFlush;
+		public bool bIsServerLog;
+		public string FilePath;
+		public bool LoggingEnabled;
+		public LogActionType MinLogLevel;
+		public bool MultiInstance;
+	}
+}
