@@ -77,6 +77,7 @@ namespace Dalvonia
 			{
 				_Configurations.HybridBackupFolder = Path.GetFullPath(Path.Combine(sDataFolder, _Configurations.HybridBackupFolder));
 			}
+			_DalvoniaPaths.RootDirectory = _DalvoniaPaths.RootDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 			sLogFilePath = Path.Combine(_DalvoniaPaths.LogsFolder, "MainLog.txt");
 		}
 
