@@ -1,16 +1,19 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace DalvoniaSharedLib
 {
 	public static class PathHelper
 	{
+		/// <summary>
+		/// The path with one trailing separator (backslash unless it already ends in either kind).
+		/// </summary>
 		public static string AddBS(string path)
 		{
-			throw new NotImplementedException("Build, CI, start and the foundation types");
+			if (path.EndsWith("\\") || path.EndsWith("/"))
+			{
+				return path;
+			}
+			return path + "\\";
 		}
 	}
 }

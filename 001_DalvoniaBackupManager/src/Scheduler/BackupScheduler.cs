@@ -1,13 +1,15 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Threading;
-using System.Xml;
 
 namespace Dalvonia.Scheduler
 {
 	public static class BackupScheduler
 	{
 		public static ManualResetEvent eventBackupInitilaized;
+
+		internal static void vStartScheduler(Dalvonia.BackupManager.BackupManager oBackupManager)
+		{
+			throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+		}
 	}
 }

@@ -1,32 +1,39 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
+using System.Runtime.InteropServices;
 
 namespace CSWindowsServiceRecoveryProperty
 {
+	/// <summary>
+	/// Win32 declarations of the service helpers (advapi32, kernel32, userenv). Windows only.
+	/// </summary>
 	public static class CommonWin32
 	{
-		public static bool CloseHandle(IntPtr handle)
-		{
-			throw new NotImplementedException("Build, CI, start and the foundation types");
-		}
-		public static int RegOpenCurrentUser(int samDesired, ref IntPtr phkResult)
-		{
-			throw new NotImplementedException("Build, CI, start and the foundation types");
-		}
-		public static int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, int samDesired, out int phkResult)
-		{
-			throw new NotImplementedException("Build, CI, start and the foundation types");
-		}
+		[DllImport("kernel32.dll", SetLastError = true)]
+		public static extern bool CloseHandle(IntPtr handle);
 
+		[DllImport("advapi32.dll")]
+		public static extern int RegOpenCurrentUser(int samDesired, ref IntPtr phkResult);
+
+		[DllImport("advapi32.dll", CharSet = CharSet.Unicode, EntryPoint = "RegOpenKeyExW")]
+		public static extern int RegOpenKeyEx(IntPtr hKey, string subKey, int ulOptions, int samDesired, out int phkResult);
+
+		[StructLayout(LayoutKind.Sequential)]
 		public struct LUID
 		{
+			public uint LowPart;
+			public int HighPart;
 		}
 
+		[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 		public struct PROFILEINFO
 		{
+			public int dwSize;
+			public int dwFlags;
+			public string lpUserName;
+			public string lpProfilePath;
+			public string lpDefaultPath;
+			public string lpServerName;
+			public string lpPolicyPath;
 			public IntPtr hProfile;
 		}
 	}
