@@ -7,7 +7,6 @@ using System.Linq;
 using Ionic.Zip;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
-
 using DalvoniaSharedLib;
 using Dalvonia.VSSManager;
 
