@@ -370,6 +370,9 @@ namespace Dalvonia
 		{
 			public bool AllowNonLocalDrivesBackup;
 			public string EncryptionPassword;
+			public string PluginPath;
+			public string PluginClass;
+			public string StorageFolder;
 		}
 
 		public enum SettingsType

@@ -1,17 +1,17 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
-using Timeline.Online;
+using Dalvonia.CommonTypes;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Each request asks the storage about the descriptors waiting in DeDupTemp.
+	/// </summary>
 	public class GlobalDeDup : OnlineHandlerBase
 	{
 		public GlobalDeDup()
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "CheckDeDup";
+			DicActionAttributes["Folder"] = CoreStaticMembers.oSettings.DeDupTempFolderPath;
 		}
 	}
 }

@@ -1,17 +1,20 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
-using Timeline.Online;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Removes the listed paths from the storage.
+	/// </summary>
 	public class RemoveFile : OnlineHandlerBase
 	{
 		public RemoveFile(List<string> lstRemovedFiles)
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "Remove";
+			foreach (string sPath in lstRemovedFiles)
+			{
+				lstActionItems.Add(new Dictionary<string, string> { { "Path", sPath } });
+			}
 		}
 	}
 }

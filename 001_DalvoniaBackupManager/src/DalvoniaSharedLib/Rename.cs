@@ -1,18 +1,21 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
-using Timeline.Online;
 using Dalvonia.Versioning;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Renames files and folders on the storage.
+	/// </summary>
 	public class Rename : OnlineHandlerBase
 	{
 		public Rename(List<RenamedPath> lstRenamedFiles)
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "Rename";
+			foreach (RenamedPath oRenamed in lstRenamedFiles)
+			{
+				lstActionItems.Add(new Dictionary<string, string> { { "Path", oRenamed.sOldFilePath }, { "NewPath", oRenamed.sNewFilePath } });
+			}
 		}
 	}
 }

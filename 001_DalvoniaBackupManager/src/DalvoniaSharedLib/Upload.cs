@@ -1,22 +1,41 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
-using Timeline.Online;
+using Dalvonia.CommonTypes;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Upload() keeps uploading the backup cache until aborted. Upload(bIsThumbs,
+	/// bIsDalvoniaDataArchive, sFolder) sends the descriptors of the temp folder (or sFolder)
+	/// once: the thumbnails when bIsThumbs, the settings archive when bIsDalvoniaDataArchive.
+	/// </summary>
 	public class Upload : OnlineHandlerBase
 	{
+		public DateTime LastProgressUpdate;
+
 		public Upload()
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "Upload";
+			DicActionAttributes["Folder"] = CoreStaticMembers.oSettings.BackupCacheFolderPath;
+			vTrackProgress();
 		}
-		public Upload(bool bIsThumbs, bool b2, string s3)
+
+		public Upload(bool bIsThumbs, bool bIsDalvoniaDataArchive, string sFolder)
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "UploadTemp";
+			DicActionAttributes["Folder"] = string.IsNullOrEmpty(sFolder) ? CoreStaticMembers.oSettings.TempFolderPath : sFolder;
+			DicActionAttributes["Thumbs"] = bIsThumbs.ToString();
+			DicActionAttributes["Archive"] = bIsDalvoniaDataArchive.ToString();
+			vTrackProgress();
 		}
-		public DateTime LastProgressUpdate;
+
+		/// <summary>
+		/// LastProgressUpdate is the time of the last progress or upload the OM reported.
+		/// </summary>
+		private void vTrackProgress()
+		{
+			LastProgressUpdate = DateTime.Now;
+			OnlineHandlerActionProgressEvent += delegate (BackupProgressInfo oProgressInfo) { LastProgressUpdate = DateTime.Now; };
+			UploadFilesCompleteEvent += delegate (UploadedFileInfo[] arrFiles, DalvoniaErrorCodes[] errorCodes) { LastProgressUpdate = DateTime.Now; };
+		}
 	}
 }

@@ -1,16 +1,18 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace Timeline.Online
 {
+	/// <summary>
+	/// One file of an OM request, read from its .gsxml descriptor. Serializable: the OM saves its
+	/// list of these as its state file.
+	/// </summary>
+	[Serializable]
 	public class OnlineFile
 	{
 		public OnlineFile()
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			FileStatus = OnlineFileStatus.Pending;
+			SQLQuery = string.Empty;
 		}
 		public string CallBackPath;
 		public string CSEEncPWD;
