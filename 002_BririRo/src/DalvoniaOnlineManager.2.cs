@@ -381,9 +381,9 @@ namespace BririRo
         }
 
         /// <summary>
-        /// Delete (purge) and Remove: each item's path is deleted from the storage at its
-        /// destination (the path with "/" for "\" and no colon, as the descriptors write it). A
-        /// Delete also reports each path's result.
+        /// Delete (purge) and Remove: each item's file (Path) or, without a path, the files under
+        /// the path hash (ID) are deleted from the storage. A Delete also reports each item's
+        /// result.
         /// </summary>
         void vDeleteItems(XmlNodeList xnlItems, bool bReportStates)
         {
@@ -392,8 +392,8 @@ namespace BririRo
             {
                 ResumeSignal.WaitOne();
                 string sPath = xeItem.GetAttribute("Path");
-                DalvoniaErrorCodes errorCode = onlineObject.DeleteFile(sToDestination(sPath));
-                DicStates[sPath] = errorCode == DalvoniaErrorCodes.ERR_OK;
+                DalvoniaErrorCodes errorCode = onlineObject.DeleteFile(sPath, xeItem.GetAttribute("ID"));
+                DicStates[string.IsNullOrEmpty(sPath) ? xeItem.GetAttribute("ID") : sPath] = errorCode == DalvoniaErrorCodes.ERR_OK;
                 if (errorCode != DalvoniaErrorCodes.ERR_OK)
                 {
                     vSendErrorMessage(errorCode, "Storage error " + errorCode + " on deleting " + sPath);
@@ -419,18 +419,13 @@ namespace BririRo
             foreach (XmlElement xeItem in xnlItems)
             {
                 ResumeSignal.WaitOne();
-                DalvoniaErrorCodes errorCode = onlineObject.RenameFile(sToDestination(xeItem.GetAttribute("Path")), sToDestination(xeItem.GetAttribute("NewPath")));
+                DalvoniaErrorCodes errorCode = onlineObject.RenameFile(xeItem.GetAttribute("Path"), xeItem.GetAttribute("NewPath"));
                 if (errorCode != DalvoniaErrorCodes.ERR_OK)
                 {
                     vSendErrorMessage(errorCode, "Storage error " + errorCode + " on renaming " + xeItem.GetAttribute("Path"));
                     break;
                 }
             }
-        }
-
-        static string sToDestination(string sPath)
-        {
-            return sPath.Replace("\\", "/").Replace(":", string.Empty);
         }
 
         /// <summary>

@@ -1,18 +1,22 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
 using Dalvonia.Versioning;
-using Timeline.Online;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Purges deleted files from the storage: by path, or by path hash for a deleted folder
+	/// (queued without a path).
+	/// </summary>
 	public class Delete : OnlineHandlerBase
 	{
 		public Delete(List<DeletedFile> lstDeletedFiles)
 		{
-			throw new NotImplementedException("Online manager, the engine's online handlers and the storage stand-in");
+			sActionName = "Delete";
+			foreach (DeletedFile oDeleted in lstDeletedFiles)
+			{
+				lstActionItems.Add(new Dictionary<string, string> { { "Path", oDeleted.sFilePath }, { "ID", oDeleted.sPathHash } });
+			}
 		}
 	}
 }

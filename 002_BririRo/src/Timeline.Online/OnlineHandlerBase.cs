@@ -54,9 +54,16 @@ namespace Timeline.Online
 		/// </summary>
 		public abstract DalvoniaErrorCodes UploadBundle(string sZipPath, List<OnlineFile> lstFiles);
 
-		public abstract DalvoniaErrorCodes DeleteFile(string sDestination);
+		/// <summary>
+		/// Deletes the file backed up from sPath; with no path, every file whose path or one of
+		/// whose folders has the path hash sPathHash (HashGenerator.sComputeHashForString).
+		/// </summary>
+		public abstract DalvoniaErrorCodes DeleteFile(string sPath, string sPathHash);
 
-		public abstract DalvoniaErrorCodes RenameFile(string sOldDestination, string sNewDestination);
+		/// <summary>
+		/// Renames the file, or every file of the folder, backed up from sOldPath to sNewPath.
+		/// </summary>
+		public abstract DalvoniaErrorCodes RenameFile(string sOldPath, string sNewPath);
 
 		/// <summary>
 		/// Adds the storage paths ("/" + destination) of the files deleted on the web since the last
