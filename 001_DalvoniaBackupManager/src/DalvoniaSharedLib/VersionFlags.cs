@@ -1,14 +1,14 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace DalvoniaSharedLib
 {
-	public enum VersionFlags
+	/// <summary>
+	/// Bits of VersioningInfo.m_flags, the same bits as the file flags of the uploaded version.
+	/// </summary>
+	[Flags]
+	public enum VersionFlags : ulong
 	{
-		VF_IS_COLD_STORAGE,
-		VF_RSYNC
+		VF_RSYNC = 1024,
+		VF_IS_COLD_STORAGE = 0x40000
 	}
 }

@@ -1,11 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace Dalvonia.Versioning
 {
+	/// <summary>
+	/// A rename the watcher saw, kept until the rename timer sends it.
+	/// </summary>
 	public class RenameObject
 	{
 		public RenameObject()
@@ -15,6 +14,13 @@ namespace Dalvonia.Versioning
 		public int HitsDetected;
 		public DateTime lastRenameTime;
 		public RenamedPath renamedPath;
-		public double SecondsSinceFirstRename;
+
+		public double SecondsSinceFirstRename
+		{
+			get
+			{
+				return (DateTime.Now - firstRenameTime).TotalSeconds;
+			}
+		}
 	}
 }

@@ -1,11 +1,10 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace Dalvonia.Versioning
 {
+	/// <summary>
+	/// One rename: full old and new paths. A folder's paths end with a separator.
+	/// </summary>
 	public class RenamedPath
 	{
 		public RenamedPath()
