@@ -1,0 +1,165 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.Versioning;
+using DalvoniaSharedLib;
+using GenieLog;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    public class VersioningTests
+    {
+        private readonly string sFolder;
+        private readonly string sFiles;
+
+        public VersioningTests()
+        {
+            sFolder = SettingsTests.sNewDataFolder();
+            Settings oSettings = Settings.Load(sFolder);
+            CoreStaticMembers.oSettings = oSettings;
+            CoreStaticMembers.ologger = new Logger(oSettings.sLogFilePath);
+            CoreStaticMembers.oVersioningManager = new VersioningManager();
+            sFiles = Path.Combine(sFolder, "files");
+            Directory.CreateDirectory(sFiles);
+        }
+
+        private string sWrite(string sRelative, string sContent)
+        {
+            string sPath = Path.Combine(sFiles, sRelative);
+            Directory.CreateDirectory(Path.GetDirectoryName(sPath));
+            File.WriteAllText(sPath, sContent);
+            return sPath;
+        }
+
+        private static void vRecord(string sPath, long nFlags = 0)
+        {
+            FileInfo fi = new FileInfo(sPath);
+            CoreStaticMembers.oVersioningManager.AddItem(sPath, fi.LastWriteTimeUtc, fi.Length, nFlags);
+        }
+
+        [Fact]
+        public void OnlyNewOrChangedFilesNeedABackupAndRecordsSurviveARestart()
+        {
+            string sA = sWrite("a.txt", "one");
+            string sB = sWrite("b.txt", "two");
+            Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(sA));
+            vRecord(sA);
+            vRecord(sB);
+
+            CoreStaticMembers.oVersioningManager = new VersioningManager();
+            Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(sA));
+            Assert.False(CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(new FileInfo(sB)));
+
+            File.SetLastWriteTimeUtc(sA, File.GetLastWriteTimeUtc(sA).AddSeconds(-5));
+            Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(sA));
+            DateTime dtiB = File.GetLastWriteTimeUtc(sB);
+            File.WriteAllText(sB, "three");
+            File.SetLastWriteTimeUtc(sB, dtiB);
+            Assert.True(CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(new FileInfo(sB)));
+            Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(Path.Combine(sFiles, "gone.txt")));
+        }
+
+        [Fact]
+        public void DeletedRecordsAreListedThenDroppedAndTheWatcherGetsOnlyTrackedFiles()
+        {
+            string sA = sWrite("a.txt", "one");
+            string sB = sWrite("b.txt", "two");
+            vRecord(sA);
+            vRecord(sB);
+            File.Delete(sA);
+
+            VersioningManager oManager = CoreStaticMembers.oVersioningManager;
+            Assert.Equal(sA, Assert.Single(oManager.GetDeletedItems()).sFilePath);
+            Assert.Equal(2, oManager.m_dicCachedDBRecords.Count);
+            DeletedFile oDeleted = Assert.Single(oManager.HandleDeletedItems());
+            Assert.Equal(HashGenerator.sComputeHashForString(sA).ToString(), oDeleted.sPathHash);
+            Assert.Equal(3, oDeleted.lFileSize);
+            Assert.Empty(oManager.HandleDeletedItems());
+            Assert.Single(new VersioningManager().m_dicCachedDBRecords);
+
+            Assert.Null(oManager.HandleDeletedItems(sA, false));
+            Assert.Equal(sB, oManager.HandleDeletedItems(sB, false).sFilePath);
+            Assert.Empty(oManager.m_dicCachedDBRecords);
+        }
+
+        [Fact]
+        public void AFolderRenameMovesTheRecordsOfItsChildrenOnly()
+        {
+            string sChild = sWrite(Path.Combine("A", "s", "x.txt"), "x");
+            string sSibling = sWrite(Path.Combine("A2", "y.txt"), "y");
+            vRecord(sChild);
+            vRecord(sSibling);
+
+            CoreStaticMembers.oVersioningManager.HandleRenamedItems(Path.Combine(sFiles, "A"), Path.Combine(sFiles, "B"), true);
+
+            Dictionary<ulong, VersioningInfo> dicRecords = new VersioningManager().m_dicCachedDBRecords;
+            string sMoved = Path.Combine(sFiles, "B", "s", "x.txt");
+            Assert.Equal(sMoved, dicRecords[HashGenerator.sComputeHashForString(sMoved)].m_sItemFullPath);
+            Assert.True(dicRecords.ContainsKey(HashGenerator.sComputeHashForString(sSibling)));
+            Assert.Equal(2, dicRecords.Count);
+        }
+
+        [Fact]
+        public void RenamesOfAWholeFolderFoldIntoOneAndPartialOnesStayFileRenames()
+        {
+            string sOld = Path.Combine(sFiles, "A");
+            string sNew = Path.Combine(sFiles, "B");
+            sWrite(Path.Combine("B", "x.txt"), "x");
+            sWrite(Path.Combine("B", "s", "y.txt"), "y");
+            sWrite(Path.Combine("C", "z.txt"), "z");
+            List<RenamedPath> lstRenamed = new List<RenamedPath>
+            {
+                new RenamedPath { sOldFilePath = Path.Combine(sOld, "x.txt"), sNewFilePath = Path.Combine(sNew, "x.txt") },
+                new RenamedPath { sOldFilePath = Path.Combine(sOld, "s", "y.txt"), sNewFilePath = Path.Combine(sNew, "s", "y.txt") },
+                new RenamedPath { sOldFilePath = Path.Combine(sFiles, "z.txt"), sNewFilePath = Path.Combine(sFiles, "C", "z.txt") }
+            };
+            RenamedFilesDetector oDetector = new RenamedFilesDetector();
+
+            List<RenamedPath> lstRefined = oDetector.vDetectRenamedFolder(lstRenamed);
+            Assert.Equal(2, lstRefined.Count);
+            Assert.Contains(lstRefined, o => o.sOldFilePath == sOld + Path.DirectorySeparatorChar && o.sNewFilePath == sNew + Path.DirectorySeparatorChar);
+            Assert.Contains(lstRefined, o => o.sNewFilePath == Path.Combine(sFiles, "C", "z.txt"));
+
+            // A file of the old folder that was deleted, not moved, still has its record.
+            CoreStaticMembers.oVersioningManager.AddItem(Path.Combine(sOld, "w.txt"), DateTime.UtcNow, 1, 0);
+            Assert.Equal(3, oDetector.vDetectRenamedFolder(lstRenamed).Count);
+        }
+
+        [Fact]
+        public void AnRsyncDeltaKeepsTheFullOriginalMarkOfTheVersionBeforeIt()
+        {
+            string sA = sWrite("a.pst", "one");
+            string sB = sWrite("b.pst", "two");
+            vRecord(sA, (long)FileFlags.FlagsNumbers.BlockLevel);
+            vRecord(sA, (long)(FileFlags.FlagsNumbers.BlockLevel | FileFlags.FlagsNumbers.RSyncDelta));
+            vRecord(sB, (long)FileFlags.FlagsNumbers.RSyncDelta);
+
+            Dictionary<ulong, VersioningInfo> dicBlockLevel;
+            CoreStaticMembers.oVersioningManager.GetBlockLevelFiles(out dicBlockLevel);
+            VersioningInfo oA = Assert.Single(dicBlockLevel.Values);
+            Assert.Equal(VersioningInfo.InfoFlags.bIsFullOriginal, oA.m_flags & VersioningInfo.InfoFlags.bIsFullOriginal);
+            VersioningInfo oB = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[HashGenerator.sComputeHashForString(sB)];
+            Assert.Equal(0UL, oB.m_flags & VersioningInfo.InfoFlags.bIsFullOriginal);
+        }
+
+        [Fact]
+        public void DescriptorsSetAsideByAStoppedRunGoBackToTheDuplicateCheck()
+        {
+            string sDeDup = Settings.GetInstance()._DalvoniaPaths.DeDupTempFolderPath;
+            File.WriteAllText(Path.Combine(sDeDup, "12.txt._GSxml"), "<OnlineApi/>");
+            File.WriteAllText(Path.Combine(sDeDup, "13.txt.gsxml"), "<OnlineApi/>");
+
+            string[] sArrPaths;
+            DalvoniaErrorCodes[] errors;
+            new PreviousJobRecovery().sArrCheckForPendingCheckDeDupGSXML(out sArrPaths, out errors);
+
+            Assert.Equal(Path.Combine(sDeDup, "12.txt.gsxml"), Assert.Single(sArrPaths));
+            Assert.Equal(DalvoniaErrorCodes.ERR_OK, Assert.Single(errors));
+            Assert.Equal(new[] { "12.txt.gsxml", "13.txt.gsxml" }, Array.ConvertAll(Directory.GetFiles(sDeDup), Path.GetFileName).OrderBy(s => s));
+        }
+    }
+}
