@@ -358,6 +358,7 @@ namespace Dalvonia.BackupManager
 			oCurrentIncludeHandler = currentIncludeHandler;
 
 			oFilesPopulator = new FilesPopulator(currentIncludeHandler, BackupList);
+			m_searchDirectories = oFilesPopulator.dicSearchDirectories;
 			
 			oFilesPopulator.PopulatorCompletedEvent += new FilesPopulator.PopulatorCompleted(oFilesPopulator_PopulatorCompletedEvent);
 

@@ -10,6 +10,8 @@ namespace Dalvonia.CommonTypes
 	{
 		public BackupItem(FileSystemInfo fsiFile, BackupItemStatus status)
 		{
+			this.fsiFile = fsiFile;
+			enumFileStatus = status;
 		}
 		public BackupItemStatus enumFileStatus;
 		public FileSystemInfo fsiFile;

@@ -7,18 +7,87 @@ using Dalvonia.DataXMlHandler;
 
 namespace Dalvonia.CommonTypes
 {
+	/// <summary>
+	/// Scans the include list into the backup list: a SearchDir per included folder, the included
+	/// files one by one. nPopulatedCount counts the files found that need a backup (queued now or
+	/// already queued).
+	/// </summary>
 	public class FilesPopulator
 	{
+		#region Members
+
+		public ManualResetEvent MrePopulaterStart = new ManualResetEvent(false);
+		public int nPopulatedCount;
+		public Dictionary<string, SearchDir> dicSearchDirectories = new Dictionary<string, SearchDir>();
+		public event FilesPopulator.PopulatorCompleted PopulatorCompletedEvent;
+		private DataXMLHandler m_oIncludeHandler;
+		private BackupList m_oBackupList;
+
+		#endregion
+
 		public FilesPopulator(DataXMLHandler currentIncludeHandler, BackupList backupList)
 		{
-			throw new NotImplementedException("Scanning and the backup list");
+			m_oIncludeHandler = currentIncludeHandler;
+			m_oBackupList = backupList;
 		}
-		public ManualResetEvent MrePopulaterStart;
-		public int nPopulatedCount;
-		public event FilesPopulator.PopulatorCompleted PopulatorCompletedEvent;
-		public void Start(bool b)
+
+		public void Start(bool bNewThread)
 		{
-			throw new NotImplementedException("Scanning and the backup list");
+			if (bNewThread)
+			{
+				Thread thPopulator = new Thread(vPopulate);
+				thPopulator.IsBackground = true;
+				thPopulator.Start();
+			}
+			else
+			{
+				vPopulate();
+			}
+		}
+
+		private void vPopulate()
+		{
+			CoreStaticMembers.ologger.LogToFile("FilesPopulator ... scan started");
+			nPopulatedCount = 0;
+			try
+			{
+				Scanner.ScanOptions oScanOption = new Scanner.ScanOptions();
+				oScanOption.CreateExcludedPathsList();
+				oScanOption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
+				lock (dicSearchDirectories)
+				{
+					dicSearchDirectories.Clear();
+				}
+				foreach (string sFolder in m_oIncludeHandler.lstIncludedFolders)
+				{
+					SearchDir oSearchDir = new SearchDir(sFolder, m_oBackupList);
+					oSearchDir.oScanOption = oScanOption;
+					lock (dicSearchDirectories)
+					{
+						dicSearchDirectories[sFolder] = oSearchDir;
+					}
+					oSearchDir.StartSearching(false);
+					nPopulatedCount += oSearchDir.nPopulatedCount;
+				}
+				foreach (string sFile in m_oIncludeHandler.lstIncludedFiles)
+				{
+					if (File.Exists(sFile) && !oScanOption.bIsExcluded(sFile) && CoreStaticMembers.oVersioningManager.IsBackupNeeded(sFile))
+					{
+						m_oBackupList.AddEntry(new FileInfo(sFile), false, PendingReason.NotBackedUp);
+						nPopulatedCount++;
+					}
+				}
+				Settings oSettings = Settings.GetInstance();
+				oSettings._Configurations.LastSuccessScan = DateTime.UtcNow;
+				oSettings.SetValue("Configurations:LastSuccessScan", Settings.sDateToString(oSettings._Configurations.LastSuccessScan));
+			}
+			catch (Exception ex)
+			{
+				CoreStaticMembers.ologger.LogException("FilesPopulator ... scan failed", ex);
+			}
+			CoreStaticMembers.ologger.LogToFile("FilesPopulator ... scan finished, files found: " + nPopulatedCount);
+			MrePopulaterStart.Set();
+			PopulatorCompletedEvent(nPopulatedCount);
 		}
 
 		public delegate void PopulatorCompleted(int nPopulationCount);

@@ -10,6 +10,8 @@ namespace Dalvonia.CommonTypes
 	{
 		public SkippedItems(BackupItem item, PendingReason reason)
 		{
+			Item = item;
+			Reason = reason;
 		}
 		public BackupItem Item;
 		public PendingReason Reason;

@@ -6,8 +6,14 @@ using System.Xml;
 
 namespace Dalvonia.DataXMlHandler
 {
+	/// <summary>
+	/// The extension groups of Policy.xml (Policy/Type name=).
+	/// </summary>
 	public enum FilesExtensionsTypes
 	{
-
+		Images,
+		Videos,
+		Audio,
+		Documents
 	}
 }
