@@ -46,6 +46,8 @@ namespace Dalvonia.Tests
         {
             string sA = sWrite("a.txt", "one");
             string sB = sWrite("b.txt", "two");
+            DateTime dtiB = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            File.SetLastWriteTimeUtc(sB, dtiB);
             Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(sA));
             vRecord(sA);
             vRecord(sB);
@@ -56,7 +58,6 @@ namespace Dalvonia.Tests
 
             File.SetLastWriteTimeUtc(sA, File.GetLastWriteTimeUtc(sA).AddSeconds(-5));
             Assert.True(CoreStaticMembers.oVersioningManager.IsBackupNeeded(sA));
-            DateTime dtiB = File.GetLastWriteTimeUtc(sB);
             File.WriteAllText(sB, "three");
             File.SetLastWriteTimeUtc(sB, dtiB);
             Assert.True(CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(new FileInfo(sB)));
@@ -101,6 +102,36 @@ namespace Dalvonia.Tests
             Assert.Equal(sMoved, dicRecords[HashGenerator.sComputeHashForString(sMoved)].m_sItemFullPath);
             Assert.True(dicRecords.ContainsKey(HashGenerator.sComputeHashForString(sSibling)));
             Assert.Equal(2, dicRecords.Count);
+        }
+
+        [Fact]
+        public void ADeletedRecordMatchesOneQueuedFileOfTheSameSizeAndWriteTime()
+        {
+            string sOld = sWrite("old.txt", "same");
+            File.SetLastWriteTimeUtc(sOld, new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+            vRecord(sOld);
+            string sCopy1 = Path.Combine(sFiles, "copy1.txt");
+            string sCopy2 = Path.Combine(sFiles, "copy2.txt");
+            File.Copy(sOld, sCopy1);
+            File.Copy(sOld, sCopy2);
+            File.SetLastWriteTimeUtc(sCopy1, File.GetLastWriteTimeUtc(sOld));
+            File.SetLastWriteTimeUtc(sCopy2, File.GetLastWriteTimeUtc(sOld));
+            string sTouched = sWrite("touched.txt", "same");
+            File.SetLastWriteTimeUtc(sTouched, File.GetLastWriteTimeUtc(sOld).AddSeconds(1));
+            File.Delete(sOld);
+            BackupList oList = new BackupList();
+            oList.AddEntry(new FileInfo(sTouched), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sCopy1), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sCopy2), false, PendingReason.NotBackedUp);
+
+            List<RenamedPath> lstRenamed = new RenamedFilesDetector().lstGetRenamedFilesList(CoreStaticMembers.oVersioningManager.GetDeletedItems(), oList);
+
+            RenamedPath oRenamed = Assert.Single(lstRenamed);
+            Assert.Equal(sOld, oRenamed.sOldFilePath);
+            Assert.Equal(2, oList.GetCount());
+            PendingReason reason;
+            Assert.Equal(sTouched, oList.GetAt(0, out reason).fsiFile.FullName);
+            Assert.NotEqual(oRenamed.sNewFilePath, oList.GetAt(1, out reason).fsiFile.FullName);
         }
 
         [Fact]
