@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
 using Dalvonia.Versioning;
 using DalvoniaSharedLib;
 using GenieLog;
@@ -18,21 +20,30 @@ namespace Dalvonia.Tests
 
         public VersioningTests()
         {
-            sFolder = SettingsTests.sNewDataFolder();
+            string sSample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../sample"));
+            sFolder = Path.Combine(Path.GetTempPath(), "dalvonia-" + Guid.NewGuid().ToString("N"));
+            foreach (string sFile in Directory.GetFiles(sSample, "*", SearchOption.AllDirectories))
+            {
+                sWriteIn(sFolder + sFile.Substring(sSample.Length), File.ReadAllText(sFile));
+            }
             Settings oSettings = Settings.Load(sFolder);
             CoreStaticMembers.oSettings = oSettings;
             CoreStaticMembers.ologger = new Logger(oSettings.sLogFilePath);
             CoreStaticMembers.oVersioningManager = new VersioningManager();
             sFiles = Path.Combine(sFolder, "files");
-            Directory.CreateDirectory(sFiles);
         }
 
         private string sWrite(string sRelative, string sContent)
         {
             string sPath = Path.Combine(sFiles, sRelative);
+            sWriteIn(sPath, sContent);
+            return sPath;
+        }
+
+        private static void sWriteIn(string sPath, string sContent)
+        {
             Directory.CreateDirectory(Path.GetDirectoryName(sPath));
             File.WriteAllText(sPath, sContent);
-            return sPath;
         }
 
         private static void vRecord(string sPath, long nFlags = 0)
@@ -40,6 +51,106 @@ namespace Dalvonia.Tests
             FileInfo fi = new FileInfo(sPath);
             CoreStaticMembers.oVersioningManager.AddItem(sPath, fi.LastWriteTimeUtc, fi.Length, nFlags);
         }
+
+        #region Jobs through the engine
+
+        /// <summary>
+        /// A scan of the sample include list into the list, then the engine's own end of scan.
+        /// Gives what the scan queued and what was still queued after the end of scan.
+        /// </summary>
+        private static List<string> lstScanThroughEngine(out List<string> lstAfter)
+        {
+            BackupList oList = new BackupList();
+            DataXMLHandler oInclude = new DataXMLHandler(Settings.GetInstance().DataXMLFilePath, oList);
+            BackupManager.BackupManager oEngine = new BackupManager.BackupManager(oInclude, oList);
+            oEngine.MainScannerCompletedEvent += delegate () { };
+            oEngine.BackupManagerCompleteEvent += delegate () { };
+            int nCount = -1;
+            ManualResetEvent mreDone = new ManualResetEvent(false);
+            FilesPopulator oPopulator = new FilesPopulator(oInclude, oList);
+            oPopulator.PopulatorCompletedEvent += delegate (int n) { nCount = n; mreDone.Set(); };
+            oPopulator.Start(true);
+            Assert.True(mreDone.WaitOne(20000));
+            List<string> lstQueued = lstQueuedPaths(oList);
+            oEngine.oFilesPopulator_PopulatorCompletedEvent(nCount);
+            lstAfter = lstQueuedPaths(oList);
+            return lstQueued;
+        }
+
+        private static List<string> lstQueuedPaths(BackupList oList)
+        {
+            List<string> lstPaths = new List<string>();
+            PendingReason reason;
+            for (int i = 0; i < oList.GetCount(); i++)
+            {
+                lstPaths.Add(oList.GetAt(i, out reason).fsiFile.FullName);
+            }
+            lstPaths.Sort();
+            return lstPaths;
+        }
+
+        /// <summary>
+        /// A first run: every queued file recorded as the upload callback records it.
+        /// </summary>
+        private static List<string> lstFirstRun()
+        {
+            List<string> lstAfter;
+            List<string> lstQueued = lstScanThroughEngine(out lstAfter);
+            foreach (string sPath in lstQueued)
+            {
+                vRecord(sPath);
+            }
+            return lstQueued;
+        }
+
+        [Fact]
+        public void ASecondRunQueuesOnlyNewAndChangedFiles()
+        {
+            List<string> lstFirst = lstFirstRun();
+            string sChanged = lstFirst[0];
+            File.AppendAllText(sChanged, "more");
+            string sNew = Path.Combine(Path.GetDirectoryName(sChanged), "new.txt");
+            File.WriteAllText(sNew, "new");
+
+            List<string> lstAfter;
+            List<string> lstSecond = lstScanThroughEngine(out lstAfter);
+
+            Assert.Equal(new[] { sChanged, sNew }.OrderBy(s => s), lstSecond);
+            Assert.Equal(lstSecond, lstAfter);
+        }
+
+        [Fact]
+        public void AFileDeletedBetweenRunsIsPurgedAfterTheNextScan()
+        {
+            List<string> lstFirst = lstFirstRun();
+            File.Delete(lstFirst[0]);
+
+            List<string> lstAfter;
+            Assert.Empty(lstScanThroughEngine(out lstAfter));
+
+            Assert.Equal(lstFirst.Count - 1, new VersioningManager().m_dicCachedDBRecords.Count);
+            Assert.False(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(lstFirst[0])));
+        }
+
+        [Fact]
+        public void AFolderRenamedBetweenRunsIsRenamedNotUploadedAgain()
+        {
+            string sDocuments = Path.GetDirectoryName(lstFirstRun().Find(s => s.EndsWith("report.txt")));
+            sWriteIn(Path.Combine(sDocuments, "Sub", "a.txt"), "a");
+            sWriteIn(Path.Combine(sDocuments, "Sub", "b.txt"), "b");
+            lstFirstRun();
+            Directory.Move(Path.Combine(sDocuments, "Sub"), Path.Combine(sDocuments, "Renamed"));
+
+            List<string> lstAfter;
+            List<string> lstQueued = lstScanThroughEngine(out lstAfter);
+
+            Assert.Equal(new[] { Path.Combine(sDocuments, "Renamed", "a.txt"), Path.Combine(sDocuments, "Renamed", "b.txt") }, lstQueued);
+            Assert.Empty(lstAfter);
+            Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(lstQueued[0]));
+            Assert.Empty(CoreStaticMembers.oVersioningManager.GetDeletedItems());
+        }
+
+        #endregion
 
         [Fact]
         public void OnlyNewOrChangedFilesNeedABackupAndRecordsSurviveARestart()
