@@ -216,33 +216,30 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void ADeletedRecordMatchesOneQueuedFileOfTheSameSizeAndWriteTime()
+        public void ADeletedRecordMatchesOneQueuedFileOfTheSameSizeAndWriteTimeByNameFirst()
         {
-            string sOld = sWrite("old.txt", "same");
-            File.SetLastWriteTimeUtc(sOld, new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc));
-            vRecord(sOld);
-            string sCopy1 = Path.Combine(sFiles, "copy1.txt");
-            string sCopy2 = Path.Combine(sFiles, "copy2.txt");
-            File.Copy(sOld, sCopy1);
-            File.Copy(sOld, sCopy2);
-            File.SetLastWriteTimeUtc(sCopy1, File.GetLastWriteTimeUtc(sOld));
-            File.SetLastWriteTimeUtc(sCopy2, File.GetLastWriteTimeUtc(sOld));
-            string sTouched = sWrite("touched.txt", "same");
-            File.SetLastWriteTimeUtc(sTouched, File.GetLastWriteTimeUtc(sOld).AddSeconds(1));
-            File.Delete(sOld);
+            DateTime dti = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
             BackupList oList = new BackupList();
-            oList.AddEntry(new FileInfo(sTouched), false, PendingReason.NotBackedUp);
-            oList.AddEntry(new FileInfo(sCopy1), false, PendingReason.NotBackedUp);
-            oList.AddEntry(new FileInfo(sCopy2), false, PendingReason.NotBackedUp);
+            foreach (string sName in new[] { "A/a.txt", "A/b.txt", "touched.txt", "B/b.txt", "B/a.txt", "B/c.txt" })
+            {
+                string sPath = sWrite(sName, "same");
+                File.SetLastWriteTimeUtc(sPath, sName == "touched.txt" ? dti.AddSeconds(1) : dti);
+                if (sName.StartsWith("A"))
+                {
+                    vRecord(sPath);
+                    File.Delete(sPath);
+                }
+                else
+                {
+                    oList.AddEntry(new FileInfo(sPath), false, PendingReason.NotBackedUp);
+                }
+            }
 
             List<RenamedPath> lstRenamed = new RenamedFilesDetector().lstGetRenamedFilesList(CoreStaticMembers.oVersioningManager.GetDeletedItems(), oList);
 
-            RenamedPath oRenamed = Assert.Single(lstRenamed);
-            Assert.Equal(sOld, oRenamed.sOldFilePath);
-            Assert.Equal(2, oList.GetCount());
-            PendingReason reason;
-            Assert.Equal(sTouched, oList.GetAt(0, out reason).fsiFile.FullName);
-            Assert.NotEqual(oRenamed.sNewFilePath, oList.GetAt(1, out reason).fsiFile.FullName);
+            Assert.Equal(2, lstRenamed.Count);
+            Assert.All(lstRenamed, o => Assert.Equal(Path.GetFileName(o.sOldFilePath), Path.GetFileName(o.sNewFilePath)));
+            Assert.Equal(new[] { "c.txt", "touched.txt" }, lstQueuedPaths(oList).Select(Path.GetFileName));
         }
 
         [Fact]

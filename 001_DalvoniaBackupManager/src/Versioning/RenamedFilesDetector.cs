@@ -17,7 +17,7 @@ namespace Dalvonia.Versioning
 		}
 
 		/// <summary>
-		/// Each deleted record matches at most one queued file. A matched file leaves the backup
+		/// Each deleted record matches at most one queued file, one of the same name first. A matched file leaves the backup
 		/// list: its content is already in the storage under the old path.
 		/// </summary>
 		public List<RenamedPath> lstGetRenamedFilesList(List<DeletedFile> lstDeletedFiles, BackupList backupList)
@@ -58,10 +58,13 @@ namespace Dalvonia.Versioning
 				List<DeletedFile> lstCandidates;
 				if (dicDeletedBySizeAndDate.TryGetValue(fi.Length + ":" + fi.LastWriteTimeUtc.ToFileTimeUtc(), out lstCandidates) && lstCandidates.Count > 0)
 				{
+					// Of several equal candidates, the one of the same name: a moved folder keeps
+					// its files' names.
+					DeletedFile oMatch = lstCandidates.Find(o => string.Compare(Path.GetFileName(o.sFilePath), fi.Name, true) == 0) ?? lstCandidates[0];
 					RenamedPath oRenamed = new RenamedPath();
-					oRenamed.sOldFilePath = lstCandidates[0].sFilePath;
+					oRenamed.sOldFilePath = oMatch.sFilePath;
 					oRenamed.sNewFilePath = fi.FullName;
-					lstCandidates.RemoveAt(0);
+					lstCandidates.Remove(oMatch);
 					lstRenamed.Add(oRenamed);
 					lstMatchedFiles.Add(fi);
 					CoreStaticMembers.ologger.LogToFile("RenamedFilesDetector ... " + oRenamed.sOldFilePath + " renamed to " + oRenamed.sNewFilePath);
