@@ -65,13 +65,13 @@ namespace BririRo
                     ofFileDetails = new OnlineFile();
                     sGSXMLFile = sGsXMLFilePath;
                     // FileName is the descriptor path with everything from the first ".gsxml"
-                    // onward cut off, in lower case. For example "C:\Tmp\A.TXT.gsxml" gives
-                    // "c:\tmp\a.txt". If the path has no ".gsxml", IndexOf returns -1, Remove
+                    // onward cut off. For example "C:\Tmp\A.TXT.gsxml" gives
+                    // "C:\Tmp\A.TXT". If the path has no ".gsxml", IndexOf returns -1, Remove
                     // throws, and the catch below logs the error.
-                    ofFileDetails.FileName = sGSXMLFile.Remove(sGSXMLFile.ToLower().IndexOf(".gsxml")).ToLower();
+                    ofFileDetails.FileName = sGSXMLFile.Remove(sGSXMLFile.ToLower().IndexOf(".gsxml"));
                     docGSXml = new XmlDocument();
                     docGSXml.Load(sGSXMLFile);
-                    ofFileDetails.FileSource = docGSXml.SelectSingleNode("OnlineApi/GSXml/SourcePath").InnerText.Trim().ToLower();
+                    ofFileDetails.FileSource = docGSXml.SelectSingleNode("OnlineApi/GSXml/SourcePath").InnerText.Trim();
 
                     XmlNode xnDestinationPath = docGSXml.SelectSingleNode("OnlineApi/GSXml/DestinationPath");
                     // Colons are stripped so a drive letter cannot reach the remote path. For
@@ -157,8 +157,7 @@ namespace BririRo
                             ofFileDetails.SQLQuery = ofFileDetails.SQLQuery + xnFileSql.InnerText.Trim() + sUploadQueriesSeperator;
                         }
                     }
-                    // The key is FileSource, which is already lower-cased, so two paths that
-                    // differ only in case count as one file. The check runs outside the lock, so
+                    // The key is FileSource. The check runs outside the lock, so
                     // another thread could add the same key between the check and the Add, which
                     // would then throw.
                     if (!lstActionFiles.ContainsKey(ofFileDetails.FileSource))
@@ -255,13 +254,13 @@ namespace BririRo
                                 sGSXMLFile = sGsXMLFilePath;
                                 // Unlike the single-file loader, this cuts at the last ".gsxml",
                                 // so a name like "x.gsxml.gsxml" keeps its first ".gsxml".
-                                ofFileDetails.FileName = sGSXMLFile.Remove(sGSXMLFile.ToLower().LastIndexOf(".gsxml")).ToLower();
+                                ofFileDetails.FileName = sGSXMLFile.Remove(sGSXMLFile.ToLower().LastIndexOf(".gsxml"));
                                 docGSXml = new XmlDocument();
                                 docGSXml.Load(sGSXMLFile);
                                 // SourcePath is resolved relative to the cache folder.
                                 // Path.Combine ignores the folder if the stored value is already
                                 // an absolute path.
-                                ofFileDetails.FileSource = Path.Combine(sBackUpCachDirectory, docGSXml.SelectSingleNode("OnlineApi/GSXml/SourcePath").InnerText.Trim().ToLower());
+                                ofFileDetails.FileSource = Path.Combine(sBackUpCachDirectory, docGSXml.SelectSingleNode("OnlineApi/GSXml/SourcePath").InnerText.Trim());
 
                                 XmlNode xnDestinationPath = docGSXml.SelectSingleNode("OnlineApi/GSXml/DestinationPath");
                                 string sDestinationPath = xnDestinationPath.InnerText.Trim().Replace(":", string.Empty);

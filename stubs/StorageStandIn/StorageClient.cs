@@ -89,7 +89,8 @@ namespace StorageStandIn
 				{
 					foreach (ZipArchiveEntry zeEntry in zaBundle.Entries)
 					{
-						OnlineFile ofFile = lstFiles.Find(f => f.CallBackPath.Replace(":", string.Empty) == zeEntry.FullName);
+						// The zip library keeps entry names without a leading separator.
+						OnlineFile ofFile = lstFiles.Find(f => sEntryName(f.CallBackPath.Replace(":", string.Empty)) == sEntryName(zeEntry.FullName));
 						vStore(docIndex, ofFile, Guid.NewGuid().ToString("N"), delegate (string sTarget)
 						{
 							using (Stream stEntry = zeEntry.Open())
@@ -250,6 +251,11 @@ namespace StorageStandIn
 		private string sStoragePath(string sDestination)
 		{
 			return Path.Combine(sStorageFolder, sDestination.Replace("\\", "/").TrimStart('/'));
+		}
+
+		private static string sEntryName(string sName)
+		{
+			return sName.Replace("\\", "/").TrimStart('/');
 		}
 
 		private static bool bIsUnderPathHash(string sPath, string sPathHash)
