@@ -1,6 +1,10 @@
 using System;
 using System.ComponentModel;
+using System.IO;
+using System.Threading;
+using GenieLog;
 using DalvoniaSharedLib;
+using Dalvonia.CommonTypes;
 
 namespace Dalvonia.BackupManager
 {
@@ -8,47 +12,222 @@ namespace Dalvonia.BackupManager
     {
         #region Worker
 
+        /// <summary>
+        /// The worker body: one DoBackup for the life of the worker. DoBackup returns only on abort.
+        /// </summary>
         private void OnBackupManager_DoWork(object sender, DoWorkEventArgs e)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            dtiBackupStartTime = DateTime.Now;
+            CoreStaticMembers.ologger.LogToFile("BackupManager ... OnBackupManager_DoWork ... worker started", LogActionStatus.Normal, LogActionType.Passive);
+            DoBackup();
         }
 
         #endregion
 
         #region Control
 
+        /// <summary>
+        /// Pauses the run (bPauseOnly) or ends it. bAbort tells a hard abort from a soft one, which
+        /// the status timer reads. Ending the run stops the online timers and the upload handler and
+        /// releases every wait the worker may be in, so DoBackup sees the abort flag and returns.
+        /// </summary>
         public void Stop(bool bAbort, bool bPauseOnly)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            CoreStaticMembers.ologger.LogToFile("BackupManager ... Stop ... bAbort: " + bAbort + " bPauseOnly: " + bPauseOnly, LogActionStatus.Normal, LogActionType.Passive);
+            bBackupManagerResumed = false;
+
+            // The plugins stop at their next buffer and report the file as aborted, so it is
+            // processed again after the resume.
+            if (_IHashGeneratorPlugin != null)
+                _IHashGeneratorPlugin.vPause();
+            if (_ICompressorBackupPlugin != null)
+                _ICompressorBackupPlugin.vPause();
+
+            if (bPauseOnly)
+            {
+                // The worker and the dedup handler block on mrePauseEvent until Resume.
+                bBackupManagerPaused = true;
+                mrePauseEvent.Reset();
+                return;
+            }
+
+            bBackupManagerAborted = true;
+            bBackupManagerAbortedStatus = bAbort;
+            bBackupManagerSoftAbortedStatus = !bAbort;
+            bBackupManagerPaused = false;
+
+            vEnableOnlineTimers(false);
+            vAbortOnlineHandlers();
+
+            // Every wait of DoBackup: the pause event, the run signal (first run and end-of-run
+            // wait), the populator start, the cache limit and the DeDupTemp slots.
+            mrePauseEvent.Set();
+            eventRunBackupNow.Set();
+            if (oFilesPopulator != null)
+                oFilesPopulator.MrePopulaterStart.Set();
+            if (eventCahcelimitReached != null)
+                eventCahcelimitReached.Set();
+            try
+            {
+                oDeDupTempLimitSemaphore.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+            }
+
+            if (m_backupList != null)
+                m_backupList.DumpToDisk();
         }
 
+        /// <summary>
+        /// Undoes Stop: clears the pause or the abort, resumes the plugins and the online timers,
+        /// starts the worker again when the abort ended it, and lets the run go on at once.
+        /// </summary>
         public void Resume(bool bFromUser, bool bForce)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            CoreStaticMembers.ologger.LogToFile("BackupManager ... Resume ... bFromUser: " + bFromUser + " bForce: " + bForce, LogActionStatus.Normal, LogActionType.Passive);
+            if (!bBackupManagerPaused && !bBackupManagerAborted && !bForce)
+                return;
+
+            if (_IHashGeneratorPlugin != null)
+                _IHashGeneratorPlugin.vResume();
+            if (_ICompressorBackupPlugin != null)
+                _ICompressorBackupPlugin.vResume();
+
+            bBackupManagerPaused = false;
+            bBackupManagerResumed = true;
+            mrePauseEvent.Set();
+
+            if (bBackupManagerAborted)
+            {
+                // The aborted worker is let finish before a new one starts.
+                while (BackgroundBackup.IsBusy)
+                    Thread.Sleep(100);
+
+                bBackupManagerAborted = false;
+                bBackupManagerAbortedStatus = false;
+                bBackupManagerSoftAbortedStatus = false;
+                vEnableOnlineTimers(true);
+
+                eventRunBackupNow.Reset();
+                BackgroundBackup.RunWorkerAsync();
+                eventRunBackupNow.Set();
+            }
+
+            vResumeOnlineHandlers(bForce);
         }
 
+        /// <summary>
+        /// Starts the upload handler again when it is not running and the backup cache holds
+        /// descriptors (or bForce), and a dedup check when DeDupTemp holds descriptors.
+        /// </summary>
         private void vResumeOnlineHandlers(bool bForce)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            if (bBackupManagerAborted)
+                return;
+
+            bool bUploadPending = new DirectoryInfo(CoreStaticMembers.oSettings.BackupCacheFolderPath).GetFiles("*.gsxml").Length > 0;
+            if ((bForce || bUploadPending) && (oUploadThread == null || !oUploadThread.IsAlive))
+            {
+                CoreStaticMembers.ologger.LogToFile("BackupManager ... vResumeOnlineHandlers ... starting upload", LogActionStatus.Normal, LogActionType.Passive);
+                vStartOnlineManagerUploadThread();
+            }
+
+            if (new DirectoryInfo(CoreStaticMembers.oSettings.DeDupTempFolderPath).GetFiles("*.gsxml").Length > 0)
+            {
+                CoreStaticMembers.ologger.LogToFile("BackupManager ... vResumeOnlineHandlers ... starting dedup check", LogActionStatus.Normal, LogActionType.Passive);
+                vStartOnlineManagerCheckDeDupThread();
+            }
+        }
+
+        /// <summary>
+        /// The upload thread is aborted (its ThreadAbortException is caught in
+        /// vStartOnlineManagerUploadThread); the next upload or dedup builds fresh handlers.
+        /// </summary>
+        private void vAbortOnlineHandlers()
+        {
+            Thread oThread = oUploadThread;
+            if (oThread != null && oThread.IsAlive)
+            {
+                CoreStaticMembers.ologger.LogToFile("BackupManager ... aborting the upload handler", LogActionStatus.Normal, LogActionType.Passive);
+                oThread.Abort();
+            }
+            oUploadThread = null;
+            oUploadOnlineHandler = null;
+            bShouldStartOMForUpload = true;
+            oCheckDeDupOnlineHandler = null;
+            bShouldStartOMForCheckDeDup = true;
+        }
+
+        private void vEnableOnlineTimers(bool bEnabled)
+        {
+            foreach (System.Timers.Timer oTimer in new System.Timers.Timer[] { oGlobalDeDupTimer, oOnlineRenameTimer, oOnlineDeleteTimer, CheckUploadArchiveTimer })
+            {
+                if (oTimer != null)
+                    oTimer.Enabled = bEnabled;
+            }
         }
 
         private void SendEvent_ErrorOccured(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            CoreStaticMembers.ologger.LogToFile("BackupManager ... Error: " + enumErrorCode + " ... " + sErrorMessage, LogActionStatus.FAILURE, LogActionType.Error);
+            BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }
 
         #endregion
 
         #region VSS
 
+        /// <summary>
+        /// ForceVSS for the forced-VSS extensions; SkipFile when another process holds the file
+        /// for writing (it cannot be opened denying writers); otherwise DoNotUseVSS.
+        /// </summary>
         private VSSError EnableVSSForFile(string sFilePath)
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            string sExt = Path.GetExtension(sFilePath).ToLower();
+            lock (extensionsLock)
+            {
+                if (!string.IsNullOrEmpty(sExt) && aForcedVSSExtensions.Contains(sExt))
+                    return VSSError.ForceVSS;
+            }
+
+            try
+            {
+                using (new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+                {
+                }
+            }
+            catch (FileNotFoundException)
+            {
+                // A missing file is left to the plugin, which reports it unavailable.
+            }
+            catch (DirectoryNotFoundException)
+            {
+            }
+            catch (IOException ex)
+            {
+                CoreStaticMembers.ologger.LogToFile("EnableVSSForFile ... file is open for writing: " + sFilePath + " ... " + ex.Message, LogActionStatus.Sluggish, LogActionType.Passive);
+                return VSSError.SkipFile;
+            }
+            catch (UnauthorizedAccessException)
+            {
+            }
+            return VSSError.DoNotUseVSS;
         }
 
+        /// <summary>
+        /// Drops the snapshot of this run, if one is being made or held.
+        /// </summary>
         private void AbortVSS()
         {
-            throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+            lock (VssInstanceLock)
+            {
+                if (_VSSManager != null)
+                {
+                    CoreStaticMembers.ologger.LogToFile("BackupManager ... AbortVSS", LogActionStatus.Normal, LogActionType.Passive);
+                    _VSSManager.DisposeSnapshot();
+                }
+            }
         }
 
         private void ReloadExtensionsList()

@@ -1,13 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Threading;
-using System.Xml;
-
 namespace Dalvonia.CommonTypes
 {
 	public enum IconOverLyStatus
 	{
+		OLS_NONE,
 		OLS_FOLDER_INCLOUD
 	}
 }

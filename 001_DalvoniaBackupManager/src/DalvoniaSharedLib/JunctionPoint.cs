@@ -1,20 +1,52 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Xml;
+using System.Runtime.InteropServices;
+using System.Text;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// Reparse points (junctions) of folders; on this host they are symbolic links, read with the
+	/// C library's readlink.
+	/// </summary>
 	public static class JunctionPoint
 	{
+		[DllImport("libc", SetLastError = true)]
+		private static extern int readlink(string path, byte[] buf, int bufsiz);
+
+		/// <summary>
+		/// The full path the junction points to; null (or an IOException with bThrow) when the
+		/// path is not one.
+		/// </summary>
 		public static string GetTarget(string junctionPoint, bool bThrow)
 		{
-			throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+			string sLink = junctionPoint.TrimEnd(Path.DirectorySeparatorChar);
+			byte[] buffer = new byte[4096];
+			int nLength = readlink(sLink, buffer, buffer.Length);
+			if (nLength < 0)
+			{
+				if (bThrow)
+					throw new IOException("Not a junction point: " + junctionPoint + " (error " + Marshal.GetLastWin32Error() + ")");
+				return null;
+			}
+			string sTarget = Encoding.UTF8.GetString(buffer, 0, nLength);
+			return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sLink), sTarget));
 		}
+
+		/// <summary>
+		/// False when the junction's target cannot be listed (a dangling or virtual path).
+		/// </summary>
 		public static bool IsReparsePointAccessible(string path)
 		{
-			throw new NotImplementedException("Engine control, watcher, overlays, network rules and host stand-ins");
+			try
+			{
+				Directory.GetFileSystemEntries(path);
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
 		}
 	}
 }
