@@ -179,10 +179,10 @@ namespace Dalvonia.BackupManager
         #region VSS
 
         /// <summary>
-        /// ForceVSS for the forced-VSS extensions; SkipFile when another process holds the file
-        /// for writing (it cannot be opened denying writers); otherwise DoNotUseVSS.
+        /// ForceVSS for the forced-VSS extensions; SkipFile when a process holds the file open for
+        /// writing; otherwise DoNotUseVSS.
         /// </summary>
-        private VSSError EnableVSSForFile(string sFilePath)
+        internal VSSError EnableVSSForFile(string sFilePath)
         {
             string sExt = Path.GetExtension(sFilePath).ToLower();
             lock (extensionsLock)
@@ -190,29 +190,61 @@ namespace Dalvonia.BackupManager
                 if (!string.IsNullOrEmpty(sExt) && aForcedVSSExtensions.Contains(sExt))
                     return VSSError.ForceVSS;
             }
+            if (bIsOpenForWriting(sFilePath))
+            {
+                CoreStaticMembers.ologger.LogToFile("EnableVSSForFile ... file is open for writing: " + sFilePath, LogActionStatus.Sluggish, LogActionType.Passive);
+                return VSSError.SkipFile;
+            }
+            return VSSError.DoNotUseVSS;
+        }
 
+        /// <summary>
+        /// On Windows an open that denies writers fails while a writer holds the file. Mono does not
+        /// enforce share modes, so there the open files of the processes (/proc/pid/fd, with the
+        /// access mode in /proc/pid/fdinfo) are read as well.
+        /// </summary>
+        private static bool bIsOpenForWriting(string sFilePath)
+        {
             try
             {
                 using (new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                 }
             }
-            catch (FileNotFoundException)
-            {
-                // A missing file is left to the plugin, which reports it unavailable.
-            }
-            catch (DirectoryNotFoundException)
-            {
-            }
             catch (IOException ex)
             {
-                CoreStaticMembers.ologger.LogToFile("EnableVSSForFile ... file is open for writing: " + sFilePath + " ... " + ex.Message, LogActionStatus.Sluggish, LogActionType.Passive);
-                return VSSError.SkipFile;
+                return !(ex is FileNotFoundException || ex is DirectoryNotFoundException);
             }
             catch (UnauthorizedAccessException)
             {
+                return false;
             }
-            return VSSError.DoNotUseVSS;
+            if (!Directory.Exists("/proc/self/fd"))
+                return false;
+
+            string sFullPath = Path.GetFullPath(sFilePath);
+            foreach (string sProcess in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    foreach (string sFd in Directory.GetFileSystemEntries(Path.Combine(sProcess, "fd")))
+                    {
+                        if (JunctionPoint.GetTarget(sFd, false) != sFullPath)
+                            continue;
+                        // flags: is octal; the low two bits are O_WRONLY (1) or O_RDWR (2).
+                        foreach (string sLine in File.ReadAllLines(Path.Combine(sProcess, "fdinfo", Path.GetFileName(sFd))))
+                        {
+                            if (sLine.StartsWith("flags:") && (Convert.ToInt32(sLine.Substring(6).Trim(), 8) & 3) != 0)
+                                return true;
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // Processes that end, or whose files cannot be read, are passed over.
+                }
+            }
+            return false;
         }
 
         /// <summary>

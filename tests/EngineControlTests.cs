@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.NetworkInformation;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.Scheduler;
+using Dalvonia.Versioning;
+using DalvoniaSharedLib;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    public class EngineControlTests
+    {
+        #region Engine as the start joins it
+
+        private class Run
+        {
+            public BackupManager.BackupManager oEngine;
+            public string sFolder;
+            public string sFiles;
+            public List<BackupProgressState> lstStates = new List<BackupProgressState>();
+            public List<DalvoniaErrorCodes> lstErrors = new List<DalvoniaErrorCodes>();
+            public BackupStatus oStatus;
+
+            public int nFinishedRuns()
+            {
+                // A run begins with BackupOnProcess and finishes with BackupWaiting.
+                int nRuns = 0;
+                bool bInRun = false;
+                lock (lstStates)
+                {
+                    foreach (BackupProgressState state in lstStates)
+                    {
+                        if (state == BackupProgressState.BackupOnProcess)
+                            bInRun = true;
+                        else if (state == BackupProgressState.BackupWaiting && bInRun)
+                        {
+                            nRuns++;
+                            bInRun = false;
+                        }
+                    }
+                }
+                return nRuns;
+            }
+        }
+
+        private static Run oStartEngine(string[] aSettings, bool bSchedule)
+        {
+            Run r = new Run();
+            r.sFolder = SettingsTests.sNewDataFolder();
+            r.sFiles = Path.Combine(r.sFolder, "files");
+            Directory.CreateDirectory(r.sFiles);
+            File.WriteAllText(Path.Combine(r.sFiles, "a.txt"), "alpha");
+            File.WriteAllText(Path.Combine(r.sFiles, "b.txt"), "beta");
+            File.WriteAllText(Path.Combine(r.sFolder, "Data.xml"), "<Data><Item path=\"files\" type=\"1\" exclude=\"0\" /></Data>");
+            string sSettings = Path.Combine(r.sFolder, "Settings.xml");
+            XmlDocument xdoc = new XmlDocument();
+            xdoc.Load(sSettings);
+            for (int i = 0; i < aSettings.Length; i += 2)
+                xdoc.SelectSingleNode("Settings/" + aSettings[i]).InnerText = aSettings[i + 1];
+            xdoc.Save(sSettings);
+
+            Program.vInitStaticMembers(r.sFolder);
+            r.oEngine = Program.oCreateBackupManager();
+            r.oEngine.BackupManagerProgressEvent += info => { lock (r.lstStates) r.lstStates.Add(info.enumProgressState); };
+            r.oEngine.BackupManagerSendUIStatusEvent += status => r.oStatus = status;
+            r.oEngine.BackupManagerErrorOcurredEvent += (code, sMessage) => { lock (r.lstErrors) r.lstErrors.Add(code); };
+            r.oEngine.BackupManagerCompleteEvent += () => { };
+            r.oEngine.MainScannerCompletedEvent += () => { };
+            r.oEngine.WebDeletedfilesRecievedEvent += lstFiles => { };
+            r.oEngine.BackupManagerBackupManagerUserFlagsUpdatedEvent += nFlags => { };
+            r.oEngine.CheckCache += () => { };
+            r.oEngine.HybridReindexProgressEvent += (n, lCount, lSize) => { };
+            r.oEngine.Start(ScanType.Reset);
+            if (bSchedule)
+                BackupScheduler.vStartScheduler(r.oEngine);
+            return r;
+        }
+
+        private static bool bWaitFor(Func<bool> condition, int nSeconds = 60)
+        {
+            DateTime dtiEnd = DateTime.Now.AddSeconds(nSeconds);
+            while (!condition())
+            {
+                if (DateTime.Now > dtiEnd)
+                    return false;
+                Thread.Sleep(200);
+            }
+            return true;
+        }
+
+        #endregion
+
+        [Fact]
+        public void StopReleasesTheWaitingWorkerAndResumeRunsTheBackup()
+        {
+            Run r = oStartEngine(new string[0], false);
+            // Scanned, not run yet: all pending gives LOW; the next run is one interval away.
+            Assert.True(bWaitFor(() => r.oStatus != null && r.oStatus.nPendingFilesCount == 2));
+            Assert.Equal(ProtectionLevel.LOW, r.oStatus.enumCurrentPLevel);
+            Assert.InRange(r.oStatus.dtiNextBackupRun, DateTime.Now.AddMinutes(58), DateTime.Now.AddMinutes(61));
+
+            // The worker waits for its first run: Stop must release it.
+            Assert.True(r.oEngine.IsBackupThreadRunning());
+            r.oEngine.Stop(true, false);
+            Assert.True(bWaitFor(() => !r.oEngine.IsBackupThreadRunning(), 10));
+            Assert.True(r.oEngine.bBackupManagerAbortedStatus);
+
+            r.oEngine.Resume(true, false);
+            Assert.False(r.oEngine.bBackupManagerAborted);
+            Assert.True(bWaitFor(() => r.nFinishedRuns() == 1));
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 2));
+            Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 0 && r.oStatus.enumCurrentPLevel == ProtectionLevel.HIGH));
+            r.oEngine.Stop(true, false);
+        }
+
+        [Fact]
+        public void NextRunStartsByItselfAndReportsCountsAndCleaning()
+        {
+            // 0.05 minutes: the next run is 3 s after a run finishes.
+            Run r = oStartEngine(new string[] { "Configurations/BackupIntervalMinutes", "0.05" }, true);
+            Assert.True(bWaitFor(() => r.nFinishedRuns() >= 2));
+            Assert.InRange(r.oStatus.dtiNextBackupRun, r.oStatus.dtiLastBackupRun, DateTime.Now.AddSeconds(4));
+            Assert.Equal(2, r.oStatus.nTotalFileBackedUp);
+
+            Assert.Equal(2, r.oEngine.GetBackupCountSoFar(false));
+            r.oEngine.SendFailedFiles();
+            XmlDocument xdocReport = new XmlDocument();
+            xdocReport.Load(Path.Combine(Settings.GetInstance()._DalvoniaPaths.JobFolder, "FailedFilesReport.xml"));
+            Assert.Equal("0", xdocReport.DocumentElement.GetAttribute("FailedCount"));
+            Assert.Equal(2, r.oEngine.GetBackupCountSoFar(true));
+            Assert.Equal(0, r.oEngine.GetBackupCountSoFar(false));
+
+            string sThumbs = Settings.GetInstance()._DalvoniaPaths.ThumbsCacheFolderPath;
+            foreach (string sName in new string[] { "orphan.bin", "kept.bin", "kept.bin.gsxml" })
+                File.WriteAllText(Path.Combine(sThumbs, sName), "x");
+            r.oEngine.CleanCacheFolders();
+            Assert.False(File.Exists(Path.Combine(sThumbs, "orphan.bin")));
+            Assert.True(File.Exists(Path.Combine(sThumbs, "kept.bin")));
+
+            // VSS choice: forced extension, a file held open for writing, a plain file.
+            Assert.Equal(BackupManager.BackupManager.VSSError.ForceVSS, r.oEngine.EnableVSSForFile(Path.Combine(r.sFiles, "mail.PST")));
+            using (new FileStream(Path.Combine(r.sFiles, "a.txt"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
+                Assert.Equal(BackupManager.BackupManager.VSSError.SkipFile, r.oEngine.EnableVSSForFile(Path.Combine(r.sFiles, "a.txt")));
+            Assert.Equal(BackupManager.BackupManager.VSSError.DoNotUseVSS, r.oEngine.EnableVSSForFile(Path.Combine(r.sFiles, "a.txt")));
+            r.oEngine.Stop(true, false);
+        }
+
+        [Fact]
+        public void WatchedChangesAreBackedUpWithoutAScanAndRenamesKeyedByTheLastPath()
+        {
+            Run r = oStartEngine(new string[0], true);
+            Assert.True(bWaitFor(() => r.nFinishedRuns() == 1 && r.oEngine.GetBackupCountSoFar(false) == 2));
+
+            File.WriteAllText(Path.Combine(r.sFiles, "c.txt"), "gamma");
+            Directory.CreateDirectory(Path.Combine(r.sFiles, "new"));
+            File.WriteAllText(Path.Combine(r.sFiles, "new", "d.txt"), "delta");
+            Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 2, 20));
+            r.oEngine.eventRunBackupNow.Set();
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 4));
+
+            // With the rename timer stopped, a->x->y stays one entry keyed by y, from a, two hits.
+            r.oEngine.Stop(true, false);
+            string sA = Path.Combine(r.sFiles, "a.txt"), sX = Path.Combine(r.sFiles, "x.txt"), sY = Path.Combine(r.sFiles, "y.txt");
+            File.Move(sA, sX);
+            Thread.Sleep(500);
+            File.Move(sX, sY);
+            Dictionary<ulong, RenameObject> dicRenames = (Dictionary<ulong, RenameObject>)typeof(BackupManager.BackupManager)
+                .GetField("_lstWatcherRenamedFiles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r.oEngine);
+            Assert.True(bWaitFor(() => { lock (dicRenames) return dicRenames.Count == 1 && dicRenames.ContainsKey(HashGenerator.sComputeHashForString(sY)); }, 10));
+            RenameObject oRename = dicRenames[HashGenerator.sComputeHashForString(sY)];
+            Assert.Equal(sA, oRename.renamedPath.sOldFilePath);
+            Assert.Equal(2, oRename.HitsDetected);
+
+            // Resumed, the rename timer sends it online.
+            r.oEngine.Resume(true, false);
+            Assert.True(bWaitFor(() => { lock (dicRenames) return dicRenames.Count == 0; }, 20));
+            r.oEngine.Stop(true, false);
+        }
+
+        [Fact]
+        public void DisallowedConnectionTypeOrSsidStopsTheRunWithAnErrorEvent()
+        {
+            Run r = oStartEngine(new string[0], false);
+            List<NetworkInterfaceType> lstUp = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .Select(n => n.NetworkInterfaceType).ToList();
+            Settings oSettings = Settings.GetInstance();
+
+            oSettings.SetValue("Network:AllowedConnectionTypes", "Wwanpp2");
+            Assert.Equal(lstUp.Count > 0, !new ConnectionsType().bIsConnectionTypeAllowed());
+            if (lstUp.Count > 0)
+            {
+                Assert.True(r.oEngine.bHandleNetworkConnection(false));
+                Assert.Contains(DalvoniaErrorCodes.BackupManager_InvalidConnection, r.lstErrors);
+                Assert.True(bWaitFor(() => !r.oEngine.IsBackupThreadRunning(), 10));
+                oSettings.SetValue("Network:AllowedConnectionTypes", "Wwanpp2;" + lstUp[0]);
+                Assert.True(new ConnectionsType().bIsConnectionTypeAllowed());
+            }
+
+            // No wireless link here: a restricted SSID is refused.
+            oSettings.SetValue("Network:AllowedSSIDs", "HomeNet");
+            Assert.True(r.oEngine.bHandleNetworkConnection(false));
+            Assert.Contains(DalvoniaErrorCodes.BackupManage_SSIDNotAllowed, r.lstErrors);
+
+            // Allowed again: the automatic resume starts the run.
+            oSettings.SetValue("Network:AllowedSSIDs", "");
+            Assert.False(r.oEngine.bHandleNetworkConnection(true));
+            Assert.False(r.oEngine.bBackupManagerAborted);
+            Assert.True(bWaitFor(() => r.nFinishedRuns() == 1));
+            r.oEngine.Stop(true, false);
+        }
+
+        [Fact]
+        public void VolumeArrivalIsDecodedIntoOneDriveEventPerLetter()
+        {
+            Program.vInitStaticMembers(SettingsTests.sNewDataFolder());
+            DalvoniaWatcher.DalvoniaWatcher oWatcher = new DalvoniaWatcher.DalvoniaWatcher();
+            List<string> lstDrives = new List<string>();
+            oWatcher.eventDriveConected += e => lstDrives.Add(e.OldPath.ToString());
+
+            IntPtr pVolume = Marshal.AllocHGlobal(20);
+            try
+            {
+                // DEV_BROADCAST_VOLUME: size, device type, reserved, unit mask (D and F), flags.
+                Marshal.Copy(new int[] { 18, 2, 0, (1 << 3) | (1 << 5), 0 }, 0, pVolume, 5);
+                Message m = Message.Create(IntPtr.Zero, 0x0219, new IntPtr(0x8000), pVolume);
+                oWatcher.vHandleDriveChange(ref m);
+                Assert.Equal(new[] { "D:\\", "F:\\" }, lstDrives);
+
+                // A removal, or an arrival of another device type, is not a connected drive.
+                Message mRemoved = Message.Create(IntPtr.Zero, 0x0219, new IntPtr(0x8004), pVolume);
+                oWatcher.vHandleDriveChange(ref mRemoved);
+                Marshal.WriteInt32(pVolume, 4, 5);
+                oWatcher.vHandleDriveChange(ref m);
+                Assert.Equal(2, lstDrives.Count);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(pVolume);
+            }
+        }
+    }
+}
