@@ -17,9 +17,20 @@ using Xunit;
 
 namespace Dalvonia.Tests
 {
-    public class EngineControlTests
+    public class EngineControlTests : IDisposable
     {
         #region Engine as the start joins it
+
+        private Run m_oRun;
+
+        /// <summary>
+        /// The engine of the test is stopped, so it does not run on into the next test.
+        /// </summary>
+        public void Dispose()
+        {
+            if (m_oRun != null && m_oRun.oEngine != null)
+                m_oRun.oEngine.Stop(true, false);
+        }
 
         private class Run
         {
@@ -52,9 +63,9 @@ namespace Dalvonia.Tests
             }
         }
 
-        private static Run oStartEngine(string[] aSettings, bool bSchedule)
+        private Run oStartEngine(string[] aSettings, bool bSchedule)
         {
-            Run r = new Run();
+            Run r = m_oRun = new Run();
             r.sFolder = SettingsTests.sNewDataFolder();
             r.sFiles = Path.Combine(r.sFolder, "files");
             Directory.CreateDirectory(r.sFiles);
@@ -119,7 +130,6 @@ namespace Dalvonia.Tests
             Assert.True(bWaitFor(() => r.nFinishedRuns() == 1));
             Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 2));
             Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 0 && r.oStatus.enumCurrentPLevel == ProtectionLevel.HIGH));
-            r.oEngine.Stop(true, false);
         }
 
         [Fact]
@@ -151,7 +161,6 @@ namespace Dalvonia.Tests
             using (new FileStream(Path.Combine(r.sFiles, "a.txt"), FileMode.Open, FileAccess.Write, FileShare.ReadWrite))
                 Assert.Equal(BackupManager.BackupManager.VSSError.SkipFile, r.oEngine.EnableVSSForFile(Path.Combine(r.sFiles, "a.txt")));
             Assert.Equal(BackupManager.BackupManager.VSSError.DoNotUseVSS, r.oEngine.EnableVSSForFile(Path.Combine(r.sFiles, "a.txt")));
-            r.oEngine.Stop(true, false);
         }
 
         [Fact]
@@ -183,7 +192,6 @@ namespace Dalvonia.Tests
             // Resumed, the rename timer sends it online.
             r.oEngine.Resume(true, false);
             Assert.True(bWaitFor(() => { lock (dicRenames) return dicRenames.Count == 0; }, 20));
-            r.oEngine.Stop(true, false);
         }
 
         [Fact]
@@ -216,7 +224,6 @@ namespace Dalvonia.Tests
             Assert.False(r.oEngine.bHandleNetworkConnection(true));
             Assert.False(r.oEngine.bBackupManagerAborted);
             Assert.True(bWaitFor(() => r.nFinishedRuns() == 1));
-            r.oEngine.Stop(true, false);
         }
 
         [Fact]
