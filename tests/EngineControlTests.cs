@@ -169,12 +169,15 @@ namespace Dalvonia.Tests
             Run r = oStartEngine(new string[0], true);
             Assert.True(bWaitFor(() => r.nFinishedRuns() == 1 && r.oEngine.GetBackupCountSoFar(false) == 2));
 
+            // Auto-excluded by mask (sample AutoExclude.xml: *.tmp): not queued.
+            File.WriteAllText(Path.Combine(r.sFiles, "e.tmp"), "temp");
             File.WriteAllText(Path.Combine(r.sFiles, "c.txt"), "gamma");
             Directory.CreateDirectory(Path.Combine(r.sFiles, "new"));
             File.WriteAllText(Path.Combine(r.sFiles, "new", "d.txt"), "delta");
             Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 2, 20));
             r.oEngine.eventRunBackupNow.Set();
-            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 4));
+            Assert.True(bWaitFor(() => r.nFinishedRuns() == 2 && r.oEngine.GetBackupCountSoFar(false) == 4));
+            Assert.Equal(0, r.oStatus.nPendingFilesCount);
 
             // With the rename timer stopped, a->x->y stays one entry keyed by y, from a, two hits.
             r.oEngine.Stop(true, false);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Windows.Forms;
 using GenieLog;
@@ -25,6 +26,7 @@ namespace DalvoniaWatcher
 
 		private List<FileSystemWatcher> lstWatchers;
 		private List<string> lstExcludedPaths;
+		private List<Regex> lstExcludedMasks;
 
 		[StructLayout(LayoutKind.Sequential)]
 		private struct DEV_BROADCAST_VOLUME
@@ -42,6 +44,7 @@ namespace DalvoniaWatcher
 		{
 			lstWatchers = new List<FileSystemWatcher>();
 			lstExcludedPaths = new List<string>();
+			lstExcludedMasks = new List<Regex>();
 		}
 
 		public delegate void FolderChanged(FolderChangeEvent e);
@@ -97,6 +100,7 @@ namespace DalvoniaWatcher
 			}
 			lstWatchers.Clear();
 			lstExcludedPaths.Clear();
+			lstExcludedMasks.Clear();
 			if (bDrivesOnly)
 				return;
 
@@ -104,13 +108,13 @@ namespace DalvoniaWatcher
 			foreach (XmlElement oItem in lstReadItems(sDataXMLFilePath))
 			{
 				if (oItem.GetAttribute("exclude") == "1")
-					lstExcludedPaths.Add(sResolvePath(oItem.GetAttribute("path")));
+					vAddExclusion(oItem.GetAttribute("path"));
 				else
 					lstIncluded.Add(oItem);
 			}
 			foreach (XmlElement oItem in lstReadItems(sAutoExcludeXMLFilePath))
 			{
-				lstExcludedPaths.Add(sResolvePath(oItem.GetAttribute("path")));
+				vAddExclusion(oItem.GetAttribute("path"));
 			}
 
 			foreach (XmlElement oItem in lstIncluded)
@@ -164,8 +168,24 @@ namespace DalvoniaWatcher
 			return Path.GetFullPath(Path.Combine(Settings.GetInstance().sDataFolder, sPath)).TrimEnd(Path.DirectorySeparatorChar);
 		}
 
+		/// <summary>
+		/// A rule with * or ? is a file-name mask (for example *.tmp); any other is a path.
+		/// </summary>
+		private void vAddExclusion(string sRule)
+		{
+			if (sRule.IndexOfAny(new char[] { '*', '?' }) >= 0)
+				lstExcludedMasks.Add(new Regex("^" + Regex.Escape(sRule).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase));
+			else
+				lstExcludedPaths.Add(sResolvePath(sRule));
+		}
+
 		private bool bIsExcluded(string sPath)
 		{
+			foreach (Regex oMask in lstExcludedMasks)
+			{
+				if (oMask.IsMatch(Path.GetFileName(sPath)))
+					return true;
+			}
 			foreach (string sExcluded in lstExcludedPaths)
 			{
 				if (string.Equals(sPath, sExcluded, StringComparison.OrdinalIgnoreCase)
