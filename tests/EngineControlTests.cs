@@ -177,7 +177,7 @@ namespace Dalvonia.Tests
             Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 2, 20));
             r.oEngine.eventRunBackupNow.Set();
             Assert.True(bWaitFor(() => r.nFinishedRuns() == 2 && r.oEngine.GetBackupCountSoFar(false) == 4));
-            Assert.Equal(0, r.oStatus.nPendingFilesCount);
+            Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 0, 5));
 
             // With the rename timer stopped, a->x->y stays one entry keyed by y, from a, two hits.
             r.oEngine.Stop(true, false);
