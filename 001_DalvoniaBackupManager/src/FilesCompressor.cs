@@ -49,5 +49,15 @@ namespace Dalvonia.BackupManager
         {
             throw new NotImplementedException("Compressor plugin, CES and thumbnails");
         }
+
+        public void vPause()
+        {
+            throw new NotImplementedException("Compressor plugin, CES and thumbnails");
+        }
+
+        public void vResume()
+        {
+            throw new NotImplementedException("Compressor plugin, CES and thumbnails");
+        }
     }
 }
