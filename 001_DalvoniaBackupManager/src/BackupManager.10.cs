@@ -53,7 +53,13 @@ namespace Dalvonia.BackupManager
 
         private void ReloadExtensionsList()
         {
-            throw new NotImplementedException("Block-level deltas with xdelta3 and rdiff");
+            // Both lists are read from Settings.xml again on each run, so a changed list applies
+            // from the next run.
+            lock (extensionsLock)
+            {
+                aForcedVSSExtensions = oSettings.GetForcedVSSExts();
+                aBLExtensions = oSettings.GetForcedBlockLevelExts();
+            }
         }
 
         #endregion
