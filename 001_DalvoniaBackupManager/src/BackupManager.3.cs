@@ -50,7 +50,7 @@ namespace Dalvonia.BackupManager
         public void VerifyBlockLevelSingleFileStorage(VersioningInfo info, ColdStorageValidator coldVal)
         {
             bool bFileMarkedAsColdStorage = (info.m_flags & (UInt64)VersionFlags.VF_IS_COLD_STORAGE) == (UInt64)VersionFlags.VF_IS_COLD_STORAGE;
-            bool bIsReallyColdStorage = coldVal.IsColdStorageFile(info.m_sItemFullPath);
+            bool bIsReallyColdStorage = coldVal != null && coldVal.IsColdStorageFile(info.m_sItemFullPath);
             // The comparison uses the settings-adjusted value, not the raw validator answer, so a
             // settings change alone can cause a mismatch.
             bool bIsShouldBeComputedAsColdStorageFile = Settings.ValidateColdStorageitem(bIsReallyColdStorage);
