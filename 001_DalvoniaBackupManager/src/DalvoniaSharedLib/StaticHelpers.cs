@@ -1,16 +1,18 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace DalvoniaSharedLib
 {
 	public static class StaticHelpers
 	{
+		/// <summary>
+		/// A plain (uncompressed) copy is good when the destination exists with the source's length.
+		/// </summary>
 		public static bool VerifyNormalCopyResult(string source, string destination)
 		{
-			throw new NotImplementedException("Hybrid backup: repository copies, SQLite DB, purge and re-index");
+			FileInfo fiSource = new FileInfo(source);
+			FileInfo fiDestination = new FileInfo(destination);
+			return fiSource.Exists && fiDestination.Exists && fiSource.Length == fiDestination.Length;
 		}
 	}
 }

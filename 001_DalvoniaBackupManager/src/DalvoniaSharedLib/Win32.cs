@@ -1,20 +1,52 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace DalvoniaSharedLib
 {
+	/// <summary>
+	/// The path helpers of the Windows shell and disk calls, written in managed code.
+	/// </summary>
 	public static class Win32
 	{
+		/// <summary>
+		/// Free bytes on the volume holding the path: the mounted volume with the longest root that
+		/// starts the full path. A path on no known volume throws DirectoryNotFoundException.
+		/// </summary>
 		public static ulong GetFreeSpaceFromPath(string path)
 		{
-			throw new NotImplementedException("Hybrid backup: repository copies, SQLite DB, purge and re-index");
+			string sFullPath = Path.GetFullPath(path);
+			DriveInfo oBest = null;
+			foreach (DriveInfo oDrive in DriveInfo.GetDrives())
+			{
+				string sRoot = oDrive.RootDirectory.FullName;
+				if (oDrive.IsReady && sFullPath.StartsWith(sRoot, StringComparison.OrdinalIgnoreCase) &&
+					(oBest == null || sRoot.Length > oBest.RootDirectory.FullName.Length))
+				{
+					oBest = oDrive;
+				}
+			}
+			if (oBest == null)
+			{
+				throw new DirectoryNotFoundException("No volume holds " + path);
+			}
+			return (ulong)oBest.AvailableFreeSpace;
 		}
+
+		/// <summary>
+		/// True for a network path: \\server\share (or //server/share) and \\?\UNC\server\share.
+		/// </summary>
 		public static bool PathIsUNC(string path)
 		{
-			throw new NotImplementedException("Hybrid backup: repository copies, SQLite DB, purge and re-index");
+			if (string.IsNullOrEmpty(path))
+			{
+				return false;
+			}
+			string sPath = path.Replace('/', '\\');
+			if (sPath.StartsWith(@"\\?\"))
+			{
+				return sPath.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase);
+			}
+			return sPath.StartsWith(@"\\");
 		}
 	}
 }
