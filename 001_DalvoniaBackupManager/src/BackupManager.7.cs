@@ -183,8 +183,8 @@ namespace Dalvonia.BackupManager
                 }
 
                 // Reports are throttled to one every 500 ms. DateTime.MinValue marks a fresh run,
-                // so the first report always goes out.
-                if (lastReIndexProgressSent + new TimeSpan(0, 0, 0, 0, 500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue)
+                // so the first report always goes out; so does a forced one (the final report).
+                if (lastReIndexProgressSent + new TimeSpan(0, 0, 0, 0, 500) < DateTime.Now || lastReIndexProgressSent == DateTime.MinValue || force)
                 {
                     HybridReindexProgressEvent.BeginInvoke(progressInt, totalFiles, totalSize, null, null);
                     lastReIndexProgressSent = DateTime.Now;
