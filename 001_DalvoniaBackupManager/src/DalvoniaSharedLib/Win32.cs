@@ -14,15 +14,16 @@ namespace DalvoniaSharedLib
 		/// </summary>
 		public static ulong GetFreeSpaceFromPath(string path)
 		{
-			string sFullPath = Path.GetFullPath(path);
+			string sFullPath = Path.GetFullPath(path).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 			DriveInfo oBest = null;
+			int nBestLength = -1;
 			foreach (DriveInfo oDrive in DriveInfo.GetDrives())
 			{
-				string sRoot = oDrive.RootDirectory.FullName;
-				if (oDrive.IsReady && sFullPath.StartsWith(sRoot, StringComparison.OrdinalIgnoreCase) &&
-					(oBest == null || sRoot.Length > oBest.RootDirectory.FullName.Length))
+				string sRoot = oDrive.RootDirectory.FullName.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
+				if (sRoot.Length > nBestLength && sFullPath.StartsWith(sRoot, StringComparison.OrdinalIgnoreCase) && oDrive.IsReady)
 				{
 					oBest = oDrive;
+					nBestLength = sRoot.Length;
 				}
 			}
 			if (oBest == null)
