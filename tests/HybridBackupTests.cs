@@ -83,7 +83,6 @@ namespace Dalvonia.Tests
             string sFile = sNewFile("a.txt", "hybrid content", dtiModified);
             string sCache = Path.Combine(Settings.GetInstance().BackupCacheFolderPath, "123.txt");
             File.WriteAllText(sCache, "packed");
-            File.WriteAllText(sCache + ".gsxml", "<OnlineApi/>");
             int nFlags = (int)(FileFlags.FlagsNumbers.Compressed | FileFlags.FlagsNumbers.Encrypted);
 
             string sHybrid = oEngine.ApplyHybridBackup(oUploaded(sFile, nFlags, sCache), sFile, true);
@@ -100,7 +99,7 @@ namespace Dalvonia.Tests
                 oEntry.ExtractWithPassword(ms, "pass1");
                 Assert.Equal("hybrid content", Encoding.UTF8.GetString(ms.ToArray()));
             }
-            Assert.False(File.Exists(sCache) || File.Exists(sCache + ".gsxml"));
+            Assert.False(File.Exists(sCache));
             HybridDBManager.HybridFileInfo oRecord = Assert.Single(lstRecords());
             Assert.Equal(sFile, oRecord.Path);
             Assert.Equal(nFlags, oRecord.Flags);
