@@ -117,6 +117,7 @@ namespace Dalvonia.Tests
             Settings.Load(sFolder).SetValue("CES:CESEnabled", "True");
             Settings.GetInstance().SetValue("CES:CESDrive", Path.Combine(sFolder, "run", "CES"));
             Settings.GetInstance().SetValue("CES:CESPass", "cespass");
+            Settings.GetInstance().SetValue("Online:EncryptionPassword", "online");
             Program.vInitStaticMembers(sFolder);
             string sHDGUID = CoreStaticMembers.oCSHandler.HDGUID;
             Program.vInitStaticMembers(sFolder);
@@ -128,6 +129,7 @@ namespace Dalvonia.Tests
 
             string sPacked = Path.Combine(sFolder, "run", "CES", "Dalvonia", sHDGUID, HashGenerator.sComputeHashForString(sSource) + ".doc");
             Assert.Equal(File.ReadAllBytes(sSource), byteArrUnzip(sPacked, "cespass"));
+            Assert.Equal("cespass", CoreStaticMembers.oCSHandler.FilesEncryptionPWD);
             Assert.Contains("ID=\"91\"", File.ReadAllText(Path.Combine(Path.GetDirectoryName(sPacked), "CSEFiles.xml")));
             Assert.Empty(Directory.GetFiles(CoreStaticMembers.oSettings.DeDupTempFolderPath));
             Assert.Empty(Directory.GetFiles(CoreStaticMembers.oSettings.BackupCacheFolderPath));
