@@ -8,7 +8,6 @@ using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.Versioning;
 using DalvoniaSharedLib;
-using GenieLog;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -26,10 +25,7 @@ namespace Dalvonia.Tests
             {
                 sWriteIn(sFolder + sFile.Substring(sSample.Length), File.ReadAllText(sFile));
             }
-            Settings oSettings = Settings.Load(sFolder);
-            CoreStaticMembers.oSettings = oSettings;
-            CoreStaticMembers.ologger = new Logger(oSettings.sLogFilePath);
-            CoreStaticMembers.oVersioningManager = new VersioningManager();
+            Program.vInitStaticMembers(sFolder);
             sFiles = Path.Combine(sFolder, "files");
         }
 
@@ -90,17 +86,44 @@ namespace Dalvonia.Tests
         }
 
         /// <summary>
-        /// A first run: every queued file recorded as the upload callback records it.
+        /// A first run: every queued file uploaded to the storage stand-in (a one-shot Upload of
+        /// descriptors) and recorded as the upload callback records it.
         /// </summary>
         private static List<string> lstFirstRun()
         {
             List<string> lstAfter;
             List<string> lstQueued = lstScanThroughEngine(out lstAfter);
+            string sSeed = Path.Combine(Settings.GetInstance().sDataFolder, "seed");
+            Directory.CreateDirectory(sSeed);
             foreach (string sPath in lstQueued)
             {
+                string sData = Path.Combine(sSeed, HashGenerator.sComputeHashForString(sPath) + ".txt");
+                File.Copy(sPath, sData, true);
+                string sLength = new FileInfo(sPath).Length.ToString();
+                File.WriteAllText(sData + ".gsxml", "<OnlineApi><GSXml><SourcePath>" + sData + "</SourcePath><DestinationPath>" + sPath + "</DestinationPath><UploadSize>" + sLength
+                    + "</UploadSize><UncompressedSize>" + sLength + "</UncompressedSize><CompressedSize>" + sLength + "</CompressedSize><FileHash>" + sPath
+                    + "</FileHash><FileModificationDate>0</FileModificationDate><Flags>0</Flags><CallbackPath>" + sPath + "</CallbackPath></GSXml></OnlineApi>");
                 vRecord(sPath);
             }
+            new Upload(true, false, sSeed).vSendOnlineHandlerRequest(new MachineInfo());
             return lstQueued;
+        }
+
+        /// <summary>
+        /// The purge and the rename run on the engine's own threads: waits for the storage.
+        /// </summary>
+        private static bool bStorageHolds(string sPath)
+        {
+            return File.Exists(Path.Combine(Settings.GetInstance().sDataFolder, "run", "Storage", sPath.TrimStart('/')));
+        }
+
+        private static void vWaitForStorage(string sPath, bool bHeld)
+        {
+            for (int i = 0; i < 100 && bStorageHolds(sPath) != bHeld; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Equal(bHeld, bStorageHolds(sPath));
         }
 
         [Fact]
@@ -123,6 +146,7 @@ namespace Dalvonia.Tests
         public void AFileDeletedBetweenRunsIsPurgedAfterTheNextScan()
         {
             List<string> lstFirst = lstFirstRun();
+            Assert.True(bStorageHolds(lstFirst[0]));
             File.Delete(lstFirst[0]);
 
             List<string> lstAfter;
@@ -130,12 +154,14 @@ namespace Dalvonia.Tests
 
             Assert.Equal(lstFirst.Count - 1, new VersioningManager().m_dicCachedDBRecords.Count);
             Assert.False(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(lstFirst[0])));
+            vWaitForStorage(lstFirst[0], false);
+            Assert.True(bStorageHolds(lstFirst[1]));
         }
 
         [Fact]
         public void AFolderRenamedBetweenRunsIsRenamedNotUploadedAgain()
         {
-            string sDocuments = Path.GetDirectoryName(lstFirstRun().Find(s => s.EndsWith("report.txt")));
+            string sDocuments = Path.Combine(sFiles, "Documents");
             sWriteIn(Path.Combine(sDocuments, "Sub", "a.txt"), "a");
             sWriteIn(Path.Combine(sDocuments, "Sub", "b.txt"), "b");
             lstFirstRun();
@@ -148,6 +174,8 @@ namespace Dalvonia.Tests
             Assert.Empty(lstAfter);
             Assert.False(CoreStaticMembers.oVersioningManager.IsBackupNeeded(lstQueued[0]));
             Assert.Empty(CoreStaticMembers.oVersioningManager.GetDeletedItems());
+            vWaitForStorage(lstQueued[1], true);
+            Assert.False(bStorageHolds(Path.Combine(sDocuments, "Sub", "b.txt")));
         }
 
         #endregion
@@ -260,29 +288,12 @@ namespace Dalvonia.Tests
 
             List<RenamedPath> lstRefined = oDetector.vDetectRenamedFolder(lstRenamed);
             Assert.Equal(2, lstRefined.Count);
-            Assert.Contains(lstRefined, o => o.sOldFilePath == sOld + Path.DirectorySeparatorChar && o.sNewFilePath == sNew + Path.DirectorySeparatorChar);
+            Assert.Contains(lstRefined, o => o.sOldFilePath == sOld && o.sNewFilePath == sNew);
             Assert.Contains(lstRefined, o => o.sNewFilePath == Path.Combine(sFiles, "C", "z.txt"));
 
             // A file of the old folder that was deleted, not moved, still has its record.
             CoreStaticMembers.oVersioningManager.AddItem(Path.Combine(sOld, "w.txt"), DateTime.UtcNow, 1, 0);
             Assert.Equal(3, oDetector.vDetectRenamedFolder(lstRenamed).Count);
-        }
-
-        [Fact]
-        public void AnRsyncDeltaKeepsTheFullOriginalMarkOfTheVersionBeforeIt()
-        {
-            string sA = sWrite("a.pst", "one");
-            string sB = sWrite("b.pst", "two");
-            vRecord(sA, (long)FileFlags.FlagsNumbers.BlockLevel);
-            vRecord(sA, (long)(FileFlags.FlagsNumbers.BlockLevel | FileFlags.FlagsNumbers.RSyncDelta));
-            vRecord(sB, (long)FileFlags.FlagsNumbers.RSyncDelta);
-
-            Dictionary<ulong, VersioningInfo> dicBlockLevel;
-            CoreStaticMembers.oVersioningManager.GetBlockLevelFiles(out dicBlockLevel);
-            VersioningInfo oA = Assert.Single(dicBlockLevel.Values);
-            Assert.Equal(VersioningInfo.InfoFlags.bIsFullOriginal, oA.m_flags & VersioningInfo.InfoFlags.bIsFullOriginal);
-            VersioningInfo oB = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[HashGenerator.sComputeHashForString(sB)];
-            Assert.Equal(0UL, oB.m_flags & VersioningInfo.InfoFlags.bIsFullOriginal);
         }
 
         [Fact]

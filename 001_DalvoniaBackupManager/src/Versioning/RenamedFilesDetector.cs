@@ -86,7 +86,7 @@ namespace Dalvonia.Versioning
 		/// candidate, taken at the highest level whose old folder is gone and whose new folder
 		/// exists. A candidate is folded only when every rename out of the old folder belongs to it
 		/// and no record is left under the old folder (a file deleted with it is purged by its own
-		/// path). Folder paths end with a separator. The others stay file renames.
+		/// path). The others stay file renames.
 		/// </summary>
 		public List<RenamedPath> vDetectRenamedFolder(List<RenamedPath> lstRenamed)
 		{
@@ -141,8 +141,8 @@ namespace Dalvonia.Versioning
 				if (!Directory.Exists(sOld) && Directory.Exists(sNew))
 				{
 					oFolder = new RenamedPath();
-					oFolder.sOldFilePath = VersioningManager.sAddSeparator(sOld);
-					oFolder.sNewFilePath = VersioningManager.sAddSeparator(sNew);
+					oFolder.sOldFilePath = sOld;
+					oFolder.sNewFilePath = sNew;
 				}
 				if (string.Compare(Path.GetFileName(sOld), Path.GetFileName(sNew), true) != 0)
 				{
@@ -156,6 +156,7 @@ namespace Dalvonia.Versioning
 
 		private bool bIsWholeFolder(string sOldFolder, int nMembers, List<RenamedPath> lstRenamed)
 		{
+			sOldFolder = VersioningManager.sAddSeparator(sOldFolder);
 			int nRenamedOut = 0;
 			foreach (RenamedPath oRenamed in lstRenamed)
 			{

@@ -3,7 +3,7 @@ using System;
 namespace Dalvonia.Versioning
 {
 	/// <summary>
-	/// One rename: full old and new paths. A folder's paths end with a separator.
+	/// One rename: full old and new paths, of a file or of a folder.
 	/// </summary>
 	public class RenamedPath
 	{
