@@ -22,7 +22,8 @@ namespace BririRo
         int nOriginalUploadedCount;
         object TDBzScanningLock = new object();
         object GSXMLzScanningLock = new object();
-        object oSerialzerLock = new object();
+        // Static: every OM of the process saves to the same state file.
+        static object oSerialzerLock = new object();
         Logger ologger;
         Dalvonia.Settings oSettings;
         Dalvonia.Settings _Settings;
