@@ -129,7 +129,7 @@ namespace StorageStandIn
 					if (sPath == sOldPath || sPath.StartsWith(sOldPath + "/") || sPath.StartsWith(sOldPath + "\\"))
 					{
 						string sRenamedPath = sNewPath + sPath.Substring(sOldPath.Length);
-						string sDestination = sRenamedPath.Replace("\\", "/").Replace(":", string.Empty);
+						string sDestination = sRenamedPath.Replace("\\", "/").Replace(":", string.Empty).TrimStart('/');
 						string sTarget = sStoragePath(sDestination);
 						Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
 						File.Delete(sTarget);
