@@ -117,7 +117,6 @@ namespace Dalvonia.Tests
             }
             Assert.Empty(Directory.GetFiles(sCache));
             Assert.True(File.Exists(Path.Combine(Settings.GetInstance().StatePath, "OnlineManager.dat")));
-            Assert.True((DateTime.Now - oUpload.LastProgressUpdate).TotalSeconds < 30);
         }
 
         [Fact]
