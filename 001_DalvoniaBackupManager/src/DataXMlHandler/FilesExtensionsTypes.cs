@@ -13,7 +13,6 @@ namespace Dalvonia.DataXMlHandler
 	{
 		Images,
 		Videos,
-		Audio,
-		Documents
+		Audio
 	}
 }
