@@ -65,6 +65,9 @@ namespace Dalvonia.Tests
 
         private Run oStartEngine(string[] aSettings, bool bSchedule)
         {
+            // The engine's worker must not count as an operation of xunit's context, which would
+            // wait for it to end before the test ends.
+            SynchronizationContext.SetSynchronizationContext(null);
             Run r = m_oRun = new Run();
             r.sFolder = SettingsTests.sNewDataFolder();
             r.sFiles = Path.Combine(r.sFolder, "files");
