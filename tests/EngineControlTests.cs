@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -185,9 +186,10 @@ namespace Dalvonia.Tests
             // With the rename timer stopped, a->x->y stays one entry keyed by y, from a, two hits.
             r.oEngine.Stop(true, false);
             string sA = Path.Combine(r.sFiles, "a.txt"), sX = Path.Combine(r.sFiles, "x.txt"), sY = Path.Combine(r.sFiles, "y.txt");
-            File.Move(sA, sX);
+            // mv renames; Mono's File.Move links and unlinks, which the watcher sees as created and deleted.
+            Process.Start("mv", sA + " " + sX).WaitForExit();
             Thread.Sleep(500);
-            File.Move(sX, sY);
+            Process.Start("mv", sX + " " + sY).WaitForExit();
             Dictionary<ulong, RenameObject> dicRenames = (Dictionary<ulong, RenameObject>)typeof(BackupManager.BackupManager)
                 .GetField("_lstWatcherRenamedFiles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r.oEngine);
             Assert.True(bWaitFor(() => { lock (dicRenames) return dicRenames.Count == 1 && dicRenames.ContainsKey(HashGenerator.sComputeHashForString(sY)); }, 10));
