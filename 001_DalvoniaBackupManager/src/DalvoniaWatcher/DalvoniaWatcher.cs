@@ -240,10 +240,23 @@ namespace DalvoniaWatcher
 				vRaiseFileChanged(EventChangeType.Updated, sPath, sPath);
 		}
 
+		/// <summary>
+		/// A rename out of the excluded paths is a creation, one into them a deletion.
+		/// </summary>
 		private void vOnRenamed(string sOldPath, string sNewPath)
 		{
-			if (bIsExcluded(sOldPath) && bIsExcluded(sNewPath))
+			bool bOldExcluded = bIsExcluded(sOldPath);
+			if (bIsExcluded(sNewPath))
+			{
+				if (!bOldExcluded)
+					vOnDeleted(sOldPath);
 				return;
+			}
+			if (bOldExcluded)
+			{
+				vOnCreated(sNewPath);
+				return;
+			}
 			if (Directory.Exists(sNewPath))
 			{
 				if (eventFolderChanged != null)
