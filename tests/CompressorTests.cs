@@ -19,6 +19,11 @@ namespace Dalvonia.Tests
 
         #region Helpers
 
+        private void vRecord(DalvoniaErrorCodes enumCode, string sFile)
+        {
+            lstCompleted.Add((enumCode == DalvoniaErrorCodes.ERR_OK ? "ERR_OK" : enumCode.ToString()) + " " + sFile);
+        }
+
         private static string sB64(string s)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
@@ -44,7 +49,7 @@ namespace Dalvonia.Tests
             IBackupPlugin oPlugin = oEngine.CompressorBackupPlugin;
             oPlugin.ReportedProgressEvent += delegate (string s, double d, double w) { };
             oPlugin.BakupPluginErrorOcurredEvent += delegate (DalvoniaErrorCodes c, string s) { lstCompleted.Add("error " + c); };
-            oPlugin.FileProcessingCompletedEvent += delegate (string s, DalvoniaErrorCodes c, bool b) { lstCompleted.Add(c + " " + s); };
+            oPlugin.FileProcessingCompletedEvent += delegate (string s, DalvoniaErrorCodes c, bool b) { vRecord(c, s); };
             oEngine.vResetCompressorBackupDestination(bIsCES);
             return oEngine;
         }
@@ -83,7 +88,7 @@ namespace Dalvonia.Tests
             xdoc.SelectSingleNode("Root/Settings/EncryptionPassWord").InnerText = sPassword ?? "";
             FilesCompressor oPlugin = new FilesCompressor();
             Assert.True(oPlugin.bSetSettings(xdoc));
-            oPlugin.FileProcessingCompletedEvent += delegate (string s, DalvoniaErrorCodes c, bool b) { lstCompleted.Add(c + " " + s); };
+            oPlugin.FileProcessingCompletedEvent += delegate (string s, DalvoniaErrorCodes c, bool b) { vRecord(c, s); };
             return oPlugin;
         }
 
