@@ -54,19 +54,28 @@ namespace Dalvonia.HybridBackup
 		}
 
 		/// <summary>
-		/// Commits what is pending and closes the connection.
+		/// Commits what is pending and closes the connection. The engine's finalizer calls it too,
+		/// when the connection may already be finalized: a failure is logged, not thrown.
 		/// </summary>
 		public void DisconnectDB()
 		{
 			lock (m_oLock)
 			{
-				vCommit();
-				if (m_oConnection != null)
+				try
 				{
-					m_oConnection.Close();
-					m_oConnection.Dispose();
-					m_oConnection = null;
+					vCommit();
+					if (m_oConnection != null)
+					{
+						m_oConnection.Close();
+						m_oConnection.Dispose();
+					}
 				}
+				catch (Exception ex)
+				{
+					CoreStaticMembers.ologger.LogException("Failed closing hybrid DB: " + m_sDBPath, ex);
+				}
+				m_oTransaction = null;
+				m_oConnection = null;
 			}
 		}
 
