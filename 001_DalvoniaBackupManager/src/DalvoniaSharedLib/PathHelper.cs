@@ -5,7 +5,7 @@ namespace DalvoniaSharedLib
 	public static class PathHelper
 	{
 		/// <summary>
-		/// The path with one trailing separator (backslash unless it already ends in either kind).
+		/// The path with one trailing separator (the system's, unless it already ends in either kind).
 		/// </summary>
 		public static string AddBS(string path)
 		{
@@ -13,7 +13,7 @@ namespace DalvoniaSharedLib
 			{
 				return path;
 			}
-			return path + "\\";
+			return path + Path.DirectorySeparatorChar;
 		}
 	}
 }
