@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Xml;
 using Dalvonia.BackupManager;
@@ -35,10 +37,7 @@ namespace Dalvonia
 			vInitStaticMembers(args[0]);
 			BackupManager.BackupManager oBackupManager = oCreateBackupManager();
 			vSubscribePrinter(oBackupManager);
-			if (Settings.GetInstance()._DalvoniaCESConfig.CESEnabled)
-			{
-				oBackupManager.vResetCompressorBackupDestination(true);
-			}
+			oBackupManager.vResetCompressorBackupDestination(Settings.GetInstance()._DalvoniaCESConfig.CESEnabled);
 			oBackupManager.Start(enumScanType);
 			BackupScheduler.vStartScheduler(oBackupManager);
 			vReadCommands(oBackupManager, Console.In);
@@ -70,18 +69,28 @@ namespace Dalvonia
 			BackupList oBackupList = new BackupList();
 			DataXMLHandler oIncludeHandler = new DataXMLHandler(oSettings.DataXMLFilePath, oBackupList);
 			BackupManager.BackupManager oBackupManager = new BackupManager.BackupManager(oIncludeHandler, oBackupList);
-			oBackupManager.HashGeneratorPluginSettings = xdocLoad("HashGeneratorSettings.xml");
-			oBackupManager.CompressorPluginSettings = xdocLoad("CompressorSettings.xml");
+			oBackupManager.HashGeneratorPluginSettings = xdocLoadPluginSettings("HashGeneratorSettings.xml");
+			oBackupManager.CompressorPluginSettings = xdocLoadPluginSettings("CompressorSettings.xml");
 			oBackupManager.HashGeneratorBackupPlugin = new FilesHashGenerator();
 			oBackupManager.CompressorBackupPlugin = new FilesCompressor();
 			oBackupManager.dSettingsInterval = oSettings._Configurations.BackupIntervalMinutes * 60 * 1000;
 			return oBackupManager;
 		}
 
-		private static XmlDocument xdocLoad(string sFileName)
+		/// <summary>
+		/// A plugin's settings document, given the encryption password of the settings (and its
+		/// MD5, the suffix of encrypted content hashes) as the host would.
+		/// </summary>
+		private static XmlDocument xdocLoadPluginSettings(string sFileName)
 		{
 			XmlDocument xdoc = new XmlDocument();
 			xdoc.Load(Path.Combine(Settings.GetInstance().sDataFolder, sFileName));
+			string sPassword = Settings.GetInstance()._OnlineSettings.EncryptionPassword;
+			xdoc.SelectSingleNode("Root/Settings/IsEncrypted").InnerText = (sPassword == null) ? "False" : "True";
+			xdoc.SelectSingleNode("Root/Settings/EncryptionPassWord").InnerText = sPassword ?? string.Empty;
+			HashGenerator oHash = new HashGenerator(MD5.Create());
+			oHash.byteArrComputeHash(new MemoryStream(Encoding.UTF8.GetBytes(sPassword ?? string.Empty)));
+			xdoc.SelectSingleNode("Root/Settings/HasedEncryptionPassWord").InnerText = (sPassword == null) ? string.Empty : oHash.ToString().ToUpper();
 			return xdoc;
 		}
 
