@@ -1,13 +1,154 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Dalvonia.CommonTypes;
 using Dalvonia.DeltaManagers;
 using Dalvonia.xDeltaManager;
+using DalvoniaSharedLib;
 using Xunit;
 
 namespace Dalvonia.Tests
 {
-    public class BlockLevelTests
+    public class BlockLevelTests : IDisposable
     {
+        #region Engine as the start joins it
+
+        private BackupManager.BackupManager m_oEngine;
+
+        public void Dispose()
+        {
+            if (m_oEngine != null)
+                m_oEngine.Stop(true, false);
+        }
+
+        /// <summary>
+        /// A data folder backing up files/ (files/Pictures in cold storage) with the given engine,
+        /// and the engine created as the start creates it.
+        /// </summary>
+        private BackupManager.BackupManager oNewEngine(string sBlockLevelType, out string sFolder)
+        {
+            sFolder = SettingsTests.sNewDataFolder();
+            string sSettings = Path.Combine(sFolder, "Settings.xml");
+            File.WriteAllText(sSettings, File.ReadAllText(sSettings)
+                .Replace("<BlockLevelType>xDelta<", "<BlockLevelType>" + sBlockLevelType + "<")
+                .Replace("<EnableColdStorage>False<", "<EnableColdStorage>True<"));
+            File.WriteAllText(Path.Combine(sFolder, "Data.xml"), "<Data><Item path=\"files\" type=\"1\" exclude=\"0\" /><Item path=\"files/Pictures\" type=\"1\" exclude=\"0\" coldstorage=\"1\" /></Data>");
+            Directory.CreateDirectory(Path.Combine(sFolder, "files", "Pictures"));
+            Program.vInitStaticMembers(sFolder);
+            // The worker must not post to the test's context, which would wait for it to end.
+            SynchronizationContext.SetSynchronizationContext(null);
+            BackupManager.BackupManager oEngine = m_oEngine = Program.oCreateBackupManager();
+            oEngine.BackupManagerProgressEvent += info => { };
+            oEngine.BackupManagerSendUIStatusEvent += status => { };
+            oEngine.BackupManagerErrorOcurredEvent += (code, sMessage) => { };
+            oEngine.BackupManagerCompleteEvent += () => { };
+            oEngine.MainScannerCompletedEvent += () => { };
+            oEngine.WebDeletedfilesRecievedEvent += lstFiles => { };
+            oEngine.BackupManagerBackupManagerUserFlagsUpdatedEvent += nFlags => { };
+            oEngine.CheckCache += () => { };
+            oEngine.HybridReindexProgressEvent += (n, lCount, lSize) => { };
+            return oEngine;
+        }
+
+        /// <summary>
+        /// Runs the engine until the file's current version is recorded as uploaded; its flags.
+        /// </summary>
+        private ulong nUploadedFlags(string sFile)
+        {
+            ulong nKey = BackupManager.HashGenerator.sComputeHashForString(sFile);
+            DateTime dtiEnd = DateTime.Now.AddSeconds(90);
+            while (DateTime.Now < dtiEnd)
+            {
+                VersioningInfo oInfo;
+                if (CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.TryGetValue(nKey, out oInfo) && oInfo.m_ModDate == File.GetLastWriteTimeUtc(sFile))
+                    return oInfo.m_flags;
+                m_oEngine.eventRunBackupNow.Set();
+                Thread.Sleep(500);
+            }
+            throw new TimeoutException(sFile + " was not uploaded");
+        }
+
+        #endregion
+
+        private static void vChange(string sFile)
+        {
+            using (FileStream fs = new FileStream(sFile, FileMode.Open))
+            {
+                fs.Seek(3 * 1024 * 1024, SeekOrigin.Begin);
+                fs.Write(new byte[] { 1, 2, 3, 4 }, 0, 4);
+            }
+            File.SetLastWriteTimeUtc(sFile, DateTime.UtcNow.AddMinutes(1));
+        }
+
+        private static void vRun(string sProgram, params string[] sArrArguments)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(sProgram, "\"" + string.Join("\" \"", sArrArguments) + "\"") { UseShellExecute = false }))
+            {
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+            }
+        }
+
+        [Theory]
+        [InlineData("xDelta")]
+        [InlineData("Rsync")]
+        public void LargeBlockLevelFileIsSentAsBaseThenAsSmallDeltaThatRebuildsIt(string sType)
+        {
+            string sFolder;
+            BackupManager.BackupManager oEngine = oNewEngine(sType, out sFolder);
+            string sFile = Path.Combine(sFolder, "files", "disk.vhd");
+            string sOriginal = Path.Combine(sFolder, "original");
+            byte[] data = new byte[6 * 1024 * 1024];
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(sFile, data);
+            File.WriteAllBytes(sOriginal, data);
+            oEngine.Start(ScanType.Reset);
+
+            // First run: the whole file goes as the base (BlockLevel, not DeltaFile), and the
+            // base copy or the signature is kept under the job folder.
+            Assert.Equal(32UL, nUploadedFlags(sFile) & 96);
+            bool bRsync = sType == "Rsync";
+            string sKept = bRsync ? RSyncManager.GetSignatureFilePath(sFile) : xdeltaManager.GetBaseFilePath(sFile);
+            Assert.StartsWith(Settings.GetInstance()._DalvoniaPaths.JobFolder, sKept);
+            Assert.True(File.Exists(sKept));
+
+            // After a change: a small delta that rebuilds the file from the original.
+            vChange(sFile);
+            Assert.Equal(96UL, nUploadedFlags(sFile) & 96);
+            string sDelta = bRsync ? new RSyncManager().GetDeltaFilePath(sFile) : sKept + ".xd3";
+            Assert.InRange(new FileInfo(sDelta).Length, 1, 10000);
+            string sRebuilt = Path.Combine(sFolder, "rebuilt");
+            if (bRsync)
+                vRun("rdiff", "patch", sOriginal, sDelta, sRebuilt);
+            else
+                vRun("xdelta3", "-d", "-s", sKept, sDelta, sRebuilt);
+            Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sRebuilt));
+        }
+
+        [Fact]
+        public void VerifyDeletesTheBaseOrSignatureOfFilesWhoseColdStorageStateChanged()
+        {
+            string sFolder;
+            BackupManager.BackupManager oEngine = oNewEngine("xDelta", out sFolder);
+            string[] sArrFiles = { "files/Pictures/a.vhd", "files/Pictures/b.vhd", "files/c.vhd" };
+            string[] sArrKept = new string[3];
+            for (int i = 0; i < 3; i++)
+            {
+                // None is recorded as cold storage; a and b are under the cold-storage folder.
+                // b is an rdiff file (its last version an rdiff delta).
+                string sFile = Path.Combine(sFolder, sArrFiles[i]);
+                sArrKept[i] = i == 1 ? RSyncManager.GetSignatureFilePath(sFile) : xdeltaManager.GetBaseFilePath(sFile);
+                File.WriteAllText(sArrKept[i], "base");
+                CoreStaticMembers.oVersioningManager.AddItem(sFile, DateTime.UtcNow, 4, 32 | (i == 1 ? 64 | 1024 : 0));
+            }
+
+            oEngine.VerifyBlockLevelFilesStorage();
+            Assert.False(File.Exists(sArrKept[0]));
+            Assert.False(File.Exists(sArrKept[1]));
+            Assert.True(File.Exists(sArrKept[2]));
+        }
+
         [Fact]
         public void MissingBaseAndFailingProgramsGiveErrorsAndResiduesGoAsAsked()
         {
