@@ -330,10 +330,10 @@ namespace Dalvonia.BackupManager
                     if (!info.bIsBlockSource)
                     {
                         oFileFlags.Flags |= (int)FileFlags.FlagsNumbers.DeltaFile;
-                        if (info.bIsBlockLevelRSync)
-                        {
-                            oFileFlags.Flags |= (int)FileFlags.FlagsNumbers.RSyncDelta;
-                        }
+                    }
+                    if (info.bIsBlockLevelRSync)
+                    {
+                        oFileFlags.Flags |= (int)FileFlags.FlagsNumbers.RSyncDelta;
                     }
                 }
 

@@ -85,7 +85,7 @@ namespace Dalvonia.Versioning
 		#region Records
 		/// <summary>
 		/// Records the version just backed up. bIsFullOriginal is set when the version is a full
-		/// copy, and kept when an rsync delta follows a full copy.
+		/// copy, and kept when a delta follows a full copy.
 		/// </summary>
 		public void AddItem(string sPath, DateTime dtMod, long lSize, long nFlags)
 		{
@@ -95,7 +95,7 @@ namespace Dalvonia.Versioning
 				VersioningInfo oPrevious;
 				m_dicCachedDBRecords.TryGetValue(nKey, out oPrevious);
 				ulong nRecordFlags = (ulong)(uint)nFlags;
-				bool bIsDelta = (nRecordFlags & (ulong)VersionFlags.VF_RSYNC) == (ulong)VersionFlags.VF_RSYNC;
+				bool bIsDelta = (nRecordFlags & (ulong)FileFlags.FlagsNumbers.DeltaFile) == (ulong)FileFlags.FlagsNumbers.DeltaFile;
 				if (!bIsDelta || (oPrevious != null && (oPrevious.m_flags & VersioningInfo.InfoFlags.bIsFullOriginal) == VersioningInfo.InfoFlags.bIsFullOriginal))
 				{
 					nRecordFlags |= VersioningInfo.InfoFlags.bIsFullOriginal;
