@@ -121,6 +121,9 @@ namespace StorageStandIn
 
 		public override DalvoniaErrorCodes RenameFile(string sOldPath, string sNewPath)
 		{
+			// A folder may come with its trailing separator.
+			sOldPath = sOldPath.TrimEnd('/', '\\');
+			sNewPath = sNewPath.TrimEnd('/', '\\');
 			return eRun("RenameFile " + sOldPath + " " + sNewPath, delegate (XmlDocument docIndex)
 			{
 				foreach (XmlElement xeFile in docIndex.SelectNodes("Index/File"))
