@@ -1,6 +1,5 @@
 // Stand-in for the Volume Shadow Copy service: there is no snapshot service on this machine, so
 // no snapshot is made, GetVssVolumePath gives no path and the callers read the live file.
-using System;
 using GenieLog;
 
 namespace VSSManager

@@ -1,7 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using System.Xml;
 using DalvoniaSharedLib;
 using Dalvonia.DataXMlHandler;

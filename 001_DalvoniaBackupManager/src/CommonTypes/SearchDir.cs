@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Xml;
 using VSSManager;
 
 namespace Dalvonia.CommonTypes

@@ -1,4 +1,3 @@
-using System;
 using Dalvonia.CommonTypes;
 
 namespace DalvoniaSharedLib

@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
-using System.Xml;
 
 namespace Dalvonia.DataXMlHandler
 {

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using System.Threading;
 using System.Xml;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;

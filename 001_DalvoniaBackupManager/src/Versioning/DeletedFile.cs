@@ -1,5 +1,3 @@
-using System;
-
 namespace Dalvonia.Versioning
 {
 	/// <summary>

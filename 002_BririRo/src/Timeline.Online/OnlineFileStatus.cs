@@ -1,5 +1,3 @@
-using System;
-
 namespace Timeline.Online
 {
 	public enum OnlineFileStatus
