@@ -39,10 +39,21 @@ namespace Dalvonia.CommonTypes
 			public void CreateExcludedPathsList()
 			{
 				Settings oSettings = Settings.GetInstance();
-				vAddRulesFromXml(oSettings.DataXMLFilePath, "Data/Item[@exclude='1']");
-				if (File.Exists(oSettings.AutoExcludeXMLFilePath))
+				CreateExcludedPathsList(oSettings.DataXMLFilePath, oSettings.AutoExcludeXMLFilePath);
+			}
+
+			/// <summary>
+			/// The rules of the given include and auto-exclude lists; a list that is missing adds none.
+			/// </summary>
+			public void CreateExcludedPathsList(string sDataXMLPath, string sAutoExcludeXMLPath)
+			{
+				if (File.Exists(sDataXMLPath))
 				{
-					vAddRulesFromXml(oSettings.AutoExcludeXMLFilePath, "Data/Item");
+					vAddRulesFromXml(sDataXMLPath, "Data/Item[@exclude='1']");
+				}
+				if (File.Exists(sAutoExcludeXMLPath))
+				{
+					vAddRulesFromXml(sAutoExcludeXMLPath, "Data/Item");
 				}
 			}
 

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Xml;
 using System.Windows.Forms;
 using GenieLog;
 using Dalvonia;
 using Dalvonia.CommonTypes;
+using Dalvonia.DataXMlHandler;
 
 namespace DalvoniaWatcher
 {
@@ -25,8 +25,8 @@ namespace DalvoniaWatcher
 		private const int DBT_DEVTYP_VOLUME = 0x00000002;
 
 		private List<FileSystemWatcher> lstWatchers;
-		private List<string> lstExcludedPaths;
-		private List<Regex> lstExcludedMasks;
+		// The scan's exclusion rules: the include list's excluded items and the auto-exclude list.
+		private Scanner.ScanOptions oExclusions;
 
 		[StructLayout(LayoutKind.Sequential)]
 		private struct DEV_BROADCAST_VOLUME
@@ -43,8 +43,7 @@ namespace DalvoniaWatcher
 		public DalvoniaWatcher()
 		{
 			lstWatchers = new List<FileSystemWatcher>();
-			lstExcludedPaths = new List<string>();
-			lstExcludedMasks = new List<Regex>();
+			oExclusions = new Scanner.ScanOptions();
 		}
 
 		public delegate void FolderChanged(FolderChangeEvent e);
@@ -99,27 +98,18 @@ namespace DalvoniaWatcher
 				oOld.Dispose();
 			}
 			lstWatchers.Clear();
-			lstExcludedPaths.Clear();
-			lstExcludedMasks.Clear();
+			Scanner.ScanOptions oNewExclusions = new Scanner.ScanOptions();
+			if (!bDrivesOnly)
+				oNewExclusions.CreateExcludedPathsList(sDataXMLFilePath, sAutoExcludeXMLFilePath);
+			oExclusions = oNewExclusions;
 			if (bDrivesOnly)
 				return;
 
-			List<XmlElement> lstIncluded = new List<XmlElement>();
 			foreach (XmlElement oItem in lstReadItems(sDataXMLFilePath))
 			{
 				if (oItem.GetAttribute("exclude") == "1")
-					vAddExclusion(oItem.GetAttribute("path"));
-				else
-					lstIncluded.Add(oItem);
-			}
-			foreach (XmlElement oItem in lstReadItems(sAutoExcludeXMLFilePath))
-			{
-				vAddExclusion(oItem.GetAttribute("path"));
-			}
-
-			foreach (XmlElement oItem in lstIncluded)
-			{
-				string sPath = sResolvePath(oItem.GetAttribute("path"));
+					continue;
+				string sPath = DataXMLHandler.sGetFullPath(oItem.GetAttribute("path"));
 				try
 				{
 					FileSystemWatcher oWatcher;
@@ -160,41 +150,6 @@ namespace DalvoniaWatcher
 			return lstItems;
 		}
 
-		/// <summary>
-		/// Relative paths of the lists are under the data folder.
-		/// </summary>
-		private static string sResolvePath(string sPath)
-		{
-			return Path.GetFullPath(Path.Combine(Settings.GetInstance().sDataFolder, sPath)).TrimEnd(Path.DirectorySeparatorChar);
-		}
-
-		/// <summary>
-		/// A rule with * or ? is a file-name mask (for example *.tmp); any other is a path.
-		/// </summary>
-		private void vAddExclusion(string sRule)
-		{
-			if (sRule.IndexOfAny(new char[] { '*', '?' }) >= 0)
-				lstExcludedMasks.Add(new Regex("^" + Regex.Escape(sRule).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase));
-			else
-				lstExcludedPaths.Add(sResolvePath(sRule));
-		}
-
-		private bool bIsExcluded(string sPath)
-		{
-			foreach (Regex oMask in lstExcludedMasks)
-			{
-				if (oMask.IsMatch(Path.GetFileName(sPath)))
-					return true;
-			}
-			foreach (string sExcluded in lstExcludedPaths)
-			{
-				if (string.Equals(sPath, sExcluded, StringComparison.OrdinalIgnoreCase)
-					|| sPath.StartsWith(sExcluded + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-					return true;
-			}
-			return false;
-		}
-
 		#endregion
 
 		#region Changes
@@ -216,7 +171,7 @@ namespace DalvoniaWatcher
 
 		private void vOnCreated(string sPath)
 		{
-			if (bIsExcluded(sPath))
+			if (oExclusions.bIsExcluded(sPath))
 				return;
 			if (Directory.Exists(sPath))
 			{
@@ -236,7 +191,7 @@ namespace DalvoniaWatcher
 
 		private void vOnChanged(string sPath)
 		{
-			if (!bIsExcluded(sPath) && !Directory.Exists(sPath))
+			if (!oExclusions.bIsExcluded(sPath) && !Directory.Exists(sPath))
 				vRaiseFileChanged(EventChangeType.Updated, sPath, sPath);
 		}
 
@@ -245,8 +200,8 @@ namespace DalvoniaWatcher
 		/// </summary>
 		private void vOnRenamed(string sOldPath, string sNewPath)
 		{
-			bool bOldExcluded = bIsExcluded(sOldPath);
-			if (bIsExcluded(sNewPath))
+			bool bOldExcluded = oExclusions.bIsExcluded(sOldPath);
+			if (oExclusions.bIsExcluded(sNewPath))
 			{
 				if (!bOldExcluded)
 					vOnDeleted(sOldPath);
@@ -274,7 +229,7 @@ namespace DalvoniaWatcher
 
 		private void vOnDeleted(string sPath)
 		{
-			if (bIsExcluded(sPath) || eventFileDeleted == null)
+			if (oExclusions.bIsExcluded(sPath) || eventFileDeleted == null)
 				return;
 			DeleteChangeEvent oEvent = new DeleteChangeEvent();
 			oEvent.Path = new FileInfo(sPath);
