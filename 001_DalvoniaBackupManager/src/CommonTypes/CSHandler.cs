@@ -112,15 +112,13 @@ namespace Dalvonia.CommonTypes
 		}
 
 		/// <summary>
-		/// CESDrive\&lt;product&gt;\HDGUID, as the engine points the compressor at it; a relative
-		/// drive is under the data folder.
+		/// CESDrive\&lt;product&gt;\HDGUID, as the engine points the compressor at it.
 		/// </summary>
 		private string sGetCESFolderPath()
 		{
 			Settings oSettings = Settings.GetInstance();
 			string sAppName = oSettings._brandingVars.IsBranded ? oSettings._brandingVars.ProductName : "Dalvonia";
-			string sFolder = Path.Combine(oSettings._DalvoniaCESConfig.CESDrive + "\\" + sAppName, HDGUID).Replace('\\', Path.DirectorySeparatorChar);
-			return Path.GetFullPath(Path.Combine(oSettings.sDataFolder, sFolder));
+			return Path.GetFullPath(Path.Combine(oSettings._DalvoniaCESConfig.CESDrive + "\\" + sAppName, HDGUID).Replace('\\', Path.DirectorySeparatorChar));
 		}
 
 		private string sGetPackedFilePath(string sFilePath)

@@ -62,23 +62,25 @@ namespace Dalvonia
 			_OnlineSettings = oReadSection<OnlineSettings>("Online");
 			foreach (FieldInfo fi in typeof(DalvoniaPaths).GetFields())
 			{
-				string sPath = (string)fi.GetValue(_DalvoniaPaths);
-				if (!string.IsNullOrEmpty(sPath))
+				string sPath = sUnderDataFolder((string)fi.GetValue(_DalvoniaPaths));
+				fi.SetValue(_DalvoniaPaths, sPath);
+				if (!string.IsNullOrEmpty(sPath) && Array.IndexOf(sArrFolderNames, fi.Name) >= 0)
 				{
-					sPath = Path.GetFullPath(Path.Combine(sDataFolder, sPath));
-					fi.SetValue(_DalvoniaPaths, sPath);
-					if (Array.IndexOf(sArrFolderNames, fi.Name) >= 0)
-					{
-						Directory.CreateDirectory(sPath);
-					}
+					Directory.CreateDirectory(sPath);
 				}
 			}
-			if (!string.IsNullOrEmpty(_Configurations.HybridBackupFolder))
-			{
-				_Configurations.HybridBackupFolder = Path.GetFullPath(Path.Combine(sDataFolder, _Configurations.HybridBackupFolder));
-			}
+			_Configurations.HybridBackupFolder = sUnderDataFolder(_Configurations.HybridBackupFolder);
+			_DalvoniaCESConfig.CESDrive = sUnderDataFolder(_DalvoniaCESConfig.CESDrive);
 			_DalvoniaPaths.RootDirectory = _DalvoniaPaths.RootDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 			sLogFilePath = Path.Combine(_DalvoniaPaths.LogsFolder, "MainLog.txt");
+		}
+
+		/// <summary>
+		/// A relative path of the settings made full under the data folder; empty stays empty.
+		/// </summary>
+		private string sUnderDataFolder(string sPath)
+		{
+			return string.IsNullOrEmpty(sPath) ? sPath : Path.GetFullPath(Path.Combine(sDataFolder, sPath));
 		}
 
 		private static readonly string[] sArrFolderNames = { "RootDirectory", "JobFolder", "BackupCacheDirectory", "DeDupTempFolderPath", "TempFolderPath", "ThumbsCacheFolderPath", "LogsFolder", "LongPathFolder", "StatePath" };
