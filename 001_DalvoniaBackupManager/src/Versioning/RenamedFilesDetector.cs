@@ -156,7 +156,7 @@ namespace Dalvonia.Versioning
 
 		private bool bIsWholeFolder(string sOldFolder, int nMembers, List<RenamedPath> lstRenamed)
 		{
-			sOldFolder = VersioningManager.sAddSeparator(sOldFolder);
+			sOldFolder = PathHelper.AddBS(sOldFolder);
 			int nRenamedOut = 0;
 			foreach (RenamedPath oRenamed in lstRenamed)
 			{

@@ -285,8 +285,8 @@ namespace Dalvonia.Versioning
 				vRekey(HashGenerator.sComputeHashForString(sOldPath), sNewPath);
 				return;
 			}
-			string sOldFolder = sAddSeparator(sOldPath);
-			string sNewFolder = sAddSeparator(sNewPath);
+			string sOldFolder = PathHelper.AddBS(sOldPath);
+			string sNewFolder = PathHelper.AddBS(sNewPath);
 			List<ulong> lstKeys = new List<ulong>();
 			foreach (KeyValuePair<ulong, VersioningInfo> oRecord in m_dicCachedDBRecords)
 			{
@@ -312,15 +312,6 @@ namespace Dalvonia.Versioning
 			oInfo.m_sItemFullPath = sNewPath;
 			m_dicCachedDBRecords[HashGenerator.sComputeHashForString(sNewPath)] = oInfo;
 			CoreStaticMembers.ologger.LogToFile("VersioningManager ... record renamed to " + sNewPath);
-		}
-
-		internal static string sAddSeparator(string sPath)
-		{
-			if (sPath.EndsWith(Path.DirectorySeparatorChar.ToString()) || sPath.EndsWith(Path.AltDirectorySeparatorChar.ToString()))
-			{
-				return sPath;
-			}
-			return sPath + Path.DirectorySeparatorChar;
 		}
 		#endregion
 	}
