@@ -210,8 +210,10 @@ namespace Dalvonia.CommonTypes
 						xeItem.SetAttribute("reason", m_dicReasons[sKey].ToString());
 						xeRoot.AppendChild(xeItem);
 					}
+					// Saved under the lock too, so a Stop and the worker dumping at once do not
+					// write the file together.
+					xdoc.Save(m_sDumpFilePath);
 				}
-				xdoc.Save(m_sDumpFilePath);
 			}
 			catch (Exception ex)
 			{
