@@ -132,7 +132,7 @@ namespace StorageStandIn
 					if (sPath == sOldPath || sPath.StartsWith(sOldPath + "/") || sPath.StartsWith(sOldPath + "\\"))
 					{
 						string sRenamedPath = sNewPath + sPath.Substring(sOldPath.Length);
-						string sDestination = sRenamedPath.Replace("\\", "/").Replace(":", string.Empty).TrimStart('/');
+						string sDestination = sEntryName(sRenamedPath.Replace(":", string.Empty));
 						string sTarget = sStoragePath(sDestination);
 						Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
 						File.Delete(sTarget);
@@ -234,7 +234,7 @@ namespace StorageStandIn
 		/// </summary>
 		private void vStore(XmlDocument docIndex, OnlineFile ofFile, string sID, Action<string> aWrite)
 		{
-			string sDestination = ofFile.FileDestination.Replace("\\", "/").TrimStart('/');
+			string sDestination = sEntryName(ofFile.FileDestination);
 			string sTarget = sStoragePath(sDestination);
 			Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
 			aWrite(sTarget);
@@ -253,9 +253,12 @@ namespace StorageStandIn
 
 		private string sStoragePath(string sDestination)
 		{
-			return Path.Combine(sStorageFolder, sDestination.Replace("\\", "/").TrimStart('/'));
+			return Path.Combine(sStorageFolder, sEntryName(sDestination));
 		}
 
+		/// <summary>
+		/// A name relative to the storage folder (or in a bundle): forward slashes, no leading one.
+		/// </summary>
 		private static string sEntryName(string sName)
 		{
 			return sName.Replace("\\", "/").TrimStart('/');
