@@ -16,7 +16,7 @@ namespace Dalvonia.Tests
         /// A copy of the whole sample data folder (settings, lists and files), loaded as the start
         /// loads it.
         /// </summary>
-        private static string sNewSampleFolder()
+        internal static string sNewSampleFolder()
         {
             string sSample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../sample"));
             string sFolder = Path.Combine(Path.GetTempPath(), "dalvonia-" + Guid.NewGuid().ToString("N"));

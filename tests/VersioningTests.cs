@@ -19,13 +19,7 @@ namespace Dalvonia.Tests
 
         public VersioningTests()
         {
-            string sSample = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../sample"));
-            sFolder = Path.Combine(Path.GetTempPath(), "dalvonia-" + Guid.NewGuid().ToString("N"));
-            foreach (string sFile in Directory.GetFiles(sSample, "*", SearchOption.AllDirectories))
-            {
-                sWriteIn(sFolder + sFile.Substring(sSample.Length), File.ReadAllText(sFile));
-            }
-            Program.vInitStaticMembers(sFolder);
+            sFolder = ScanningTests.sNewSampleFolder();
             sFiles = Path.Combine(sFolder, "files");
         }
 
