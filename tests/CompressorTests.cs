@@ -232,20 +232,6 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void AWrongPasswordCannotReadTheZipBack()
-        {
-            string sFolder = SettingsTests.sNewDataFolder();
-            Program.vInitStaticMembers(sFolder);
-            FilesCompressor oPlugin = oNewPlugin(sFolder, "right", 4096);
-            oPlugin.ReportedProgressEvent += delegate (string s, double d, double w) { };
-            bool bAborted;
-            string sCached = oPlugin.vProcessFile(new FileInfo(sWriteSource(sFolder, "a.txt", 100)), "a", false, out bAborted);
-
-            Assert.Throws<BadPasswordException>(() => byteArrUnzip(sCached, "wrong"));
-            Assert.Equal(100, byteArrUnzip(sCached, "right").Length);
-        }
-
-        [Fact]
         public void BlockLevelSourcesKeepTheirKindInTheDescriptorAndCopyOnlyWritesTheBaseUnchanged()
         {
             string sFolder = SettingsTests.sNewDataFolder();

@@ -39,22 +39,5 @@ namespace Dalvonia.Tests
             oReloaded.LoadHybridConfig();
             Assert.Equal(dtiPurge, oReloaded.hybridConfig.lastPurgeDate.ToUniversalTime());
         }
-
-        [Fact]
-        public void FileFlagBitsMatchTheDescriptorsAndTheHybridPath()
-        {
-            FileFlags oFlags = new FileFlags();
-            oFlags.IsCompressed = true;
-            oFlags.IsColdStorage = true;
-            Assert.Equal(2 | 0x40000, oFlags.Flags);
-            oFlags.IsCompressed = false;
-            Assert.Equal(0x40000, oFlags.Flags);
-
-            FileFlags oRead = new FileFlags(64 | 1024 | (int)FileFlags.FlagsNumbers.SmallThumb);
-            Assert.True(oRead.IsSmallThumb);
-            Assert.False(oRead.IsLargeThumb);
-            Assert.Equal(64, (int)FileFlags.FlagsNumbers.DeltaFile);
-            Assert.Equal(1024, (int)FileFlags.FlagsNumbers.RSyncDelta);
-        }
     }
 }

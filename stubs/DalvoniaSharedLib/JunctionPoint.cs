@@ -1,3 +1,5 @@
+// Stand-in for the Windows reparse-point API (DeviceIoControl FSCTL_GET_REPARSE_POINT), which this
+// machine lacks: junctions are symbolic links here, read with the C library's readlink.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -6,8 +8,7 @@ using System.Text;
 namespace DalvoniaSharedLib
 {
 	/// <summary>
-	/// Reparse points (junctions) of folders; on this host they are symbolic links, read with the
-	/// C library's readlink.
+	/// Reparse points (junctions) of folders.
 	/// </summary>
 	public static class JunctionPoint
 	{
