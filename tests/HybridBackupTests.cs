@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -193,12 +194,14 @@ namespace Dalvonia.Tests
         public void ReIndexCopiesWhatTheRepositoryLacksOrHasOlderWithProgress()
         {
             Engine oEngine = oNewEngine(false);
-            DateTime dtiModified = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            // File times here keep 100 ns; a time set through File (as on the copies) keeps whole microseconds.
+            DateTime dtiModified = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc).AddTicks(1234567);
             string sMissing = sNewFile("missing.txt", "missing", dtiModified);
             string sOlder = sNewFile("older.txt", "older new", dtiModified);
             string sCurrent = sNewFile("current.txt", "current new", dtiModified);
             foreach (string sFile in new string[] { sMissing, sOlder, sCurrent })
             {
+                Process.Start("touch", "-d '2025-01-02 03:04:05.1234567Z' '" + sFile + "'").WaitForExit();
                 CoreStaticMembers.oVersioningManager.AddItem(sFile, dtiModified, new FileInfo(sFile).Length, 0);
             }
             foreach (string sFile in new string[] { sOlder, sCurrent })

@@ -287,8 +287,9 @@ namespace Dalvonia.BackupManager
                         {
                             var ignoreFile = false;
                             // A repository copy that is the same age as the backed-up version, or
-                            // newer, is left alone.
-                            if (File.GetLastWriteTimeUtc(hybridPath) >= file.Value.m_ModDate)
+                            // newer, is left alone. The times are compared in whole microseconds:
+                            // a time set on a copy keeps no finer part here, the record keeps 100 ns.
+                            if (File.GetLastWriteTimeUtc(hybridPath).Ticks / 10 >= file.Value.m_ModDate.Ticks / 10)
                             {
                                 CoreStaticMembers.ologger.LogToFile(
                                     $"File: \"{file.Value.m_sItemFullPath}\" already exists in Hybrid Repository in \"{hybridPath}\". And the hybrid version's modification date is either the same or newer than the one backed up... [Skipping File]");
