@@ -204,11 +204,13 @@ namespace Dalvonia.Tests
                 Process.Start("touch", "-d '2025-01-02 03:04:05.1234567Z' '" + sFile + "'").WaitForExit();
                 CoreStaticMembers.oVersioningManager.AddItem(sFile, dtiModified, new FileInfo(sFile).Length, 0);
             }
+            // The older copy has its record already: copied again, it keeps one record of its whole size.
+            oEngine.ApplyHybridBackup(oUploaded(sOlder, 0, ""), sOlder, false);
             foreach (string sFile in new string[] { sOlder, sCurrent })
             {
                 string sCopy = oEngine.GetHybridPath(sFile, 0);
                 Directory.CreateDirectory(Path.GetDirectoryName(sCopy));
-                File.WriteAllText(sCopy, "repository");
+                File.WriteAllText(sCopy, sFile == sOlder ? "old" : "repository");
                 File.SetLastWriteTimeUtc(sCopy, sFile == sOlder ? dtiModified.AddDays(-1) : dtiModified);
             }
 
@@ -218,6 +220,7 @@ namespace Dalvonia.Tests
             Assert.Equal("older new", File.ReadAllText(oEngine.GetHybridPath(sOlder, 0)));
             Assert.Equal("repository", File.ReadAllText(oEngine.GetHybridPath(sCurrent, 0)));
             Assert.Equal(2, lstRecords().Count);
+            Assert.Equal(9ul, lstRecords().Find(r => r.Path == sOlder).FileSize);
             Assert.True(SpinWait.SpinUntil(() => { lock (m_lstReindexProgress) return m_lstReindexProgress.Contains(100); }, 5000));
         }
 

@@ -540,6 +540,8 @@ namespace Dalvonia.BackupManager
                                 // The space needed is the size of the cache file for cached
                                 // uploads, or of the original file otherwise.
                                 totalHybridSpaceNeeded = (ulong)(isCached ? new FileInfo(info.sCachePath).Length : new FileInfo(onlineFilename).Length);
+                                // The path's one record keeps the whole size, not the difference below.
+                                var recordFileSize = totalHybridSpaceNeeded;
 
 
                                 //we need to delete the old file in hybrid. lets add it back to the free hybrid space
@@ -646,7 +648,7 @@ namespace Dalvonia.BackupManager
                                                 // The record is only written after a successful
                                                 // copy. The hash must parse as a UInt64, or the
                                                 // catch below logs the failure.
-                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, (int)info.nFileFlags, totalHybridSpaceNeeded);
+                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, (int)info.nFileFlags, recordFileSize);
                                             }
                                         }
                                     }

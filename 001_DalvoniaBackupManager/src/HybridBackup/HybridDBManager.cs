@@ -132,12 +132,15 @@ namespace Dalvonia.HybridBackup
 
 		#region Records
 
+		/// <summary>
+		/// A path has one record: a copy made again replaces the record of its path.
+		/// </summary>
 		public void InsertFile(ulong hash, string path, ulong fileSize, int flags)
 		{
 			lock (m_oLock)
 			{
 				vOpen();
-				using (SqliteCommand cmd = new SqliteCommand("INSERT INTO Files (PathHash, Path, FileSize, Flags, TimeAdded) VALUES (@hash, @path, @size, @flags, @time)", m_oConnection, m_oTransaction))
+				using (SqliteCommand cmd = new SqliteCommand("DELETE FROM Files WHERE PathHash = @hash; INSERT INTO Files (PathHash, Path, FileSize, Flags, TimeAdded) VALUES (@hash, @path, @size, @flags, @time)", m_oConnection, m_oTransaction))
 				{
 					// SQLite integers are signed 64-bit: the unsigned values keep their bits.
 					cmd.Parameters.AddWithValue("@hash", unchecked((long)hash));
