@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -193,19 +194,23 @@ namespace Dalvonia.Tests
         public void ReIndexCopiesWhatTheRepositoryLacksOrHasOlderWithProgress()
         {
             Engine oEngine = oNewEngine(false);
-            DateTime dtiModified = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+            // File times here keep 100 ns; a time set through File (as on the copies) keeps whole microseconds.
+            DateTime dtiModified = new DateTime(2025, 1, 2, 3, 4, 5, DateTimeKind.Utc).AddTicks(1234567);
             string sMissing = sNewFile("missing.txt", "missing", dtiModified);
             string sOlder = sNewFile("older.txt", "older new", dtiModified);
             string sCurrent = sNewFile("current.txt", "current new", dtiModified);
             foreach (string sFile in new string[] { sMissing, sOlder, sCurrent })
             {
+                Process.Start("touch", "-d '2025-01-02 03:04:05.1234567Z' '" + sFile + "'").WaitForExit();
                 CoreStaticMembers.oVersioningManager.AddItem(sFile, dtiModified, new FileInfo(sFile).Length, 0);
             }
+            // The older copy has its record already: copied again, it keeps one record of its whole size.
+            oEngine.ApplyHybridBackup(oUploaded(sOlder, 0, ""), sOlder, false);
             foreach (string sFile in new string[] { sOlder, sCurrent })
             {
                 string sCopy = oEngine.GetHybridPath(sFile, 0);
                 Directory.CreateDirectory(Path.GetDirectoryName(sCopy));
-                File.WriteAllText(sCopy, "repository");
+                File.WriteAllText(sCopy, sFile == sOlder ? "old" : "repository");
                 File.SetLastWriteTimeUtc(sCopy, sFile == sOlder ? dtiModified.AddDays(-1) : dtiModified);
             }
 
@@ -215,6 +220,7 @@ namespace Dalvonia.Tests
             Assert.Equal("older new", File.ReadAllText(oEngine.GetHybridPath(sOlder, 0)));
             Assert.Equal("repository", File.ReadAllText(oEngine.GetHybridPath(sCurrent, 0)));
             Assert.Equal(2, lstRecords().Count);
+            Assert.Equal(9ul, lstRecords().Find(r => r.Path == sOlder).FileSize);
             Assert.True(SpinWait.SpinUntil(() => { lock (m_lstReindexProgress) return m_lstReindexProgress.Contains(100); }, 5000));
         }
 

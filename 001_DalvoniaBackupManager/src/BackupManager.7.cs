@@ -287,8 +287,9 @@ namespace Dalvonia.BackupManager
                         {
                             var ignoreFile = false;
                             // A repository copy that is the same age as the backed-up version, or
-                            // newer, is left alone.
-                            if (File.GetLastWriteTimeUtc(hybridPath) >= file.Value.m_ModDate)
+                            // newer, is left alone. The times are compared in whole microseconds:
+                            // a time set on a copy keeps no finer part here, the record keeps 100 ns.
+                            if (File.GetLastWriteTimeUtc(hybridPath).Ticks / 10 >= file.Value.m_ModDate.Ticks / 10)
                             {
                                 CoreStaticMembers.ologger.LogToFile(
                                     $"File: \"{file.Value.m_sItemFullPath}\" already exists in Hybrid Repository in \"{hybridPath}\". And the hybrid version's modification date is either the same or newer than the one backed up... [Skipping File]");
@@ -539,6 +540,8 @@ namespace Dalvonia.BackupManager
                                 // The space needed is the size of the cache file for cached
                                 // uploads, or of the original file otherwise.
                                 totalHybridSpaceNeeded = (ulong)(isCached ? new FileInfo(info.sCachePath).Length : new FileInfo(onlineFilename).Length);
+                                // The path's one record keeps the whole size, not the difference below.
+                                var recordFileSize = totalHybridSpaceNeeded;
 
 
                                 //we need to delete the old file in hybrid. lets add it back to the free hybrid space
@@ -645,7 +648,7 @@ namespace Dalvonia.BackupManager
                                                 // The record is only written after a successful
                                                 // copy. The hash must parse as a UInt64, or the
                                                 // catch below logs the failure.
-                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, (int)info.nFileFlags, totalHybridSpaceNeeded);
+                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, (int)info.nFileFlags, recordFileSize);
                                             }
                                         }
                                     }
