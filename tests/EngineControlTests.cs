@@ -263,5 +263,26 @@ namespace Dalvonia.Tests
                 Marshal.FreeHGlobal(pVolume);
             }
         }
+
+        [Fact]
+        public void FilesDeletedOnTheWebAreQueuedUnderTheirLocalPathsInBothQueues()
+        {
+            Run r = oStartEngine(new string[0], false);
+            string sJob = Settings.GetInstance()._DalvoniaPaths.JobFolder;
+            string sA = Path.Combine(r.sFiles, "a.txt"), sB = Path.Combine(r.sFiles, "b.txt");
+            // The GUI queue already lists a typed folder: the deleted files are merged into it.
+            File.WriteAllText(Path.Combine(sJob, "QueueGUI.xml"), "<Data><Item type=\"1\" path=\"" + r.sFiles + "\" exclude=\"0\" /></Data>");
+
+            // Paths as the storage reports them, from "/".
+            r.oEngine.OnlineHandler_WebDeletedFilesCompleteEvent(new List<string> { "/" + sA.TrimStart('/'), "/" + sB.TrimStart('/') });
+            Func<string, string[]> sArrItems = sQueue =>
+            {
+                XmlDocument xdoc = new XmlDocument();
+                xdoc.Load(Path.Combine(sJob, sQueue));
+                return xdoc.SelectNodes("Data/Item").Cast<XmlElement>().Select(x => x.GetAttribute("type") + " " + x.GetAttribute("path")).ToArray();
+            };
+            Assert.Equal(new[] { "0 " + sA, "0 " + sB }, sArrItems("Queue.xml"));
+            Assert.Equal(new[] { "1 " + r.sFiles, "0 " + sA, "0 " + sB }, sArrItems("QueueGUI.xml"));
+        }
     }
 }

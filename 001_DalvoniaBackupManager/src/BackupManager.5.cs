@@ -195,15 +195,14 @@ namespace Dalvonia.BackupManager
                     {
 
                         filepathoveriden = sConvertFilePathFromRelative(path);
-                        filepathoveriden = Settings.XPathLiteral(filepathoveriden);
                         try
                         {
                             // A path already listed only gets exclude set to 1. Appending an
                             // attribute with an existing name replaces the old one, so the
                             // attribute is never duplicated.
-                            if (objQueue.SelectSingleNode("Data/Item[@path=" + filepathoveriden.TrimEnd('\\') + "]") != null)
+                            if (objQueue.SelectSingleNode("Data/Item[@path=" + Settings.XPathLiteral(filepathoveriden.TrimEnd('\\')) + "]") != null)
                             {
-                                XmlNode item = objQueue.SelectSingleNode("Data/Item[@path=" + filepathoveriden.TrimEnd('\\') + "]");
+                                XmlNode item = objQueue.SelectSingleNode("Data/Item[@path=" + Settings.XPathLiteral(filepathoveriden.TrimEnd('\\')) + "]");
                                 XmlAttribute objAttribute = objQueue.CreateAttribute("exclude");
                                 objAttribute.InnerText = "1";
                                 item.Attributes.Append(objAttribute);
@@ -371,7 +370,8 @@ namespace Dalvonia.BackupManager
         /// then the first remaining separator decides the form: "/C/Users/a.txt" becomes
         /// "C\Users\a.txt", and because that separator sits at index 1 a colon is inserted, giving
         /// "C:\Users\a.txt". "/srv/share/f" has its first separator at index 3 and becomes
-        /// "\\srv\share\f". A trailing separator is kept, and callers use it to mark folders.
+        /// "\\srv\share\f", or stays the local "/srv/share/f" where the system separator is "/".
+        /// A trailing separator is kept, and callers use it to mark folders.
         /// </summary>
         private string sConvertFilePathFromRelative(string sFilePath)
         {
@@ -407,7 +407,7 @@ namespace Dalvonia.BackupManager
             }
             else
             {
-                path = path.Insert(0, @"\\");
+                path = path.Insert(0, Path.DirectorySeparatorChar == '/' ? "/" : @"\\");
             }
             return path;
 
