@@ -64,7 +64,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        private Run oStartEngine(string[] aSettings, bool bSchedule)
+        private Run oStartEngine(string[] aSettings, bool bSchedule, ScanType scanType = ScanType.Reset)
         {
             // The engine's worker must not count as an operation of xunit's context, which would
             // wait for it to end before the test ends.
@@ -94,7 +94,7 @@ namespace Dalvonia.Tests
             r.oEngine.BackupManagerBackupManagerUserFlagsUpdatedEvent += nFlags => { };
             r.oEngine.CheckCache += () => { };
             r.oEngine.HybridReindexProgressEvent += (n, lCount, lSize) => { };
-            r.oEngine.Start(ScanType.Reset);
+            r.oEngine.Start(scanType);
             if (bSchedule)
                 BackupScheduler.vStartScheduler(r.oEngine);
             return r;
@@ -283,6 +283,20 @@ namespace Dalvonia.Tests
             };
             Assert.Equal(new[] { "0 " + sA, "0 " + sB }, sArrItems("Queue.xml"));
             Assert.Equal(new[] { "1 " + r.sFiles, "0 " + sA, "0 " + sB }, sArrItems("QueueGUI.xml"));
+        }
+
+        [Fact]
+        public void ADriveArrivingAfterANoneStartRescansTheIncludeFoldersOnIt()
+        {
+            // A recent full scan: the none start scans nothing.
+            Run r = oStartEngine(new[] { "Configurations/LastSuccessScan", Settings.sDateToString(DateTime.UtcNow) }, false, ScanType.None);
+            Assert.True(bWaitFor(() => r.oStatus != null));
+            Assert.Equal(0, r.oStatus.nPendingFilesCount);
+
+            // No window messages here: the engine's drive handler gets the include folder's root.
+            typeof(BackupManager.BackupManager).GetMethod("oWatcher_eventDriveConected", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(r.oEngine, new object[] { new DalvoniaWatcher.FolderChangeEvent { OldPath = new DirectoryInfo(Path.GetPathRoot(r.sFiles)) } });
+            Assert.True(bWaitFor(() => r.oStatus.nPendingFilesCount == 2, 10));
         }
     }
 }

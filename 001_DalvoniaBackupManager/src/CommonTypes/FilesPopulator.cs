@@ -28,6 +28,12 @@ namespace Dalvonia.CommonTypes
 		{
 			m_oIncludeHandler = currentIncludeHandler;
 			m_oBackupList = backupList;
+			// The include folders are search folders from the start, scanned or not, so a drive
+			// that arrives after a start without a scan still finds them.
+			foreach (string sFolder in m_oIncludeHandler.lstIncludedFolders)
+			{
+				dicSearchDirectories[sFolder] = new SearchDir(sFolder, m_oBackupList);
+			}
 		}
 
 		public void Start(bool bNewThread)
@@ -53,10 +59,6 @@ namespace Dalvonia.CommonTypes
 				Scanner.ScanOptions oScanOption = new Scanner.ScanOptions();
 				oScanOption.CreateExcludedPathsList();
 				oScanOption.m_bAllowNonLocalDrives = Settings.GetInstance()._OnlineSettings.AllowNonLocalDrivesBackup;
-				lock (dicSearchDirectories)
-				{
-					dicSearchDirectories.Clear();
-				}
 				foreach (string sFolder in m_oIncludeHandler.lstIncludedFolders)
 				{
 					SearchDir oSearchDir = new SearchDir(sFolder, m_oBackupList);
