@@ -160,6 +160,11 @@ namespace Dalvonia
 						break;
 					case "quit":
 						oBackupManager.Stop(true, false);
+						// The woken worker dumps the backup list before it ends: exit only then.
+						while (oBackupManager.IsBackupThreadRunning())
+						{
+							Thread.Sleep(100);
+						}
 						Environment.Exit(0);
 						break;
 					case "":
