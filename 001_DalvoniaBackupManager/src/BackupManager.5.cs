@@ -116,9 +116,9 @@ namespace Dalvonia.BackupManager
         public void OnlineHandler_WebDeletedFilesCompleteEvent(List<string> lstWebDeletedFiles)
         {
             CoreStaticMembers.ologger.LogToFile("OnlineHandler_WebDeletedFilesCompleteEvent .... BEGIN REMOVE FILES ", GenieLog.LogActionStatus.LAS_SUCCESS, GenieLog.LogActionType.LAT_CODE_INFO);
-            // Order: GUI queue, then Queue.xml, then ab. The bool results are not checked, so a
-            // failed write does not stop the later steps. Both the upload and the DeDup handlers
-            // raise this event.
+            // Order: GUI queue, then Queue.xml, then WebDeletedfilesRecievedEvent. The bool
+            // results are not checked, so a failed write does not stop the later steps. Both the
+            // upload and the DeDup handlers raise this event.
             bAddtoQueGUIXML(lstWebDeletedFiles);
             AddToQueueXML(lstWebDeletedFiles);
             WebDeletedfilesRecievedEvent(lstWebDeletedFiles);

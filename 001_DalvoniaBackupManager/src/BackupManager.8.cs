@@ -59,7 +59,8 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// Returns true when the connection is rejected, after stopping and reporting through w.
+        /// Returns true when the connection is rejected, after stopping and reporting through
+        /// BackupManagerErrorOcurredEvent.
         /// The connection type is checked before the SSID. Resume only runs when allowed, when
         /// bCallResume is set, and when not paused.
         /// </summary>
