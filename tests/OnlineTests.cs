@@ -181,6 +181,14 @@ namespace Dalvonia.Tests
 
             new RemoveFile(new List<string> { sD }).vSendOnlineHandlerRequest(new MachineInfo());
             Assert.False(File.Exists(sStorage(sD)));
+
+            // x moved onto y: y's old content is not held any more, so z with it is not linked to x's.
+            string sX = sSource("x.txt", "x"), sY = sSource("y.txt", "y"), sZ = sSource("z.txt", "y");
+            vSeed(sX, sY);
+            new Rename(new List<RenamedPath> { new RenamedPath { sOldFilePath = sX, sNewFilePath = sY } }).vSendOnlineHandlerRequest(new MachineInfo());
+            sDescriptor(Settings.GetInstance().DeDupTempFolderPath, sZ, "Hy.txt", false);
+            new GlobalDeDup().vSendOnlineHandlerRequest(new MachineInfo());
+            Assert.False(File.Exists(sStorage(sZ)));
         }
 
         [Fact]

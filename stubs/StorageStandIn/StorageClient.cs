@@ -135,6 +135,11 @@ namespace StorageStandIn
 						string sDestination = sEntryName(sRenamedPath.Replace(":", string.Empty));
 						string sTarget = sStoragePath(sDestination);
 						Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
+						// What stood at the new name goes, with its index entry.
+						foreach (XmlNode xnOld in docIndex.SelectNodes("Index/File[@Destination=" + Settings.XPathLiteral(sDestination) + "]"))
+						{
+							xnOld.ParentNode.RemoveChild(xnOld);
+						}
 						File.Delete(sTarget);
 						File.Move(sStoragePath(xeFile.GetAttribute("Destination")), sTarget);
 						xeFile.SetAttribute("Path", sRenamedPath);
