@@ -124,7 +124,10 @@ namespace Dalvonia.Tests
         {
             sInit();
             string sDeDup = Settings.GetInstance().DeDupTempFolderPath;
-            vSeed(sSource("a.txt", "alpha"));
+            string sA = sSource("a.txt", "alpha");
+            vSeed(sA);
+            // The held file itself, touched between runs, is already in place.
+            sDescriptor(sDeDup, sA, "Ha.txt", false);
             string sCopy = sSource("copy/a.txt", "alpha");
             string sNew = sSource("new.txt", "new");
             string sHeldData = sDescriptor(sDeDup, sCopy, "Ha.txt", false);
@@ -142,7 +145,9 @@ namespace Dalvonia.Tests
             oDeDup.OnlineHandlerActionCompleteEvent += s => bCompleted = true;
             oDeDup.vSendOnlineHandlerRequest(new MachineInfo());
 
-            Assert.Equal(new[] { sCopy }, lstHeld);
+            lstHeld.Sort();
+            Assert.Equal(new[] { sA, sCopy }, lstHeld);
+            Assert.Equal("alpha", File.ReadAllText(sStorage(sA)));
             Assert.Equal("alpha", File.ReadAllText(sStorage(sCopy)));
             Assert.False(File.Exists(sHeldData + ".gsxml"));
             Assert.Equal(sNew, sDecode(sArrMissed[0]));

@@ -56,9 +56,16 @@ namespace StorageStandIn
 					string sHeldPath = sStoragePath(xeFile.GetAttribute("Destination"));
 					if (File.Exists(sHeldPath))
 					{
-						// The content is linked to the new destination on the storage side.
+						// The content is linked to the new destination on the storage side; when the
+						// held file is the destination, it is already there.
 						sID = xeFile.GetAttribute("ID");
-						vStore(docIndex, ofFile, sID, delegate (string sTarget) { File.Copy(sHeldPath, sTarget, true); });
+						vStore(docIndex, ofFile, sID, delegate (string sTarget)
+						{
+							if (sTarget != sHeldPath)
+							{
+								File.Copy(sHeldPath, sTarget, true);
+							}
+						});
 						bFound = true;
 						return;
 					}
