@@ -37,11 +37,14 @@ namespace Dalvonia.Tests
         private static int nScan(FilesPopulator oPopulator)
         {
             int nCount = -1;
+            bool bWorkerLetIn = true;
             ManualResetEvent mreDone = new ManualResetEvent(false);
-            oPopulator.PopulatorCompletedEvent += delegate (int n) { nCount = n; mreDone.Set(); };
+            // The end of scan runs before the worker is let in to the list.
+            oPopulator.PopulatorCompletedEvent += delegate (int n) { nCount = n; bWorkerLetIn = oPopulator.MrePopulaterStart.WaitOne(0); mreDone.Set(); };
             oPopulator.Start(true);
             Assert.True(mreDone.WaitOne(20000));
-            Assert.True(oPopulator.MrePopulaterStart.WaitOne(0));
+            Assert.False(bWorkerLetIn);
+            Assert.True(oPopulator.MrePopulaterStart.WaitOne(20000));
             return nCount;
         }
 

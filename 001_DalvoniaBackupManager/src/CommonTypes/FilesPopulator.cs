@@ -85,8 +85,10 @@ namespace Dalvonia.CommonTypes
 				CoreStaticMembers.ologger.LogException("FilesPopulator ... scan failed", ex);
 			}
 			CoreStaticMembers.ologger.LogToFile("FilesPopulator ... scan finished, files found: " + nPopulatedCount);
-			MrePopulaterStart.Set();
+			// The end of scan (renames and deletions taken out of the list) comes before the
+			// worker starts on the list.
 			PopulatorCompletedEvent(nPopulatedCount);
+			MrePopulaterStart.Set();
 		}
 
 		public delegate void PopulatorCompleted(int nPopulationCount);
