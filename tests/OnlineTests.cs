@@ -124,7 +124,10 @@ namespace Dalvonia.Tests
         {
             sInit();
             string sDeDup = Settings.GetInstance().DeDupTempFolderPath;
-            vSeed(sSource("a.txt", "alpha"));
+            string sA = sSource("a.txt", "alpha");
+            vSeed(sA);
+            // The held file itself, touched between runs, is already in place.
+            sDescriptor(sDeDup, sA, "Ha.txt", false);
             string sCopy = sSource("copy/a.txt", "alpha");
             string sNew = sSource("new.txt", "new");
             string sHeldData = sDescriptor(sDeDup, sCopy, "Ha.txt", false);
@@ -142,7 +145,9 @@ namespace Dalvonia.Tests
             oDeDup.OnlineHandlerActionCompleteEvent += s => bCompleted = true;
             oDeDup.vSendOnlineHandlerRequest(new MachineInfo());
 
-            Assert.Equal(new[] { sCopy }, lstHeld);
+            lstHeld.Sort();
+            Assert.Equal(new[] { sA, sCopy }, lstHeld);
+            Assert.Equal("alpha", File.ReadAllText(sStorage(sA)));
             Assert.Equal("alpha", File.ReadAllText(sStorage(sCopy)));
             Assert.False(File.Exists(sHeldData + ".gsxml"));
             Assert.Equal(sNew, sDecode(sArrMissed[0]));
@@ -181,6 +186,14 @@ namespace Dalvonia.Tests
 
             new RemoveFile(new List<string> { sD }).vSendOnlineHandlerRequest(new MachineInfo());
             Assert.False(File.Exists(sStorage(sD)));
+
+            // x moved onto y: y's old content is not held any more, so z with it is not linked to x's.
+            string sX = sSource("x.txt", "x"), sY = sSource("y.txt", "y"), sZ = sSource("z.txt", "y");
+            vSeed(sX, sY);
+            new Rename(new List<RenamedPath> { new RenamedPath { sOldFilePath = sX, sNewFilePath = sY } }).vSendOnlineHandlerRequest(new MachineInfo());
+            sDescriptor(Settings.GetInstance().DeDupTempFolderPath, sZ, "Hy.txt", false);
+            new GlobalDeDup().vSendOnlineHandlerRequest(new MachineInfo());
+            Assert.False(File.Exists(sStorage(sZ)));
         }
 
         [Fact]

@@ -56,9 +56,16 @@ namespace StorageStandIn
 					string sHeldPath = sStoragePath(xeFile.GetAttribute("Destination"));
 					if (File.Exists(sHeldPath))
 					{
-						// The content is linked to the new destination on the storage side.
+						// The content is linked to the new destination on the storage side; when the
+						// held file is the destination, it is already there.
 						sID = xeFile.GetAttribute("ID");
-						vStore(docIndex, ofFile, sID, delegate (string sTarget) { File.Copy(sHeldPath, sTarget, true); });
+						vStore(docIndex, ofFile, sID, delegate (string sTarget)
+						{
+							if (sTarget != sHeldPath)
+							{
+								File.Copy(sHeldPath, sTarget, true);
+							}
+						});
 						bFound = true;
 						return;
 					}
@@ -135,6 +142,11 @@ namespace StorageStandIn
 						string sDestination = sEntryName(sRenamedPath.Replace(":", string.Empty));
 						string sTarget = sStoragePath(sDestination);
 						Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
+						// What stood at the new name goes, with its index entry.
+						foreach (XmlNode xnOld in docIndex.SelectNodes("Index/File[@Destination=" + Settings.XPathLiteral(sDestination) + "]"))
+						{
+							xnOld.ParentNode.RemoveChild(xnOld);
+						}
 						File.Delete(sTarget);
 						File.Move(sStoragePath(xeFile.GetAttribute("Destination")), sTarget);
 						xeFile.SetAttribute("Path", sRenamedPath);
