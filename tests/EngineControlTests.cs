@@ -137,6 +137,22 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void EachFileOfAnUploadedBundleCountsOnceInTheRunProgress()
+        {
+            Run r = oStartEngine(new string[0], false);
+            File.WriteAllText(Path.Combine(r.sFiles, "c.txt"), "gamma");
+            Assert.True(bWaitFor(() => r.oStatus != null && r.oStatus.nPendingFilesCount == 3));
+            // Two of the three files of the run wait in the cache; the upload sends them as one bundle.
+            string sCache = Settings.GetInstance().BackupCacheFolderPath;
+            foreach (string sName in new[] { "a.txt", "b.txt" })
+                File.Copy(Path.Combine(r.sFiles, sName), OnlineTests.sDescriptor(sCache, Path.Combine(r.sFiles, sName), "H" + sName, false));
+            typeof(BackupManager.BackupManager).GetMethod("vStartOnlineManagerUploadThread", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(r.oEngine, null);
+
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 2));
+            Assert.Equal(200.0 / 3, (double)typeof(BackupManager.BackupManager).GetField("dTotalProgress", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r.oEngine), 6);
+        }
+
+        [Fact]
         public void NextRunStartsByItselfAndReportsCountsAndCleaning()
         {
             // 0.05 minutes: the next run is 3 s after a run finishes.

@@ -26,7 +26,7 @@ namespace Dalvonia.Tests
             return sFolder;
         }
 
-        static string sStorage(string sPath)
+        internal static string sStorage(string sPath)
         {
             Settings oSettings = Settings.GetInstance();
             return Path.Combine(oSettings.sDataFolder, "run", "Storage", sPath.Replace(":", "").TrimStart('/'));
@@ -44,7 +44,7 @@ namespace Dalvonia.Tests
         /// A descriptor for sSource in sFolder, named as the engine names it; returns the data file
         /// path (the descriptor less ".gsxml").
         /// </summary>
-        static string sDescriptor(string sFolder, string sSource, string sHash, bool bAbsoluteSource)
+        internal static string sDescriptor(string sFolder, string sSource, string sHash, bool bAbsoluteSource)
         {
             string sData = Path.Combine(sFolder, HashGenerator.sComputeHashForString(sSource) + Path.GetExtension(sSource));
             XmlDocument doc = new XmlDocument();

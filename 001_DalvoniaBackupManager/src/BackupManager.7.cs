@@ -50,7 +50,7 @@ namespace Dalvonia.BackupManager
                     else
                         CoreStaticMembers.ologger.LogError("Versioning Manager is NULL ###############FATAL####################");
 
-                    nUploadedCountPerBackupRun += filesName.Length;
+                    nUploadedCountPerBackupRun += 1;
                     if (oFilesPopulator.nPopulatedCount > 0)
                     {
                         dTotalProgress = (double)nUploadedCountPerBackupRun / (double)oFilesPopulator.nPopulatedCount;
