@@ -141,16 +141,18 @@ namespace Dalvonia.BackupManager
         }
 
         /// <summary>
-        /// The upload thread is aborted (its ThreadAbortException is caught in
-        /// vStartOnlineManagerUploadThread); the next upload or dedup builds fresh handlers.
+        /// The upload is ended through the OM (also when the OM is paused) and waited for, so the
+        /// OM has saved its state when Stop returns; the next upload or dedup builds fresh handlers.
         /// </summary>
         private void vAbortOnlineHandlers()
         {
             Thread oThread = oUploadThread;
+            OnlineHandlerBase oHandler = oUploadOnlineHandler;
             if (oThread != null && oThread.IsAlive)
             {
                 CoreStaticMembers.ologger.LogToFile("BackupManager ... aborting the upload handler", LogActionStatus.Normal, LogActionType.Passive);
-                oThread.Abort();
+                oHandler.vAbort();
+                oThread.Join();
             }
             oUploadThread = null;
             oUploadOnlineHandler = null;

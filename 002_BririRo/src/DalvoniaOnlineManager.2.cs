@@ -596,6 +596,20 @@ namespace BririRo
             }
         }
 
+        /// <summary>
+        /// Ends the action the way a storage error ends it (the client aborted,
+        /// bOnlineErrorOccured), and releases a paused action so that it ends as well.
+        /// </summary>
+        public void vAbortAction()
+        {
+            if (onlineObject != null)
+            {
+                onlineObject.Abort(1);
+            }
+            bOnlineErrorOccured = true;
+            ResumeSignal.Set();
+        }
+
         void oConnectionResumeTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             oConnectionResumeTimer.Enabled = false;

@@ -35,6 +35,8 @@ namespace DalvoniaSharedLib
 		protected Dictionary<string, string> DicActionAttributes = new Dictionary<string, string>();
 		protected List<Dictionary<string, string>> lstActionItems = new List<Dictionary<string, string>>();
 		private bool bSpeedAborted;
+		private DalvoniaOnlineManager oOnlineManager;
+		private volatile bool bAborted;
 
 		#endregion
 
@@ -44,6 +46,20 @@ namespace DalvoniaSharedLib
 		public void AbortSpeed()
 		{
 			bSpeedAborted = true;
+		}
+
+		/// <summary>
+		/// Ends the request through the OM (vAbortAction), also before the OM has started it or
+		/// while it is paused.
+		/// </summary>
+		public void vAbort()
+		{
+			bAborted = true;
+			DalvoniaOnlineManager oManager = oOnlineManager;
+			if (oManager != null)
+			{
+				oManager.vAbortAction();
+			}
 		}
 
 		/// <summary>
@@ -80,7 +96,7 @@ namespace DalvoniaSharedLib
 			CoreStaticMembers.ologger.LogToFile("Sending " + sActionName + " request to OM ::: " + sGUID, LogActionStatus.ActionStart, LogActionType.Message);
 			try
 			{
-				DalvoniaOnlineManager oOnlineManager = new DalvoniaOnlineManager(sActionXMLFilePath);
+				oOnlineManager = new DalvoniaOnlineManager(sActionXMLFilePath);
 				oOnlineManager.DeDuplicationFailedEvent += DeDuplicationFailedEvent;
 				oOnlineManager.OnlineHandleDeleteFilesCompleteEvent += OnlineHandleDeleteFilesCompleteEvent;
 				oOnlineManager.OnlineHandlerActionCompleteEvent += OnlineHandlerActionCompleteEvent;
@@ -90,6 +106,10 @@ namespace DalvoniaSharedLib
 				oOnlineManager.OnlineHandlerWebDeletedFilesCompleteEvent += OnlineHandlerWebDeletedFilesCompleteEvent;
 				oOnlineManager.UploadFilesCompleteEvent += UploadFilesCompleteEvent;
 				oOnlineManager.ReportSpeedEvent += new ReportSpeedDelegate(vOnlineManager_ReportSpeed);
+				if (bAborted)
+				{
+					oOnlineManager.vAbortAction();
+				}
 				oOnlineManager.vProcessActions();
 			}
 			finally
