@@ -137,6 +137,29 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void StopEndsAPausedUploadAndResumeBacksUpWhatTheNewRunClearsFromTheCache()
+        {
+            Run r = oStartEngine(new string[0], false);
+            // A file where the storage folder of the files goes: every upload fails and the OM
+            // pauses, while the compressed files wait in the backup cache.
+            string sBlock = OnlineTests.sStorage(r.sFiles);
+            Directory.CreateDirectory(Path.GetDirectoryName(sBlock));
+            File.WriteAllText(sBlock, "not a folder");
+            r.oEngine.eventRunBackupNow.Set();
+            string sCache = Settings.GetInstance().BackupCacheFolderPath;
+            Assert.True(bWaitFor(() => Directory.GetFiles(sCache, "*.gsxml").Length == 2 && r.lstErrors.Contains(DalvoniaErrorCodes.TestConnectionInternalError)));
+            Thread.Sleep(1000);
+            Thread oUpload = (Thread)typeof(BackupManager.BackupManager).GetField("oUploadThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(r.oEngine);
+
+            r.oEngine.Stop(true, false);
+            Assert.False(oUpload.IsAlive);
+
+            File.Delete(sBlock);
+            r.oEngine.Resume(true, false);
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 2 && r.oStatus.nPendingFilesCount == 0));
+        }
+
+        [Fact]
         public void EachFileOfAnUploadedBundleCountsOnceInTheRunProgress()
         {
             Run r = oStartEngine(new string[0], false);

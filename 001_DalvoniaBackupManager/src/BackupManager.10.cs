@@ -104,6 +104,19 @@ namespace Dalvonia.BackupManager
                 while (BackgroundBackup.IsBusy)
                     Thread.Sleep(100);
 
+                // The new run clears the backup cache as it starts: a file taken before the stop
+                // is taken again unless its descriptor waits in DeDupTemp for the dedup check.
+                PendingReason reason;
+                for (int i = 0; i < m_backupList.GetCount(); i++)
+                {
+                    BackupItem oItem = m_backupList.GetAt(i, out reason);
+                    if (oItem == null)
+                        continue;
+                    string sGSXML = Path.Combine(CoreStaticMembers.oSettings.DeDupTempFolderPath, HashGenerator.sComputeHashForString(oItem.fsiFile.FullName) + Path.GetExtension(oItem.fsiFile.FullName));
+                    if (!File.Exists(sGSXML + ".gsxml") && !File.Exists(sGSXML + "._GSxml"))
+                        oItem.enumFileStatus = BackupItemStatus.NotProcessed;
+                }
+
                 bBackupManagerAborted = false;
                 bBackupManagerAbortedStatus = false;
                 bBackupManagerSoftAbortedStatus = false;
@@ -119,7 +132,9 @@ namespace Dalvonia.BackupManager
 
         /// <summary>
         /// Starts the upload handler again when it is not running and the backup cache holds
-        /// descriptors (or bForce), and a dedup check when DeDupTemp holds descriptors.
+        /// descriptors (or bForce), and a dedup check when DeDupTemp holds descriptors. While
+        /// bShouldStartOMForUpload is set (no upload yet since the run started, or since a stop)
+        /// the run starts the upload on its first compressed file, after it has cleared the cache.
         /// </summary>
         private void vResumeOnlineHandlers(bool bForce)
         {
@@ -127,7 +142,7 @@ namespace Dalvonia.BackupManager
                 return;
 
             bool bUploadPending = new DirectoryInfo(CoreStaticMembers.oSettings.BackupCacheFolderPath).GetFiles("*.gsxml").Length > 0;
-            if ((bForce || bUploadPending) && (oUploadThread == null || !oUploadThread.IsAlive))
+            if ((bForce || bUploadPending) && !bShouldStartOMForUpload && (oUploadThread == null || !oUploadThread.IsAlive))
             {
                 CoreStaticMembers.ologger.LogToFile("BackupManager ... vResumeOnlineHandlers ... starting upload", LogActionStatus.Normal, LogActionType.Passive);
                 vStartOnlineManagerUploadThread();
