@@ -64,7 +64,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        private Run oStartEngine(string[] aSettings, bool bSchedule)
+        private Run oStartEngine(string[] aSettings, bool bSchedule, Action<string> aWriteFiles = null)
         {
             // The engine's worker must not count as an operation of xunit's context, which would
             // wait for it to end before the test ends.
@@ -75,6 +75,8 @@ namespace Dalvonia.Tests
             Directory.CreateDirectory(r.sFiles);
             File.WriteAllText(Path.Combine(r.sFiles, "a.txt"), "alpha");
             File.WriteAllText(Path.Combine(r.sFiles, "b.txt"), "beta");
+            if (aWriteFiles != null)
+                aWriteFiles(r.sFiles);
             File.WriteAllText(Path.Combine(r.sFolder, "Data.xml"), "<Data><Item path=\"files\" type=\"1\" exclude=\"0\" /></Data>");
             string sSettings = Path.Combine(r.sFolder, "Settings.xml");
             XmlDocument xdoc = new XmlDocument();
@@ -200,6 +202,15 @@ namespace Dalvonia.Tests
             // Resumed, the rename timer sends it online.
             r.oEngine.Resume(true, false);
             Assert.True(bWaitFor(() => { lock (dicRenames) return dicRenames.Count == 0; }, 20));
+        }
+
+        [Fact]
+        public void SmallFilesForcedToVssAreBackedUp()
+        {
+            // .pst is in the sample's ForcedVSSExts: hashed through the snapshot overload.
+            Run r = oStartEngine(new string[0], false, sFiles => File.WriteAllBytes(Path.Combine(sFiles, "mail.pst"), new byte[1024]));
+            r.oEngine.eventRunBackupNow.Set();
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 3));
         }
 
         [Fact]

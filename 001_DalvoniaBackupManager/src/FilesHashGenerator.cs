@@ -303,7 +303,7 @@ namespace Dalvonia.BackupManager
                 // The snapshot file is opened as a COM stream with deny-write sharing. With
                 // PreserveSig false, a failing HRESULT surfaces as an exception and is handled by
                 // the catches below.
-                SHCreateStreamOnFile(sVolumePath, STGM_SHARE_DENY_WRITE, ref i_stream);
+                SharedWin32.SHCreateStreamOnFile(sVolumePath, STGM_SHARE_DENY_WRITE, ref i_stream);
 
                 sbsSource = new Dalvonia.VSSManager.ComStreamWrapper(i_stream);
             }

@@ -1,7 +1,8 @@
 // Stand-in for the Windows shell call SHCreateStreamOnFile (shlwapi.dll), which this machine
 // lacks: it opens the file as a managed IStream over a FileStream, so the hybrid copy
-// (CopyHybridFileEx, read through ComStreamWrapper) runs here. A failure throws the IO exception
-// where the shell call would return a failing HRESULT.
+// (CopyHybridFileEx) and the hash plugin's read of files forced to VSS, both through
+// ComStreamWrapper, run here. A failure throws the IO exception where the shell call would
+// return a failing HRESULT.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
