@@ -113,11 +113,13 @@ namespace Dalvonia.Tests
             Assert.StartsWith(Settings.GetInstance()._DalvoniaPaths.JobFolder, sKept);
             Assert.True(File.Exists(sKept));
 
-            // After a change: a small delta that rebuilds the file from the original.
+            // After a change: a small delta, recorded with the file's size, that rebuilds the
+            // file from the original.
             vChange(sFile);
             Assert.Equal(96UL, nUploadedFlags(sFile) & 96);
             string sDelta = bRsync ? new RSyncManager().GetDeltaFilePath(sFile) : sKept + ".xd3";
             Assert.InRange(new FileInfo(sDelta).Length, 1, 10000);
+            Assert.Equal(data.Length, CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[BackupManager.HashGenerator.sComputeHashForString(sFile)].m_llSize);
             string sRebuilt = Path.Combine(sFolder, "rebuilt");
             if (bRsync)
                 vRun("rdiff", "patch", sOriginal, sDelta, sRebuilt);

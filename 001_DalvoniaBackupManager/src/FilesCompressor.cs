@@ -342,7 +342,7 @@ namespace Dalvonia.BackupManager
                 vAddElement(xeMainElement, "IsSystemFile", "False");
                 vAddElement(xeMainElement, "IsThumbnail", bIsThumbnail.ToString());
                 vAddElement(xeMainElement, "UploadSize", fiData.Length.ToString());
-                vAddElement(xeMainElement, "UncompressedSize", fsiSourceFile.Length.ToString());
+                vAddElement(xeMainElement, "UncompressedSize", fiOriginal.Length.ToString());
                 vAddElement(xeMainElement, "CompressedSize", fiData.Length.ToString());
                 vAddElement(xeMainElement, "FileCost", nFileCost.ToString());
                 // As in the hash plugin, an encrypted file's hash carries the hashed password.
