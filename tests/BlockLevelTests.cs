@@ -98,11 +98,9 @@ namespace Dalvonia.Tests
             string sFolder;
             BackupManager.BackupManager oEngine = oNewEngine(sType, out sFolder);
             string sFile = Path.Combine(sFolder, "files", "disk.vhd");
-            string sOriginal = Path.Combine(sFolder, "original");
             byte[] data = new byte[6 * 1024 * 1024];
             new Random(7).NextBytes(data);
             File.WriteAllBytes(sFile, data);
-            File.WriteAllBytes(sOriginal, data);
             oEngine.Start(ScanType.Reset);
 
             // First run: the whole file goes as the base (BlockLevel, not DeltaFile), and the
@@ -113,18 +111,22 @@ namespace Dalvonia.Tests
             Assert.StartsWith(Settings.GetInstance()._DalvoniaPaths.JobFolder, sKept);
             Assert.True(File.Exists(sKept));
 
-            // After a change: a small delta, recorded with the file's size, that rebuilds the
-            // file from the original.
+            // After a change: a small delta, recorded with the file's size, that the storage
+            // keeps beside the base and that rebuilds the file from it.
             vChange(sFile);
             Assert.Equal(96UL, nUploadedFlags(sFile) & 96);
             string sDelta = bRsync ? new RSyncManager().GetDeltaFilePath(sFile) : sKept + ".xd3";
             Assert.InRange(new FileInfo(sDelta).Length, 1, 10000);
             Assert.Equal(data.Length, CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[BackupManager.HashGenerator.sComputeHashForString(sFile)].m_llSize);
+            string sStored = Path.Combine(sFolder, "run", "Storage", sFile.TrimStart('/'));
+            string sBase = Path.Combine(sFolder, "base"), sStoredDelta = Path.Combine(sFolder, "delta");
+            File.WriteAllBytes(sBase, CompressorTests.byteArrUnzip(sStored, null));
+            File.WriteAllBytes(sStoredDelta, CompressorTests.byteArrUnzip(sStored + ".zxd", null));
             string sRebuilt = Path.Combine(sFolder, "rebuilt");
             if (bRsync)
-                vRun("rdiff", "patch", sOriginal, sDelta, sRebuilt);
+                vRun("rdiff", "patch", sBase, sStoredDelta, sRebuilt);
             else
-                vRun("xdelta3", "-d", "-s", sKept, sDelta, sRebuilt);
+                vRun("xdelta3", "-d", "-s", sBase, sStoredDelta, sRebuilt);
             Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sRebuilt));
         }
 

@@ -68,7 +68,7 @@ namespace Dalvonia.Tests
                 new string[] { sB64(sDeDupName) }, new string[] { sFileID }, false });
         }
 
-        private static byte[] byteArrUnzip(string sZipPath, string sPassword)
+        internal static byte[] byteArrUnzip(string sZipPath, string sPassword)
         {
             using (ZipFile oZip = ZipFile.Read(sZipPath))
             using (MemoryStream ms = new MemoryStream())

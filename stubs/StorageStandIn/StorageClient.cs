@@ -235,6 +235,13 @@ namespace StorageStandIn
 		private void vStore(XmlDocument docIndex, OnlineFile ofFile, string sID, Action<string> aWrite)
 		{
 			string sDestination = sEntryName(ofFile.FileDestination);
+			// An rsync delta comes under its base's destination: it is kept beside the base, as
+			// an xdelta ".zxd" is, so the base that rebuilds the file stays.
+			uint nRSyncDelta = (uint)(FileFlags.FlagsNumbers.DeltaFile | FileFlags.FlagsNumbers.RSyncDelta);
+			if ((ofFile.FileFlags & nRSyncDelta) == nRSyncDelta)
+			{
+				sDestination += ".zxd";
+			}
 			string sTarget = sStoragePath(sDestination);
 			Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
 			aWrite(sTarget);
