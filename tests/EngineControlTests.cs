@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -211,6 +212,26 @@ namespace Dalvonia.Tests
             Run r = oStartEngine(new string[0], false, sFiles => File.WriteAllBytes(Path.Combine(sFiles, "mail.pst"), new byte[1024]));
             r.oEngine.eventRunBackupNow.Set();
             Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 3));
+        }
+
+        [Fact]
+        public void SmallFilesAllReachTheStorageWhileABlockLevelBaseIsPacked()
+        {
+            byte[] data = new byte[6 * 1024 * 1024];
+            Run r = oStartEngine(new string[0], false, sFiles =>
+            {
+                File.WriteAllBytes(Path.Combine(sFiles, "disk.vhd"), data);
+                // Small, but long enough to pack that one spans the start of the base's packing.
+                for (int i = 0; i < 10; i++)
+                    File.WriteAllBytes(Path.Combine(sFiles, "s" + i + ".txt"), Enumerable.Repeat((byte)i, 256 * 1024).ToArray());
+            });
+            // One run and no retry: every file is recorded as uploaded, and the base is held
+            // under its own content hash.
+            r.oEngine.eventRunBackupNow.Set();
+            Dictionary<ulong, VersioningInfo> dicRecords = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords;
+            Assert.True(bWaitFor(() => { lock (dicRecords) return Directory.GetFiles(r.sFiles).All(s => dicRecords.ContainsKey(HashGenerator.sComputeHashForString(s))); }));
+            string sHash = BitConverter.ToString(MD5.Create().ComputeHash(data)).Replace("-", "");
+            Assert.Contains("Hash=\"" + sHash + "\"", File.ReadAllText(Path.Combine(r.sFolder, "run", "Storage", ".index.xml")));
         }
 
         [Fact]

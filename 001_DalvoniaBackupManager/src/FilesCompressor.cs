@@ -44,6 +44,10 @@ namespace Dalvonia.BackupManager
         private bool bOperationPaused;
         private bool bAbrotFileCalled;
 
+        // The engine calls from its worker and its duplicate-check threads; the fields above hold
+        // one file, so one call runs at a time.
+        private readonly object oProcessLock = new object();
+
         #endregion
 
         #region IBackupPlugin properties
@@ -85,12 +89,18 @@ namespace Dalvonia.BackupManager
 
         public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
-            return sProcess(fsiFile.FullName, (FileInfo)fsiFile, string.Empty, null, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            lock (oProcessLock)
+            {
+                return sProcess(fsiFile.FullName, (FileInfo)fsiFile, string.Empty, null, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            }
         }
 
         public string vProcessFile(string sOriginalFilePath, string sVolumePath, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
-            return sProcess(sOriginalFilePath, new FileInfo(sOriginalFilePath), sVolumePath, null, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            lock (oProcessLock)
+            {
+                return sProcess(sOriginalFilePath, new FileInfo(sOriginalFilePath), sVolumePath, null, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            }
         }
 
         /// <summary>
@@ -107,7 +117,10 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public string vProcessFile(CompressorFileInfo file, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
-            return sProcess(file.sOriginalFilePath, file.SourceFileInfo, file.sVolumeSource, file, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            lock (oProcessLock)
+            {
+                return sProcess(file.sOriginalFilePath, file.SourceFileInfo, file.sVolumeSource, file, sDestination, bGenerateMetaData, out bAborted, CSVal, bCopyOnly, sFileIDFromServer);
+            }
         }
 
         /// <summary>
