@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
@@ -64,7 +65,7 @@ namespace Dalvonia.Tests
             }
         }
 
-        private Run oStartEngine(string[] aSettings, bool bSchedule, ScanType scanType = ScanType.Reset)
+        private Run oStartEngine(string[] aSettings, bool bSchedule, Action<string> aWriteFiles = null, ScanType scanType = ScanType.Reset)
         {
             // The engine's worker must not count as an operation of xunit's context, which would
             // wait for it to end before the test ends.
@@ -75,6 +76,8 @@ namespace Dalvonia.Tests
             Directory.CreateDirectory(r.sFiles);
             File.WriteAllText(Path.Combine(r.sFiles, "a.txt"), "alpha");
             File.WriteAllText(Path.Combine(r.sFiles, "b.txt"), "beta");
+            if (aWriteFiles != null)
+                aWriteFiles(r.sFiles);
             File.WriteAllText(Path.Combine(r.sFolder, "Data.xml"), "<Data><Item path=\"files\" type=\"1\" exclude=\"0\" /></Data>");
             string sSettings = Path.Combine(r.sFolder, "Settings.xml");
             XmlDocument xdoc = new XmlDocument();
@@ -242,6 +245,35 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void SmallFilesForcedToVssAreBackedUp()
+        {
+            // .pst is in the sample's ForcedVSSExts: hashed through the snapshot overload.
+            Run r = oStartEngine(new string[0], false, sFiles => File.WriteAllBytes(Path.Combine(sFiles, "mail.pst"), new byte[1024]));
+            r.oEngine.eventRunBackupNow.Set();
+            Assert.True(bWaitFor(() => r.oEngine.GetBackupCountSoFar(false) == 3));
+        }
+
+        [Fact]
+        public void SmallFilesAllReachTheStorageWhileABlockLevelBaseIsPacked()
+        {
+            byte[] data = new byte[6 * 1024 * 1024];
+            Run r = oStartEngine(new string[0], false, sFiles =>
+            {
+                File.WriteAllBytes(Path.Combine(sFiles, "disk.vhd"), data);
+                // Small, but long enough to pack that one spans the start of the base's packing.
+                for (int i = 0; i < 10; i++)
+                    File.WriteAllBytes(Path.Combine(sFiles, "s" + i + ".txt"), Enumerable.Repeat((byte)i, 256 * 1024).ToArray());
+            });
+            // One run and no retry: every file is recorded as uploaded, and the base is held
+            // under its own content hash.
+            r.oEngine.eventRunBackupNow.Set();
+            Dictionary<ulong, VersioningInfo> dicRecords = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords;
+            Assert.True(bWaitFor(() => { lock (dicRecords) return Directory.GetFiles(r.sFiles).All(s => dicRecords.ContainsKey(HashGenerator.sComputeHashForString(s))); }));
+            string sHash = BitConverter.ToString(MD5.Create().ComputeHash(data)).Replace("-", "");
+            Assert.Contains("Hash=\"" + sHash + "\"", File.ReadAllText(Path.Combine(r.sFolder, "run", "Storage", ".index.xml")));
+        }
+
+        [Fact]
         public void DisallowedConnectionTypeOrSsidStopsTheRunWithAnErrorEvent()
         {
             Run r = oStartEngine(new string[0], false);
@@ -328,7 +360,7 @@ namespace Dalvonia.Tests
         public void ADriveArrivingAfterANoneStartRescansTheIncludeFoldersOnIt()
         {
             // A recent full scan: the none start scans nothing.
-            Run r = oStartEngine(new[] { "Configurations/LastSuccessScan", Settings.sDateToString(DateTime.UtcNow) }, false, ScanType.None);
+            Run r = oStartEngine(new[] { "Configurations/LastSuccessScan", Settings.sDateToString(DateTime.UtcNow) }, false, null, ScanType.None);
             Assert.True(bWaitFor(() => r.oStatus != null));
             Assert.Equal(0, r.oStatus.nPendingFilesCount);
 
