@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Dalvonia.CommonTypes;
 using Dalvonia.DeltaManagers;
+using Dalvonia.Versioning;
 using Dalvonia.xDeltaManager;
 using DalvoniaSharedLib;
 using Xunit;
@@ -128,6 +130,11 @@ namespace Dalvonia.Tests
             else
                 vRun("xdelta3", "-d", "-s", sBase, sStoredDelta, sRebuilt);
             Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sRebuilt));
+
+            // Renamed, the file keeps its base and its delta in the storage.
+            new Rename(new List<RenamedPath> { new RenamedPath { sOldFilePath = sFile, sNewFilePath = sFile + "2" } }).vSendOnlineHandlerRequest(new MachineInfo());
+            Assert.Equal(File.ReadAllBytes(sBase), CompressorTests.byteArrUnzip(sStored + "2", null));
+            Assert.Equal(File.ReadAllBytes(sStoredDelta), CompressorTests.byteArrUnzip(sStored + "2.zxd", null));
         }
 
         [Fact]

@@ -139,7 +139,11 @@ namespace StorageStandIn
 					if (sPath == sOldPath || sPath.StartsWith(sOldPath + "/") || sPath.StartsWith(sOldPath + "\\"))
 					{
 						string sRenamedPath = sNewPath + sPath.Substring(sOldPath.Length);
-						string sDestination = sEntryName(sRenamedPath.Replace(":", string.Empty));
+						// A delta or thumbnail stored beside the file keeps its suffix (".zxd").
+						string sOldName = sEntryName(sPath.Replace(":", string.Empty));
+						string sOldDestination = xeFile.GetAttribute("Destination");
+						string sDestination = sEntryName(sRenamedPath.Replace(":", string.Empty))
+							+ (sOldDestination.StartsWith(sOldName) ? sOldDestination.Substring(sOldName.Length) : string.Empty);
 						string sTarget = sStoragePath(sDestination);
 						Directory.CreateDirectory(Path.GetDirectoryName(sTarget));
 						// What stood at the new name goes, with its index entry.
@@ -148,7 +152,7 @@ namespace StorageStandIn
 							xnOld.ParentNode.RemoveChild(xnOld);
 						}
 						File.Delete(sTarget);
-						File.Move(sStoragePath(xeFile.GetAttribute("Destination")), sTarget);
+						File.Move(sStoragePath(sOldDestination), sTarget);
 						xeFile.SetAttribute("Path", sRenamedPath);
 						xeFile.SetAttribute("Destination", sDestination);
 					}
