@@ -105,6 +105,12 @@ namespace Dalvonia.Tests
             Assert.Equal(sFile, oRecord.Path);
             Assert.Equal(nFlags, oRecord.Flags);
             Assert.Equal(6ul, oRecord.FileSize);
+
+            // A block-level delta's copy (".zxd.zip") keeps a record beside the base's; each copy made again replaces only its own.
+            int nDeltaFlags = nFlags | (int)FileFlags.FlagsNumbers.DeltaFile;
+            Assert.EndsWith("a.txt.zxd.zip", oEngine.ApplyHybridBackup(oUploaded(sFile, nDeltaFlags, ""), sFile, false));
+            oEngine.ApplyHybridBackup(oUploaded(sFile, nFlags, ""), sFile, false);
+            Assert.Equal(new int[] { nDeltaFlags, nFlags }, lstRecords().ConvertAll(r => r.Flags));
         }
 
         [Fact]

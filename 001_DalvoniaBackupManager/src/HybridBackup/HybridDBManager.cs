@@ -133,14 +133,16 @@ namespace Dalvonia.HybridBackup
 		#region Records
 
 		/// <summary>
-		/// A path has one record: a copy made again replaces the record of its path.
+		/// A repository copy has one record: a copy made again replaces the record of the same copy,
+		/// the path with the same GetHybridPath suffixes (".zxd" for bit 64 without bit 1024, ".zip"
+		/// for bit 2), so a block-level base and its delta keep a record each.
 		/// </summary>
 		public void InsertFile(ulong hash, string path, ulong fileSize, int flags)
 		{
 			lock (m_oLock)
 			{
 				vOpen();
-				using (SqliteCommand cmd = new SqliteCommand("DELETE FROM Files WHERE PathHash = @hash; INSERT INTO Files (PathHash, Path, FileSize, Flags, TimeAdded) VALUES (@hash, @path, @size, @flags, @time)", m_oConnection, m_oTransaction))
+				using (SqliteCommand cmd = new SqliteCommand("DELETE FROM Files WHERE PathHash = @hash AND ((Flags & 1088) = 64) = ((@flags & 1088) = 64) AND (Flags & 2) = (@flags & 2); INSERT INTO Files (PathHash, Path, FileSize, Flags, TimeAdded) VALUES (@hash, @path, @size, @flags, @time)", m_oConnection, m_oTransaction))
 				{
 					// SQLite integers are signed 64-bit: the unsigned values keep their bits.
 					cmd.Parameters.AddWithValue("@hash", unchecked((long)hash));
