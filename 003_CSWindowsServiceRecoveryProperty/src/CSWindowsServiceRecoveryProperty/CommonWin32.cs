@@ -4,12 +4,12 @@ using System.Runtime.InteropServices;
 namespace CSWindowsServiceRecoveryProperty
 {
 	/// <summary>
-	/// Win32 declarations of the service helpers (advapi32, kernel32, userenv). Windows only.
+	/// Win32 declarations of the service helpers (advapi32, userenv). Windows only.
 	/// </summary>
 	public static class CommonWin32
 	{
-		[DllImport("kernel32.dll", SetLastError = true)]
-		public static extern bool CloseHandle(IntPtr handle);
+		[DllImport("advapi32.dll")]
+		public static extern int RegCloseKey(IntPtr hKey);
 
 		[DllImport("advapi32.dll")]
 		public static extern int RegOpenCurrentUser(int samDesired, ref IntPtr phkResult);

@@ -80,6 +80,7 @@ namespace SessionInfo.Classes
                             catch (Exception)
                             {
                             }
+                            tempKey.Close();
                         }
                     }
                 }
@@ -88,8 +89,8 @@ namespace SessionInfo.Classes
                 {
                 }
 
-                CommonWin32.CloseHandle((IntPtr)hresult);
-                CommonWin32.CloseHandle(regOpenKey);
+                CommonWin32.RegCloseKey((IntPtr)hresult);
+                CommonWin32.RegCloseKey(regOpenKey);
 
 
                 return true;
