@@ -157,9 +157,9 @@ namespace BririRo
                             ofFileDetails.SQLQuery = ofFileDetails.SQLQuery + xnFileSql.InnerText.Trim() + sUploadQueriesSeperator;
                         }
                     }
-                    // The key is FileSource. The check runs outside the lock, so
-                    // another thread could add the same key between the check and the Add, which
-                    // would then throw.
+                    // The key is FileSource. The check and the Add run under one lock, so no
+                    // other thread can add the same key between them.
+                    lock (lstActionFiles)
                     if (!lstActionFiles.ContainsKey(ofFileDetails.FileSource))
                     {
                         lock (lstActionFiles)
@@ -356,6 +356,7 @@ namespace BririRo
                                 XmlNode xnVSSPath = docGSXml.SelectSingleNode("OnlineApi/GSXml/VssPath");
                                 ofFileDetails.VSSPath = xnVSSPath == null ? string.Empty : xnVSSPath.InnerText.Trim();
 
+                                lock (lstActionFiles)
                                 if (!lstActionFiles.ContainsKey(ofFileDetails.FileSource))
                                 {
                                     lock (lstActionFiles)
@@ -401,10 +402,8 @@ namespace BririRo
                                 continue;
                             }
 
-                            // Stops loading once the upload list holds exactly 2000 entries. The
-                            // test is for equality, so a list that is already past 2000 does not
-                            // stop the loop.
-                            if (lstFilesToBeUploaded != null && lstFilesToBeUploaded.Count == 2000)
+                            // Stops loading once the upload list holds 2000 entries or more.
+                            if (lstFilesToBeUploaded != null && lstFilesToBeUploaded.Count >= 2000)
                             {
                                 break;
                             }
