@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
@@ -112,6 +113,13 @@ namespace Dalvonia.Tests
             XmlDocument xdoc = new XmlDocument();
             xdoc.Load(sCached + ".gsxml");
             Assert.Equal(sSource, xdoc.SelectSingleNode("OnlineApi/GSXml/CallbackPath").InnerText);
+            Assert.Empty(Directory.GetFiles(CoreStaticMembers.oSettings.DeDupTempFolderPath));
+
+            // Each answered file frees its duplicate-check slot, one that is gone before its packing too.
+            Semaphore oSlots = (Semaphore)typeof(BackupManager.BackupManager).GetField("oDeDupTempLimitSemaphore", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oEngine);
+            Assert.True(oSlots.WaitOne(0));
+            vStorageLacks(oEngine, Path.Combine(sFolder, "files", "gone.vhd"), "78");
+            Assert.True(oSlots.WaitOne(0));
             Assert.Empty(Directory.GetFiles(CoreStaticMembers.oSettings.DeDupTempFolderPath));
         }
 

@@ -357,6 +357,24 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void AFileOverItsVersionLimitAgainStaysSkippedOnceAndTheRestOfTheBatchIsHandled()
+        {
+            Program.vInitStaticMembers(SettingsTests.sNewDataFolder());
+            BackupManager.BackupManager oEngine = Program.oCreateBackupManager();
+            string sA = Path.Combine(Settings.GetInstance().sDataFolder, "a.txt"), sB = Path.Combine(Settings.GetInstance().sDataFolder, "b.txt");
+            File.WriteAllText(sA, "a");
+            File.WriteAllText(sB, "b");
+            Func<string, UploadedFileInfo> oUploaded = sPath => new UploadedFileInfo { sFileName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(sPath)) };
+            MethodInfo miUploadComplete = typeof(BackupManager.BackupManager).GetMethod("oUploadOnlineHandler_UploadFilesCompleteEvent", BindingFlags.Instance | BindingFlags.NonPublic);
+
+            miUploadComplete.Invoke(oEngine, new object[] { new[] { oUploaded(sA) }, new[] { DalvoniaErrorCodes.VERSIONING_LIMIT_REACHED } });
+            miUploadComplete.Invoke(oEngine, new object[] { new[] { oUploaded(sA), oUploaded(sB) }, new[] { DalvoniaErrorCodes.VERSIONING_LIMIT_REACHED, DalvoniaErrorCodes.Failure } });
+
+            System.Collections.IDictionary dicSkipped = (System.Collections.IDictionary)typeof(BackupManager.BackupManager).GetField("DicSkippedFiles", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(oEngine);
+            Assert.Equal(new[] { sA.ToLower(), sB.ToLower() }, dicSkipped.Keys.Cast<string>());
+        }
+
+        [Fact]
         public void ADriveArrivingAfterANoneStartRescansTheIncludeFoldersOnIt()
         {
             // A recent full scan: the none start scans nothing.

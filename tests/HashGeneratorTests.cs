@@ -1,6 +1,9 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Xml;
 using Dalvonia.BackupManager;
+using DalvoniaSharedLib;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -20,6 +23,25 @@ namespace Dalvonia.Tests
 
             Assert.Equal(HashGenerator.sComputeHashForString(@"C:\a\b.txt"), HashGenerator.sComputeHashForString(@"C:\a\b.txt"));
             Assert.NotEqual(HashGenerator.sComputeHashForString(@"C:\a\b.txt"), HashGenerator.sComputeHashForString(@"C:\a\c.txt"));
+        }
+
+        [Fact]
+        public void ThePluginGivesTheSameHashReadDirectlyOrThroughTheSnapshotPath()
+        {
+            string sFolder = SettingsTests.sNewDataFolder();
+            Program.vInitStaticMembers(sFolder);
+            XmlDocument xdoc = new XmlDocument();
+            xdoc.Load(Path.Combine(sFolder, "HashGeneratorSettings.xml"));
+            FilesHashGenerator oPlugin = new FilesHashGenerator();
+            Assert.True(oPlugin.bSetSettings(xdoc));
+            oPlugin.ReportedProgressEvent += delegate (string s, double d, double w) { };
+            oPlugin.FileProcessingCompletedEvent += delegate (string s, DalvoniaErrorCodes c, bool b) { };
+            string sFile = Path.Combine(sFolder, "mail.pst");
+            File.WriteAllText(sFile, "hello world");
+            bool bAborted;
+
+            Assert.Equal("5eb63bbbe01eeed093cb22bb8f5acdc3", oPlugin.vProcessFile(new FileInfo(sFile), "", false, out bAborted));
+            Assert.Equal("5eb63bbbe01eeed093cb22bb8f5acdc3", oPlugin.vProcessFile(sFile, sFile, "", false, out bAborted));
         }
     }
 }

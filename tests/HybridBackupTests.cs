@@ -111,6 +111,15 @@ namespace Dalvonia.Tests
             Assert.EndsWith("a.txt.zxd.zip", oEngine.ApplyHybridBackup(oUploaded(sFile, nDeltaFlags, ""), sFile, false));
             oEngine.ApplyHybridBackup(oUploaded(sFile, nFlags, ""), sFile, false);
             Assert.Equal(new int[] { nDeltaFlags, nFlags }, lstRecords().ConvertAll(r => r.Flags));
+
+            // A source that grows during its copy leaves neither a copy nor a record.
+            string sGrows = sNewFile("grows.txt", "grows", dtiModified);
+            bool bGrown = false;
+            // Another program appends: the copy holds the source shared for reading only.
+            oEngine.BackupManagerProgressEvent += delegate { if (!bGrown) { bGrown = true; Process.Start("sh", "-c \"printf more >> '" + sGrows + "'\"").WaitForExit(); } };
+            Assert.False(File.Exists(oEngine.ApplyHybridBackup(oUploaded(sGrows, 0, ""), sGrows, false)));
+            Assert.True(bGrown);
+            Assert.Equal(2, lstRecords().Count);
         }
 
         [Fact]
@@ -240,6 +249,13 @@ namespace Dalvonia.Tests
                 string sFile = sNewFile("f" + i + ".txt", sContent, DateTime.UtcNow);
                 CoreStaticMembers.oVersioningManager.AddItem(sFile, File.GetLastWriteTimeUtc(sFile), sContent.Length, 0);
             }
+            // Empty files, the oldest and so copied last, have no chunk whose copy could see the abort.
+            List<string> lstEmpty = new List<string>();
+            for (int i = 0; i < 5; i++)
+            {
+                lstEmpty.Add(sNewFile("e" + i + ".txt", "", DateTime.UtcNow.AddDays(-1)));
+                CoreStaticMembers.oVersioningManager.AddItem(lstEmpty[i], File.GetLastWriteTimeUtc(lstEmpty[i]), 0, 0);
+            }
             Thread oThread = new Thread(oEngine.StartHybridReIndex);
             oThread.Start();
             Assert.True(SpinWait.SpinUntil(() => oEngine.AbortHybridReIndexEvent != null, 10000));
@@ -248,6 +264,7 @@ namespace Dalvonia.Tests
 
             string sRepository = Settings.GetInstance()._Configurations.HybridBackupFolder;
             Assert.True(!Directory.Exists(sRepository) || Directory.GetFiles(sRepository, "*", SearchOption.AllDirectories).Length < 20);
+            Assert.DoesNotContain(lstEmpty, sFile => File.Exists(oEngine.GetHybridPath(sFile, 0)));
             Assert.Null(oEngine.AbortHybridReIndexEvent);
         }
     }

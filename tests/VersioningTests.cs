@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.Versioning;
 using DalvoniaSharedLib;
+using DalvoniaWatcher;
 using Xunit;
 
 namespace Dalvonia.Tests
@@ -235,6 +237,21 @@ namespace Dalvonia.Tests
             Assert.Equal(sMoved, dicRecords[HashGenerator.sComputeHashForString(sMoved)].m_sItemFullPath);
             Assert.True(dicRecords.ContainsKey(HashGenerator.sComputeHashForString(sSibling)));
             Assert.Equal(2, dicRecords.Count);
+        }
+
+        [Fact]
+        public void AFolderDeletedUnderTheWatcherDropsTheRecordsOfItsChildrenOnly()
+        {
+            string sChild = sWrite(Path.Combine("A", "x.txt"), "x");
+            string sSibling = sWrite(Path.Combine("A2", "y.txt"), "y");
+            vRecord(sChild);
+            vRecord(sSibling);
+            Directory.Delete(Path.Combine(sFiles, "A"), true);
+
+            typeof(BackupManager.BackupManager).GetMethod("oWatcher_eventFileDeleted", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Program.oCreateBackupManager(), new object[] { new DeleteChangeEvent { Path = new DirectoryInfo(Path.Combine(sFiles, "A")) } });
+
+            Assert.Equal(sSibling, Assert.Single(CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.Values).m_sItemFullPath);
         }
 
         [Fact]

@@ -495,12 +495,13 @@ namespace Dalvonia.BackupManager
 
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
+                        string sDeletedFolder = oFileDeleteEventParam.Path.FullName.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                         foreach (var record in CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
                         {
-                            // This is a case-insensitive prefix match over the deleted path's
-                            // length, so it picks up any record whose path starts with the deleted
-                            // path.
-                            if (string.Compare(oFileDeleteEventParam.Path.FullName.ToLower(), 0, record.Value.m_sItemFullPath.ToLower(), 0, oFileDeleteEventParam.Path.FullName.Length, true) == 0)
+                            // This is a case-insensitive prefix match over the deleted folder's
+                            // path with its separator, so it picks up every record under that
+                            // folder and none of a sibling whose name starts the same.
+                            if (string.Compare(sDeletedFolder.ToLower(), 0, record.Value.m_sItemFullPath.ToLower(), 0, sDeletedFolder.Length, true) == 0)
                             {
                                 memberTuples.Add(record.Value.m_sItemFullPath);
                                 CoreStaticMembers.ologger.LogToFile("Add file to Deleted items  : " + record.Value.m_sItemFullPath + "  because it child of the watcher folder Path :::  " + oFileDeleteEventParam.Path.FullName, LogActionStatus.Sluggish, LogActionType.Passive);

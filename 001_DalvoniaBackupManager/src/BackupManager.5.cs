@@ -291,6 +291,7 @@ namespace Dalvonia.BackupManager
                 // exhaust the call stack. Only subdirectories are cleared, not sDirectory itself.
                 Stack<string> dirs = new Stack<string>(20);
                 dirs.Push(sDirectory);
+                HashSet<string> setVisited = new HashSet<string>();
 
                 while (dirs.Count > 0)
                 {
@@ -340,6 +341,9 @@ namespace Dalvonia.BackupManager
                                     CoreStaticMembers.ologger.LogToFile("Exception: " + ex.Message, GenieLog.LogActionStatus.LAS_SUCCESS, GenieLog.LogActionType.LAT_CODE_ERROR);
                                 }
                             }
+                            // A folder already reached (a junction back to an ancestor) is not walked again.
+                            if (!setVisited.Add(dirInfo.FullName))
+                                continue;
                             if (CoreStaticMembers.oIconOverlayhandler != null)
                             {
                                 CoreStaticMembers.oIconOverlayhandler.bDeleteStatus(dirInfo.FullName);
@@ -504,7 +508,9 @@ namespace Dalvonia.BackupManager
                     // The GlobalDeDup handler and its timer are built only while
                     // bShouldStartOMForCheckDeDup is true. Later calls reuse the same handler and
                     // only send another request. After a failure the flag is set back, so the next
-                    // call builds a fresh handler.
+                    // call builds a fresh handler. The flag is tested and cleared under the request
+                    // lock, so two calls never both build one.
+                    lock (ODeDupLockObject)
                     if (bShouldStartOMForCheckDeDup)
                     {
                         CoreStaticMembers.ologger.LogToFile("Create CheckDeDup OnlinHandler Object ", GenieLog.LogActionStatus.LAS_SUCCESS, GenieLog.LogActionType.LAT_CODE_INFO);
@@ -518,7 +524,9 @@ namespace Dalvonia.BackupManager
                         oCheckDeDupOnlineHandler.UploadFilesCompleteEvent += new OnlineHandlerBase.UploadFilesCompleteDelegate(oCheckDeDupOnlineHandler_UploadFilesCompleteEvent);
                         oCheckDeDupOnlineHandler.OnlineHandlerWebDeletedFilesCompleteEvent += OnlineHandler_WebDeletedFilesCompleteEvent;
                         oCheckDeDupOnlineHandler.OnlineHandlerUserFlagsUpdatedEvent += new OnlineHandlerBase.OnlineHandlerUserFlagsUpdated(oCheckDeDupOnlineHandler_UserFlagsUpdateEvent);
-                        // Start a timer for heart beat
+                        // Start a timer for heart beat; the one of a failed handler before it stops.
+                        if (oGlobalDeDupTimer != null)
+                            oGlobalDeDupTimer.Dispose();
                         oGlobalDeDupTimer = new System.Timers.Timer();
                         // Heartbeat every 15000 ms (15 s). System.Timers.Timer raises Elapsed on a
                         // thread-pool thread, not on this one.
@@ -613,8 +621,10 @@ namespace Dalvonia.BackupManager
                             ApplyHybridBackup(filesName[i], sFile, false, false, true, "");
                         }
                     }
-                    catch (Exception)
-                    { }
+                    catch (Exception ex)
+                    {
+                        CoreStaticMembers.ologger.LogException("Hybrid backup failed for the file : " + sFile, ex);
+                    }
                 }
             }
 

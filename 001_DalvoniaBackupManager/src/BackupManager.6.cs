@@ -664,7 +664,7 @@ namespace Dalvonia.BackupManager
                                 }
 
                                 // With CES, the server ID is recorded and both the pending and
-                                // finished metadata are deleted, ignoring any errors. Without CES,
+                                // finished metadata are deleted, an error only logged. Without CES,
                                 // the pending metadata becomes ".gsxml" only when the cached data
                                 // file exists and no ".gsxml" is there yet. Otherwise it is
                                 // discarded.
@@ -678,6 +678,7 @@ namespace Dalvonia.BackupManager
                                     }
                                     catch (Exception e)
                                     {
+                                        CoreStaticMembers.ologger.LogException("Failed recording the server file ID for the file : " + sOldDeDupFileName, e);
                                     }
                                 }
                                 else if (File.Exists(Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, Path.GetFileNameWithoutExtension(sGSXML))))
@@ -771,15 +772,6 @@ namespace Dalvonia.BackupManager
                             return;
                     }
                     while (bBackupManagerResumed && forceVss != false);
-                    // Each handled file releases one DeDupTemp slot. A release beyond the
-                    // semaphore's maximum throws SemaphoreFullException, which is ignored.
-                    try
-                    {
-                        oDeDupTempLimitSemaphore.Release();
-                    }
-                    catch (SemaphoreFullException)
-                    {
-                    }
                 }
                 catch (Exception ex)
                 {
@@ -793,6 +785,19 @@ namespace Dalvonia.BackupManager
                         catch
                         {
                         }
+                    }
+                }
+                finally
+                {
+                    // Each handled file releases one DeDupTemp slot, a failed one too. A release
+                    // beyond the semaphore's maximum throws SemaphoreFullException, which is
+                    // ignored.
+                    try
+                    {
+                        oDeDupTempLimitSemaphore.Release();
+                    }
+                    catch (SemaphoreFullException)
+                    {
                     }
                 }
             }

@@ -112,7 +112,7 @@ namespace Dalvonia.BackupManager
                     
                     // When the versioning limit is reached, the descriptor files, named from the
                     // path hash plus the extension, are deleted and the file is queued for retry.
-                    // Dictionary.Add throws if the lower-cased path is already listed.
+                    // A lower-cased path already listed gets the new entry in place of the old.
                     if (errorCode[i] == DalvoniaErrorCodes.VERSIONING_LIMIT_REACHED)
                     {
                         File.Delete(Path.Combine(CoreStaticMembers.oSettings.DeDupTempFolderPath,
@@ -123,7 +123,7 @@ namespace Dalvonia.BackupManager
                                                  HashGenerator.sComputeHashForString(fileName) + Path.GetExtension(fileName) + "._gsxml"));
 
                         BackupItem backupItem = new BackupItem(new FileInfo(fileName), BackupItemStatus.NotProcessed);
-                        DicSkippedFiles.Add(fileName.ToLower(), new SkippedItems(backupItem, PendingReason.FailedUpload));
+                        DicSkippedFiles[fileName.ToLower()] = new SkippedItems(backupItem, PendingReason.FailedUpload);
                         m_backupList.AddEntry(backupItem.fsiFile, false, PendingReason.FailedUpload);
                     }
                     else if(!DicSkippedFiles.ContainsKey(fileName.ToLower()))
@@ -362,6 +362,9 @@ namespace Dalvonia.BackupManager
                     {
                         #region CopyHybridFiles
 
+                        // An abort stops the copying before the next file.
+                        if (IsHybridReindexingAborted())
+                            break;
                         try
                         {
                             // Free space is checked before every file. Once the drive has 50 MB or

@@ -168,7 +168,16 @@ namespace Dalvonia.BackupManager
             FileStream fsSrc = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, CopyBufferSize, FileOptions.SequentialScan);
             // OpenOrCreate does not truncate. The delete loop above is what keeps a longer old
             // file from leaving trailing bytes, which the later size check would catch.
-            FileStream fsdst = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, CopyBufferSize);
+            FileStream fsdst;
+            try
+            {
+                fsdst = new FileStream(destination, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite, CopyBufferSize);
+            }
+            catch
+            {
+                fsSrc.Close();
+                throw;
+            }
 
             bool bISSomeException = false;
             FileInfo finf = null;
@@ -213,6 +222,7 @@ namespace Dalvonia.BackupManager
             {
                 CoreStaticMembers.ologger.LogException("Failed copying hybrid file: " + destination);
                 CoreStaticMembers.ologger.LogException("Reason: ", ex);
+                bISSomeException = true;
             }
 
             if (!bISSomeException)
@@ -239,11 +249,11 @@ namespace Dalvonia.BackupManager
                     int retries = 0;
 
                     // A size mismatch, or no source info, counts as a failed copy. The destination
-                    // is then deleted with up to 5 attempts, but the method still returns true
-                    // because bISSomeException is unchanged.
+                    // is then deleted with up to 5 attempts, and the method returns false.
                     if (finf == null || _finfResult.Length != finf.Length)
                     {
                         bVerified = false;
+                        bISSomeException = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
@@ -551,10 +561,11 @@ namespace Dalvonia.BackupManager
                     int retries = 0;
                     // This compares bytes read against the source length taken before the copy. A
                     // file that changed size during the copy fails here, and the destination is
-                    // removed. The method still returns true.
+                    // removed. The method then returns false.
                     if (inf.Length != (long)total)
                     {
                         bVerified = false;
+                        bISSomeException = true;
                         CoreStaticMembers.ologger.LogError("Failed copying hybrid file, the destination file differs in size");
                         do
                         {
@@ -732,16 +743,19 @@ namespace Dalvonia.BackupManager
                         return false;
                     }
 
-                    // This creates the DB instance outside DBLock, only under PurgeLock.
-                    if (_hybridDB == null)
+                    // The DB instance and file are created under DBLock, as InsertHybridRecord does.
+                    lock (DBLock)
                     {
-                        CoreStaticMembers.ologger.LogToFile("Creating new DB Manager instance");
-                        _hybridDB = new Dalvonia.HybridBackup.HybridDBManager(st._DalvoniaPaths.HybridDBPath);
-                    }
+                        if (_hybridDB == null)
+                        {
+                            CoreStaticMembers.ologger.LogToFile("Creating new DB Manager instance");
+                            _hybridDB = new Dalvonia.HybridBackup.HybridDBManager(st._DalvoniaPaths.HybridDBPath);
+                        }
 
-                    if (!File.Exists(st._DalvoniaPaths.HybridDBPath))
-                    {
-                        _hybridDB.CreateDB();
+                        if (!File.Exists(st._DalvoniaPaths.HybridDBPath))
+                        {
+                            _hybridDB.CreateDB();
+                        }
                     }
                     ulong nCurrTotalSize = 0;
                     _hybridDB.GetTotalSize(out nCurrTotalSize);

@@ -78,12 +78,15 @@ namespace Dalvonia.BackupManager
                 }
 
                 CoreStaticMembers.ologger.LogToFile("Loading Hybrid DB");
-                // The DB manager is created once and reused across calls, even when the DB file is
-                // later found missing.
-                if (_hybridDB == null)
+                // The DB manager is created once, under DBLock, and reused across calls, even when
+                // the DB file is later found missing.
+                lock (DBLock)
                 {
-                    CoreStaticMembers.ologger.LogToFile("Creating new DB Manager instance");
-                    _hybridDB = new Dalvonia.HybridBackup.HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
+                    if (_hybridDB == null)
+                    {
+                        CoreStaticMembers.ologger.LogToFile("Creating new DB Manager instance");
+                        _hybridDB = new Dalvonia.HybridBackup.HybridDBManager(oSettings._DalvoniaPaths.HybridDBPath);
+                    }
                 }
 
                 if (!System.IO.File.Exists(oSettings._DalvoniaPaths.HybridDBPath))
@@ -227,7 +230,11 @@ namespace Dalvonia.BackupManager
                                 bIsHybridFileExists = true;
                                 do
                                 {
-                                    System.IO.File.Delete(sBackupFilePath);
+                                    try
+                                    {
+                                        System.IO.File.Delete(sBackupFilePath);
+                                    }
+                                    catch (Exception) { }
                                     bDeleteSucceeded = !System.IO.File.Exists(sBackupFilePath);
                                     nTries++;
                                 } while (!bDeleteSucceeded && nTries < 5);
@@ -238,21 +245,22 @@ namespace Dalvonia.BackupManager
                                 CoreStaticMembers.ologger.LogToFile("removing entry from DB: " + kvp.Value.Path);
                                 _hybridDB.DeleteFile(kvp.Value.FileID);
 
-                                // Sizes change only for copies that really existed on disk, so a
-                                // missing copy does not lower totalSize.
+                                // A removed record leaves the total; only a copy that really
+                                // existed on disk counts as purged.
+                                totalSize -= fileInfo.FileSize;
                                 if (bIsHybridFileExists)
                                 {
-                                    totalSize -= fileInfo.FileSize;
                                     purgedSize += fileInfo.FileSize;
                                 }
 
                                 if (oSettings._Configurations.LimitHybridBackupSize)
                                 {
                                     // The first check keeps maxSize - totalSize from wrapping
-                                    // below zero as unsigned. free_available_size here is the
-                                    // value read before purging began, not refreshed after
-                                    // deletes. totalSize == 0 means every recorded copy is gone,
-                                    // which overrides the minimum purge amount.
+                                    // below zero as unsigned. free_available_size is read again
+                                    // after each delete, which frees space on the drive.
+                                    // totalSize == 0 means every recorded copy is gone, which
+                                    // overrides the minimum purge amount.
+                                    free_available_size = Win32.PathIsUNC(oSettings._Configurations.HybridBackupFolder) ? Win32.GetFreeSpaceFromPath(oSettings._Configurations.HybridBackupFolder) : (ulong)new DriveInfo(hybridRoot).AvailableFreeSpace;
                                     if (totalSize < maxSize &&                  
                                         maxSize - totalSize >= currentFileSize &&
                                         free_available_size > currentFileSize &&

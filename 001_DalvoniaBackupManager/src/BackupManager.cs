@@ -333,20 +333,20 @@ namespace Dalvonia.BackupManager
 				catch (Exception)
 				{
 				}
+			}
 
-				try
-				{
-					MaximumAllowedCacheCount = long.Parse(Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.CONFIGURATION));
-					if (MaximumAllowedCacheCount <= 0)
-					{
-						MaximumAllowedCacheCount = 10000;
-					}
-				}
-
-				catch (Exception)
+			try
+			{
+				MaximumAllowedCacheCount = long.Parse(Settings.GetInstance().GetValue("AppConfig:MaxCacheCount", Settings.SettingsType.CONFIGURATION));
+				if (MaximumAllowedCacheCount <= 0)
 				{
 					MaximumAllowedCacheCount = 10000;
 				}
+			}
+
+			catch (Exception)
+			{
+				MaximumAllowedCacheCount = 10000;
 			}
 			// The worker runs OnBackupManager_DoWork, and OnBackupManager_Completed is called when
 			// that work ends.

@@ -413,7 +413,7 @@ namespace Dalvonia.BackupManager
                 sbsSource = null;
                 CoreStaticMembers.ologger.LogToFile("END Generating Hash for the file : " + sOriginalFilePath);
             }
-            return string.Empty;
+            return sHash;
 
         }
 
