@@ -260,7 +260,7 @@ namespace Dalvonia.BackupManager
                                     // after each delete, which frees space on the drive.
                                     // totalSize == 0 means every recorded copy is gone, which
                                     // overrides the minimum purge amount.
-                                    free_available_size = Win32.PathIsUNC(oSettings._Configurations.HybridBackupFolder) ? Win32.GetFreeSpaceFromPath(oSettings._Configurations.HybridBackupFolder) : (ulong)new DriveInfo(hybridRoot).AvailableFreeSpace;
+                                    free_available_size = GetHybridDriveFreeSpace();
                                     if (totalSize < maxSize &&                  
                                         maxSize - totalSize >= currentFileSize &&
                                         free_available_size > currentFileSize &&
