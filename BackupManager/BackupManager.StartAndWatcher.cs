@@ -393,7 +393,7 @@ namespace Dalvonia.BackupManager
                 // the last multiply a long, giving 46,170,898,432 bytes.
                 if (lFreeSpaceOnDisk > (43 * 1024 * 1024 * 1024L))  //  if free space on disk > 43 GB
                 {
-                    lCacheMaximumAllowedSize = (long)(43 * 1024 * 1024 * 1024L); //limit set to 43 GB
+                    lCacheMaximumAllowedSize = (43 * 1024 * 1024 * 1024L); //limit set to 43 GB
                 }
 
                 else
@@ -741,8 +741,7 @@ namespace Dalvonia.BackupManager
                 if (CoreStaticMembers.oVersioningManager.IsBackupNeeded(oChangeEventParam.OldPath.FullName))
                 {
                     // nPopulatedCount grows only when AddEntry returns true.
-                    bool bEntryState = m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp);
-                    if (bEntryState)
+                    if (m_backupList.AddEntry(oChangeEventParam.OldPath, false, PendingReason.NotBackedUp))
                     {
                         oFilesPopulator.nPopulatedCount++;
                     }

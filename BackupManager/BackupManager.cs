@@ -470,7 +470,7 @@ namespace Dalvonia.BackupManager
 				// HIGH because the first test is "<= 5". 100 pending and 100 backed up gives 50%,
 				// which is MEDIUM. 101 pending and 99 backed up gives 50.5%, which is LOW. The
 				// divisor is never zero here because this branch needs nPendingFilesCount > 0.
-				double nOutOfSyncPrecentage = ((double)nPendingFilesCount / (double)nDataSetRowsCount) * (double)100;
+				double nOutOfSyncPrecentage = ((double)nPendingFilesCount / nDataSetRowsCount) * 100;
 				if (nOutOfSyncPrecentage <= 5)
 					enumCurrentPLevel = DalvoniaSharedLib.ProtectionLevel.HIGH;
 				else if (nOutOfSyncPrecentage >= 5 && nOutOfSyncPrecentage <= 50)
