@@ -264,7 +264,7 @@ namespace Dalvonia.BackupManager
             this.bBackupManagerSoftAbortedStatus = false;
             this.bBackupManagerAborted = false;
 
-            nLastCheckTime = DateTime.Now;
+            dtiLastCacheCheckTime = DateTime.Now;
             // Both values are zeroed first because vGetChachCountAndSize adds to the count instead
             // of setting it.
             this.lBackupCacheSize = 0;
@@ -370,7 +370,7 @@ namespace Dalvonia.BackupManager
         {
             try
             {
-                // With CES enabled the cache is never reported full, and nLastCheckTime is left
+                // With CES enabled the cache is never reported full, and dtiLastCacheCheckTime is left
                 // unchanged.
                 if (oSettings._DalvoniaCESConfig.CESEnabled)
                 {
@@ -378,13 +378,13 @@ namespace Dalvonia.BackupManager
                 }
 
                 // With bWaitforMinute set, a call within 30 seconds of the last real check reports
-                // false without looking. nLastCheckTime moves only when a check is actually made,
+                // false without looking. dtiLastCacheCheckTime moves only when a check is actually made,
                 // so skipped calls never push the next check back.
                 if (bWaitforMinute)
-                    if ((System.DateTime.Now - nLastCheckTime) <= new TimeSpan(0, 0, 30))
+                    if ((System.DateTime.Now - dtiLastCacheCheckTime) <= new TimeSpan(0, 0, 30))
                         return false;
 
-                nLastCheckTime = System.DateTime.Now;
+                dtiLastCacheCheckTime = System.DateTime.Now;
                 long lCacheMaximumAllowedSize = 0;
                 long lFreeSpaceOnDisk = new DriveInfo(System.IO.Path.GetPathRoot(CoreStaticMembers.oSettings.BackupCacheFolderPath)).AvailableFreeSpace;
                 // Above 43 GB of free space the cap is a flat 43 GB; at or below it, the cap is

@@ -272,7 +272,7 @@ namespace Dalvonia.BackupManager
 
 		private List<string> _renameAutoExclude = new List<string>();
 
-		private System.DateTime nLastCheckTime = new DateTime(0);
+		private System.DateTime dtiLastCacheCheckTime = new DateTime(0);
 
 		#region Events Delegates
 
