@@ -470,10 +470,10 @@ namespace Dalvonia.BackupManager
 				// HIGH because the first test is "<= 5". 100 pending and 100 backed up gives 50%,
 				// which is MEDIUM. 101 pending and 99 backed up gives 50.5%, which is LOW. The
 				// divisor is never zero here because this branch needs nPendingFilesCount > 0.
-				double nOutOfSyncPrecentage = ((double)nPendingFilesCount / nDataSetRowsCount) * 100;
-				if (nOutOfSyncPrecentage <= 5)
+				double dOutOfSyncPrecentage = ((double)nPendingFilesCount / nDataSetRowsCount) * 100;
+				if (dOutOfSyncPrecentage <= 5)
 					enumCurrentPLevel = DalvoniaSharedLib.ProtectionLevel.HIGH;
-				else if (nOutOfSyncPrecentage >= 5 && nOutOfSyncPrecentage <= 50)
+				else if (dOutOfSyncPrecentage >= 5 && dOutOfSyncPrecentage <= 50)
 					enumCurrentPLevel = DalvoniaSharedLib.ProtectionLevel.MEDIUM;
 				else
 					enumCurrentPLevel = DalvoniaSharedLib.ProtectionLevel.LOW;
@@ -493,7 +493,7 @@ namespace Dalvonia.BackupManager
                     // other users of the lock see one consistent value.
                     lock (NextRunSync)
                     {
-                        bool letVersioningSet = true;
+                        bool bSetNextBackupTime = true;
 
                         // After a finished run, before the first schedule, or after a soft abort,
                         // the next run time is only moved forward if LastHandledIntervalTime
@@ -503,11 +503,11 @@ namespace Dalvonia.BackupManager
                         {
                             if (this.LastHandledIntervalTime != this.dtiNextBackupTime)
                             {
-                                letVersioningSet = false;
+                                bSetNextBackupTime = false;
                             }
                         }
 
-                        if (letVersioningSet)
+                        if (bSetNextBackupTime)
                         {
                             // Worked example: with a 3,600,000 ms interval and a last finish at
                             // 10:00, the next run is 11:00. If it is already 11:30, the next run
