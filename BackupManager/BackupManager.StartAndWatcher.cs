@@ -450,7 +450,7 @@ namespace Dalvonia.BackupManager
         private void oWatcher_eventFileDeleted(DeleteChangeEvent oFileDeleteEventParam)
         {
             CoreStaticMembers.ologger.LogToFile("Deleted File Event From Watcher : " + oFileDeleteEventParam.Path, LogActionStatus.Sluggish, LogActionType.Passive);
-            bool bIsFolder = false;
+            bool bIsRoot = false;
 
             try
             {
@@ -461,14 +461,14 @@ namespace Dalvonia.BackupManager
 
                 if (folder.Parent == null)
                 {
-                    bIsFolder = true;
+                    bIsRoot = true;
                 }
             }
             catch (Exception)
             {
             }
 
-            if (bIsFolder)
+            if (bIsRoot)
             {
                 CoreStaticMembers.ologger.LogToFile("oWatcher_eventFileDeleted ..... skipping  Deleted event  ....  file Path  ::: " + oFileDeleteEventParam.Path.FullName, LogActionStatus.Sluggish, LogActionType.Passive);
                 return;
@@ -491,7 +491,7 @@ namespace Dalvonia.BackupManager
                 }
                 else
                 {
-                    var memberTuples = new List<String>();
+                    var lstChildPaths = new List<String>();
 
                     if (CoreStaticMembers.oVersioningManager != null)
                     {
@@ -503,15 +503,15 @@ namespace Dalvonia.BackupManager
                             // folder and none of a sibling whose name starts the same.
                             if (string.Compare(sDeletedFolder.ToLower(), 0, record.Value.m_sItemFullPath.ToLower(), 0, sDeletedFolder.Length, true) == 0)
                             {
-                                memberTuples.Add(record.Value.m_sItemFullPath);
+                                lstChildPaths.Add(record.Value.m_sItemFullPath);
                                 CoreStaticMembers.ologger.LogToFile("Add file to Deleted items  : " + record.Value.m_sItemFullPath + "  because it child of the watcher folder Path :::  " + oFileDeleteEventParam.Path.FullName, LogActionStatus.Sluggish, LogActionType.Passive);
                             }
                         }
                     }
 
-                    if (memberTuples.Count > 0)
+                    if (lstChildPaths.Count > 0)
                     {
-                        CoreStaticMembers.oVersioningManager.RemoveMultiItems(memberTuples);
+                        CoreStaticMembers.oVersioningManager.RemoveMultiItems(lstChildPaths);
 
                         // The folder is queued once, as a DeletedFile whose two identifiers are
                         // both the hash of its normalized path. All other fields are zero or
@@ -684,11 +684,11 @@ namespace Dalvonia.BackupManager
                             IconOverLyStatus.OLS_FOLDER_INCLOUD);
                     }
 
-                    var dicPopulatedFiles = new List<string>();
+                    var lstPopulatedFiles = new List<string>();
                     CoreStaticMembers.oIconOverlayhandler.UpdateRemovedDirectoriesOverlay(
-                        oChangeEventParam.NewPath.FullName, ref dicPopulatedFiles);
+                        oChangeEventParam.NewPath.FullName, ref lstPopulatedFiles);
 
-                    foreach (var sPaths in dicPopulatedFiles)
+                    foreach (var sPaths in lstPopulatedFiles)
                     {
                         // The child's path relative to the new folder is joined onto the old
                         // folder, and the +1 also drops the separator. Example: with new folder
@@ -759,8 +759,8 @@ namespace Dalvonia.BackupManager
             }
             else if (oChangeEventParam.Event == EventChangeType.Renamed)
             {
-                bool bIsOldPathFolder = false;
-                bool bIsNewPathFolder = false;
+                bool bIsOldPathRoot = false;
+                bool bIsNewPathRoot = false;
 
                 try
                 {
@@ -769,12 +769,12 @@ namespace Dalvonia.BackupManager
 
                     if (oldfolder.Parent == null)
                     {
-                        bIsOldPathFolder = true;
+                        bIsOldPathRoot = true;
                     }
 
                     if (newFolder.Parent == null)
                     {
-                        bIsNewPathFolder = true;
+                        bIsNewPathRoot = true;
                     }
                 }
                 catch (Exception)
@@ -782,7 +782,7 @@ namespace Dalvonia.BackupManager
                 }
 
                 // A root on either side of the rename means the event is ignored.
-                if (bIsOldPathFolder || bIsNewPathFolder)
+                if (bIsOldPathRoot || bIsNewPathRoot)
                 {
                     CoreStaticMembers.ologger.LogToFile("oWatcher_eventFileChanged ..... skipping  Renamed event  .... Old file Path  ::: " + oChangeEventParam.OldPath.FullName + " New File Path : " + oChangeEventParam.NewPath.FullName, LogActionStatus.Sluggish, LogActionType.Passive);
                     return;
