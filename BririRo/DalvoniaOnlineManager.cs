@@ -137,9 +137,9 @@ namespace BririRo
                     // Bit 0x40000 marks a file as allowed in cold storage. The global settings may
                     // accept or veto that request, and the flag is then set or cleared to match
                     // their answer.
-                    bool bAllowColdStorage = (ofFileDetails.FileFlags & 0x40000) == 0x40000;
+                    bool bAllowColdStorage = (ofFileDetails.FileFlags & (uint)FileFlags.FlagsNumbers.ColdStorage) == (uint)FileFlags.FlagsNumbers.ColdStorage;
                     bAllowColdStorage = Dalvonia.Settings.ValidateColdStorageitem(bAllowColdStorage);
-                    ofFileDetails.FileFlags = (uint)(bAllowColdStorage ? ofFileDetails.FileFlags | 0x40000 : ofFileDetails.FileFlags & (~((ulong)0x40000)));
+                    ofFileDetails.FileFlags = (uint)(bAllowColdStorage ? ofFileDetails.FileFlags | (uint)FileFlags.FlagsNumbers.ColdStorage : ofFileDetails.FileFlags & (~((ulong)FileFlags.FlagsNumbers.ColdStorage)));
 
 
                     ofFileDetails.FileOffset = 0;
