@@ -678,10 +678,10 @@ namespace BririRo
                 // Write to a temp file then delete and move the file to existsing one
                 // To avoid corruption if service stop will murder
                 fsPersistedFilesList = new FileStream(this.oSettings.StatePath + Path.DirectorySeparatorChar + "OnlineManager.dat.temp", FileMode.Create, FileAccess.ReadWrite);
-                BinaryFormatter sq = new BinaryFormatter();
+                BinaryFormatter bfActionFiles = new BinaryFormatter();
                 lock (lstActionFiles)
                 {
-                    sq.Serialize(fsPersistedFilesList, lstActionFiles);
+                    bfActionFiles.Serialize(fsPersistedFilesList, lstActionFiles);
                 }
                 // The temp file must be closed before the move, or the move fails because the file
                 // is still open. The later Close in the finally block does nothing on a stream
