@@ -492,15 +492,15 @@ namespace BririRo
                         zipEntry.DateTime = System.DateTime.Now;
                         zipOuputStream.PutNextEntry(zipEntry);
                         byte[] nChunkBuffer = new byte[nBufferSize];
-                        int buffersize = 0;
+                        int nBytesRead = 0;
                         while (true)
                         {
                             if (zipOuputStream != null)
                             {
-                                buffersize = fileReader.Read(nChunkBuffer, 0, nChunkBuffer.Length);
-                                if (buffersize > 0)
+                                nBytesRead = fileReader.Read(nChunkBuffer, 0, nChunkBuffer.Length);
+                                if (nBytesRead > 0)
                                 {
-                                    zipOuputStream.Write(nChunkBuffer, 0, buffersize);
+                                    zipOuputStream.Write(nChunkBuffer, 0, nBytesRead);
                                 }
                                 else { break; }
                             }
