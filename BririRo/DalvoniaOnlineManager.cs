@@ -806,11 +806,11 @@ namespace BririRo
                 string sStackTrace = string.Empty;
                 foreach (StackFrame sfStackFrame in sfStackFrames)
                 {
-                    MethodBase thisMethod = sfStackFrame.GetMethod();
+                    MethodBase mbFrameMethod = sfStackFrame.GetMethod();
                     // Frames of this method are left out, so the trace starts at the caller.
-                    if (!thisMethod.Name.Equals("vSendErrorMessage"))
+                    if (!mbFrameMethod.Name.Equals("vSendErrorMessage"))
                     {
-                        sStackTrace += string.Format("{0}::{1}", thisMethod.ReflectedType != null ? thisMethod.ReflectedType.Name : string.Empty, thisMethod.Name) + Environment.NewLine;
+                        sStackTrace += string.Format("{0}::{1}", mbFrameMethod.ReflectedType != null ? mbFrameMethod.ReflectedType.Name : string.Empty, mbFrameMethod.Name) + Environment.NewLine;
                     }
                 }
                 string sExceptionStackTrace = sErrorMessage + Environment.NewLine + "Stack Trace: " + Environment.NewLine + sStackTrace;
