@@ -485,8 +485,7 @@ namespace BririRo
 
                     using (fileReader = new FileStream(sFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read, nBufferSize, System.IO.FileOptions.SequentialScan))
                     {
-                        string entryName = sCompressedDestination.Replace(":", "");
-                        zipEntry = new ZipEntry(entryName);
+                        zipEntry = new ZipEntry(sCompressedDestination.Replace(":", ""));
                         // The entry timestamp is the time of packing, not the source file's
                         // modification time.
                         zipEntry.DateTime = System.DateTime.Now;
