@@ -53,10 +53,10 @@ namespace SessionInfo.Classes
             if (success == 0 && regOpenKey != IntPtr.Zero)
             {
                 const string subKeyName = "Network";
-                int hresult;
-                CommonWin32.RegOpenKeyEx(profileInfo.hProfile, subKeyName, 0, 0x20019, out hresult);
+                int hNetworkKey;
+                CommonWin32.RegOpenKeyEx(profileInfo.hProfile, subKeyName, 0, 0x20019, out hNetworkKey);
                 // Passed as not owning the handle, so it is closed explicitly after the loop.
-                var tempRegistryKey = _pointerToRegistryKey((IntPtr)hresult, false, false);
+                var tempRegistryKey = _pointerToRegistryKey((IntPtr)hNetworkKey, false, false);
 
                 try
                 {
@@ -89,7 +89,7 @@ namespace SessionInfo.Classes
                 {
                 }
 
-                CommonWin32.RegCloseKey((IntPtr)hresult);
+                CommonWin32.RegCloseKey((IntPtr)hNetworkKey);
                 CommonWin32.RegCloseKey(regOpenKey);
 
 
