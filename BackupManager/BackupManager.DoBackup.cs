@@ -120,11 +120,11 @@ namespace Dalvonia.BackupManager
                 BackupItem oBckup = m_backupList.FetchFirst();
                 FileSystemInfo fsiInfo = (oBckup == null) ? null : oBckup.fsiFile;
      
-                // bIsCompressed is true when a file was not completed. In that case the cache
+                // bAborted is true when a file was not completed. In that case the cache
                 // output and delta residues are deleted and the item is left unprocessed. When it
                 // is false, the item is counted and marked Processed.
                 int nCurrentIndex = 0;
-				bool bIsCompressed = false;
+				bool bAborted = false;
                 bool bSkipped = false;
                 // Outer loop: after each inner pass, dump the list, commit hybrid transactions and
                 // sleep 1 s, until aborted.
@@ -136,7 +136,7 @@ namespace Dalvonia.BackupManager
                     {
                         // Reset per item, so a file that skips or throws before any plugin call is
                         // not seen as unfinished.
-                        bIsCompressed = false;
+                        bAborted = false;
                         try
                         {
                             PendingReason currFileState;
@@ -431,12 +431,12 @@ namespace Dalvonia.BackupManager
                                                         };
 
                                                         
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, cacheFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, cacheFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
 
                                                         // Delta residues are removed through _BlManager
                                                         // here, and the partial cache file is deleted.
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
 
@@ -483,10 +483,10 @@ namespace Dalvonia.BackupManager
                                                             bUseThisFileCost = false
                                                         };
 
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
 
@@ -543,10 +543,10 @@ namespace Dalvonia.BackupManager
                                                                                                 };
 
                                                        
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             File.Delete(srcFilePath);
                                                         }
@@ -598,7 +598,7 @@ namespace Dalvonia.BackupManager
                                                         {
                                                             CoreStaticMembers.ologger.LogToFile("Failed to get free space for backup cache drive", GenieLog.LogActionStatus.Information, GenieLog.LogActionType.Exception);
                                                             CoreStaticMembers.ologger.LogToFile("Current cache folder: " + oSettings._DalvoniaPaths.BackupCacheDirectory, GenieLog.LogActionStatus.Information, GenieLog.LogActionType.Exception);
-                                                            bIsCompressed = true;
+                                                            bAborted = true;
                                                         }
 
                                                         if (!bSpaceAvailable)
@@ -610,10 +610,10 @@ namespace Dalvonia.BackupManager
                                                         // path. Only a non-empty path, with the file not
                                                         // failed, leads to the second compression as block
                                                         // source.
-                                                        bFilePath = _ICompressorBackupPlugin.vProcessFile(fsiInfo.FullName, filePathOnVSSVolume, baseFilePath, false, out bIsCompressed, 
+                                                        bFilePath = _ICompressorBackupPlugin.vProcessFile(fsiInfo.FullName, filePathOnVSSVolume, baseFilePath, false, out bAborted, 
                                                                                 _ColdStorageVal, true);
 
-                                                        if (!bIsCompressed && !String.IsNullOrEmpty(bFilePath))
+                                                        if (!bAborted && !String.IsNullOrEmpty(bFilePath))
                                                         {
                                                             var sourceFileInfo = new FileInfo(bFilePath);
 
@@ -625,13 +625,13 @@ namespace Dalvonia.BackupManager
                                                                 bIsBlockSource = true
                                                             };
 
-                                                            _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                            _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
                                                         }
 
                                                         // On failure, both residues and the partial cache
                                                         // file are removed.
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
                                                             File.Delete(srcFilePath);
@@ -645,7 +645,7 @@ namespace Dalvonia.BackupManager
 
                                                 // Marks the item Processed right after block-level
                                                 // work, before the shared handling below.
-                                                if (!bIsCompressed) // file processed
+                                                if (!bAborted) // file processed
                                                 {
                                                     oBckup.enumFileStatus = BackupItemStatus.Processed;
                                                 }
@@ -657,7 +657,7 @@ namespace Dalvonia.BackupManager
                                                 // plugin, read through the snapshot path.
                                                 _IHashGeneratorPlugin.vProcessFile(fsiInfo.FullName, filePathOnVSSVolume, string.Empty,
                                                                         false,
-                                                                        out bIsCompressed, _ColdStorageVal);
+                                                                        out bAborted, _ColdStorageVal);
                                             }
                                         }
                                         catch (Exception ex)
@@ -755,10 +755,10 @@ namespace Dalvonia.BackupManager
                                                         };
 
                                                      
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, cacheFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, cacheFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
 
@@ -798,10 +798,10 @@ namespace Dalvonia.BackupManager
                                                         };
 
                                                         
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
 
@@ -846,10 +846,10 @@ namespace Dalvonia.BackupManager
                                                                                                 };
 
                                                       
-                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                        _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
 												                                  _ColdStorageVal);
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, true);
                                                             File.Delete(srcFilePath);
@@ -877,16 +877,16 @@ namespace Dalvonia.BackupManager
                                                         if (isCesEnabled == false)
                                                         {                                                                
                                                             bFilePath = _ICompressorBackupPlugin.vProcessFile(fsiInfo,
-                                                                                                              baseFilePath, false, out bIsCompressed, 
+                                                                                                              baseFilePath, false, out bAborted, 
 												                                              _ColdStorageVal, true);
                                                         }
                                                         else
                                                         {                                                                
-                                                            bFilePath = _ICompressorBackupPlugin.vProcessFile(fsiInfo.FullName, fsiInfo.FullName,baseFilePath , false, out bIsCompressed, 
+                                                            bFilePath = _ICompressorBackupPlugin.vProcessFile(fsiInfo.FullName, fsiInfo.FullName,baseFilePath , false, out bAborted, 
 												                                              _ColdStorageVal, true);
                                                         }
 
-                                                        if (!bIsCompressed && !String.IsNullOrEmpty(bFilePath))
+                                                        if (!bAborted && !String.IsNullOrEmpty(bFilePath))
                                                         {
                                                             var sourceFileInfo = new FileInfo(bFilePath);
 
@@ -899,11 +899,11 @@ namespace Dalvonia.BackupManager
                                                             };
 
                                                             
-                                                            _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bIsCompressed,
+                                                            _ICompressorBackupPlugin.vProcessFile(compressedInfo, srcFilePath, true, out bAborted,
                                                                                               _ColdStorageVal);
                                                         }
 
-                                                        if (bIsCompressed)
+                                                        if (bAborted)
                                                         {
                                                             _BlManager.RemoveDeltaResidues(fsiInfo.FullName, false);
 
@@ -918,7 +918,7 @@ namespace Dalvonia.BackupManager
 
                                                 // Marks the item Processed right after block-level
                                                 // work, before the shared handling below.
-                                                if (!bIsCompressed) // file processed
+                                                if (!bAborted) // file processed
                                                 {
                                                     oBckup.enumFileStatus = BackupItemStatus.Processed;
                                                 }
@@ -929,7 +929,7 @@ namespace Dalvonia.BackupManager
                                                 // Non-block-level files are hashed by the hash
                                                 // plugin, read from the live file.
                                                 _IHashGeneratorPlugin.vProcessFile(fsiInfo, string.Empty, false,
-                                                                           out bIsCompressed, _ColdStorageVal);
+                                                                           out bAborted, _ColdStorageVal);
                                             }
                                         }
                                         catch (Exception ex)
@@ -944,7 +944,7 @@ namespace Dalvonia.BackupManager
                                     // Shared completion for both branches: count the file, take a
                                     // semaphore slot, and block on a full cache before marking it
                                     // Processed.
-                                    if (!bIsCompressed)
+                                    if (!bAborted)
                                     {
                                         nConsumedFilesCount++;
                                         // One slot is taken per completed file. When none is free,
@@ -1104,7 +1104,7 @@ namespace Dalvonia.BackupManager
                             // index.
                             if (bBackupManagerPaused)
                             {
-                                if (bIsCompressed)
+                                if (bAborted)
                                 {
                                     // While paused, items are read by index. Stepping back after
                                     // an unfinished file makes GetAt return the same item on the
