@@ -362,22 +362,22 @@ namespace Dalvonia.BackupManager
                                                     // path. The same hash names this file's cache
                                                     // entries below.
                                                     var curHash = HashGenerator.sComputeHashForString(fsiInfo.FullName);
-                                                    bool bisNew = false;
+                                                    bool bUseDelta = false;
 
                                                     if (CoreStaticMembers.oVersioningManager != null)
                                                     {
-                                                        // bisNew starts true whenever the path has a cached
+                                                        // bUseDelta starts true whenever the path has a cached
                                                         // record. It is cleared when that record lacks
                                                         // bIsFullOriginal while a signature exists.
-                                                        bisNew = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(curHash);
+                                                        bUseDelta = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(curHash);
 
-                                                        if (bisNew)
+                                                        if (bUseDelta)
                                                         {
                                                             var fInfo = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[curHash];
 
                                                             if ((fInfo.m_flags & DalvoniaSharedLib.VersioningInfo.InfoFlags.bIsFullOriginal) != DalvoniaSharedLib.VersioningInfo.InfoFlags.bIsFullOriginal 
                                                                 && File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)))
-                                                                bisNew = false;
+                                                                bUseDelta = false;
                                                         }
                                                     }
 
@@ -387,7 +387,7 @@ namespace Dalvonia.BackupManager
                                                     // present: delta. Record unflagged: new signature.
                                                     // No record: new signature. No signature: new
                                                     // signature.
-                                                    if (File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)) && bisNew != false)
+                                                    if (File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)) && bUseDelta != false)
                                                     {
                                                         var cacheFilePath = Path.Combine(oSettings._DalvoniaPaths.BackupCacheDirectory,
                                                                                          HashGenerator.
@@ -702,24 +702,24 @@ namespace Dalvonia.BackupManager
                                                     vSendXDeltaOPorogress(fsiInfo.FullName);
 
                                                     var curHash = HashGenerator.sComputeHashForString(fsiInfo.FullName);
-                                                    bool bisNew = false;
+                                                    bool bUseDelta = false;
 
                                                     if (CoreStaticMembers.oVersioningManager != null)
                                                     {
-                                                        bisNew = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(curHash);
+                                                        bUseDelta = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(curHash);
 
-                                                        if (bisNew)
+                                                        if (bUseDelta)
                                                         {
                                                             var fInfo = CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[curHash];
 
                                                             if ((fInfo.m_flags & DalvoniaSharedLib.VersioningInfo.InfoFlags.bIsFullOriginal) != DalvoniaSharedLib.VersioningInfo.InfoFlags.bIsFullOriginal
                                                                 && File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)))
-                                                                bisNew = false;
+                                                                bUseDelta = false;
                                                         }
 
                                                     }
 
-                                                    if (File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)) && bisNew != false)
+                                                    if (File.Exists(RSyncManager.GetSignatureFilePath(fsiInfo.FullName)) && bUseDelta != false)
                                                     {                                                   
                                                         var cacheFilePath = Path.Combine(oSettings._DalvoniaPaths.BackupCacheDirectory,
                                                                                          HashGenerator.
