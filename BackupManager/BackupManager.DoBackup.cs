@@ -427,7 +427,7 @@ namespace Dalvonia.BackupManager
                                                             bIsBlockLevelRSync = true,
                                                             bIsBlockSource = false,
                                                             bUseThisFileCost = true,
-                                                            nFileCost = ((FileInfo)sourceFileInfo).Length
+                                                            nFileCost = sourceFileInfo.Length
                                                         };
 
                                                         
@@ -539,7 +539,7 @@ namespace Dalvonia.BackupManager
                                                                                                     sCustomExtension
                                                                                                         = ".zxd",
                                                                                                     bUseThisFileCost = true,
-                                                                                                    nFileCost = ((FileInfo)sourceFileInfo).Length
+                                                                                                    nFileCost = sourceFileInfo.Length
                                                                                                 };
 
                                                        
@@ -751,7 +751,7 @@ namespace Dalvonia.BackupManager
                                                             bIsBlockLevelRSync = true,
                                                             bIsBlockSource = false,
                                                             bUseThisFileCost = true,
-                                                            nFileCost = ((FileInfo)sourceFileInfo).Length
+                                                            nFileCost = sourceFileInfo.Length
                                                         };
 
                                                      
@@ -842,7 +842,7 @@ namespace Dalvonia.BackupManager
                                                                                                     sCustomExtension
                                                                                                         = ".zxd",
                                                                                                     bUseThisFileCost = true,
-                                                                                                    nFileCost = ((FileInfo)sourceFileInfo).Length
+                                                                                                    nFileCost = sourceFileInfo.Length
                                                                                                 };
 
                                                       
