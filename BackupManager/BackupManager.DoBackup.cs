@@ -53,9 +53,8 @@ namespace Dalvonia.BackupManager
             string[] sArrGsxmlFilePath;
             DalvoniaSharedLib.DalvoniaErrorCodes[] error;
             
-            var recoveryObj = oRecoveryObject;
 
-            recoveryObj.sArrCheckForPendingCheckDeDupGSXML( out sArrGsxmlFilePath, out error);
+            oRecoveryObject.sArrCheckForPendingCheckDeDupGSXML( out sArrGsxmlFilePath, out error);
             CoreStaticMembers.ologger.LogToFile("BEGIN DELETING ALL FILES FROM BACKUP CACHE");
             // GetFiles lists only the top level, so subfolders stay. A missing cache directory
             // throws here, outside the try below, and ends DoBackup.
