@@ -173,9 +173,9 @@ namespace Dalvonia.BackupManager
 
                             if (fsiInfo != null)
                             {
-                                FileAttributes isDirectory = fsiInfo.Attributes;
+                                FileAttributes fileAttributes = fsiInfo.Attributes;
                                 // Directories are removed from the list rather than backed up.
-                                if ((isDirectory & FileAttributes.Directory) > 0)
+                                if ((fileAttributes & FileAttributes.Directory) > 0)
                                 {
 									m_backupList.RemoveEntry(fsiInfo);
                                 }
