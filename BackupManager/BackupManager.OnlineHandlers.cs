@@ -609,7 +609,7 @@ namespace Dalvonia.BackupManager
 
 
                 // Add in File Report
-                if ((int)errorCode[i] == 0)
+                if (errorCode[i] == DalvoniaErrorCodes.SUCCESS)
                 {
                     _filesReportManager.AddFile(sFile, FilesReportHelper.FileState.Success, (FileFlags.FlagsNumbers)filesName[i].nFileFlags);
                     try
