@@ -354,12 +354,12 @@ namespace Dalvonia.BackupManager
 
             // Both suffixes can apply, giving ".zxd.zip". Bit 64 adds ".zxd" only when bit 1024 is
             // clear.
-            if ((Flags & 64) == 64 && (Flags & 1024) != 1024)
+            if ((Flags & (int)FileFlags.FlagsNumbers.DeltaFile) == (int)FileFlags.FlagsNumbers.DeltaFile && (Flags & (int)FileFlags.FlagsNumbers.RSyncDelta) != (int)FileFlags.FlagsNumbers.RSyncDelta)
             {
                 sBackupFilePath += ".zxd";
             }
 
-            if ((2 & Flags) == 2)
+            if (((int)FileFlags.FlagsNumbers.Compressed & Flags) == (int)FileFlags.FlagsNumbers.Compressed)
             {
                 sBackupFilePath += ".zip";
             }
