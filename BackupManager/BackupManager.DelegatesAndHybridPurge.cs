@@ -182,7 +182,7 @@ namespace Dalvonia.BackupManager
                         maxSize = (ulong)oSettings._Configurations.HybridSizeinGB * (1024 * 1024 * 1024);
                     }
 
-                    string minimumSize = (string)oSettings.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Local);
+                    string minimumSize = oSettings.GetValue("Hybrid:MinimumSizeToPurgeGB", Settings.SettingsType.Local);
                     ulong minimumSizeToPurge = 0;
                     // An empty setting leaves the minimum at 0, so any purge that frees enough
                     // room counts as done.
