@@ -331,11 +331,11 @@ namespace Dalvonia.BackupManager
             bool bUseVSS = true;
             String sFileToCopyFrom = "";
 
-            FileInfo destinationFileInfo = null;
+            FileInfo sourceFileInfo = null;
 
             try
             {
-                destinationFileInfo = new FileInfo(source);
+                sourceFileInfo = new FileInfo(source);
                 //try getting a shadow copy of the file
                 bool bForceVSS = false;
                 VSSError vssError = EnableVSSForFile(source);
@@ -450,7 +450,7 @@ namespace Dalvonia.BackupManager
                     }
 
                     // The entry is named after the source file's name only, not its full path.
-                    compStream.PutNextEntry(destinationFileInfo.Name);
+                    compStream.PutNextEntry(sourceFileInfo.Name);
                 }
             }
             catch (Exception ex)
