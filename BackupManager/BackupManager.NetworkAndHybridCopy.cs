@@ -209,9 +209,9 @@ namespace Dalvonia.BackupManager
                     // finf.Length is read once before the loop. For a 10 MB file after 4 MB
                     // written, this gives 40. A zero-length source never enters the loop, so no
                     // division happens.
-                    double myvalue = (((double)(total) / (double)finf.Length) * 100);
+                    double percentage = (((double)(total) / (double)finf.Length) * 100);
 
-                    HybridProgress(originalPath, myvalue, 100);
+                    HybridProgress(originalPath, percentage, 100);
 
                     // A fresh buffer is allocated after every chunk. The copy itself would be the
                     // same with one reused buffer.
@@ -498,10 +498,10 @@ namespace Dalvonia.BackupManager
 
                         // The progress percentage is based on source bytes read, not compressed
                         // bytes written.
-                        double myvalue = (((double)(total) / (double)inf.Length) * 100);
+                        double percentage = (((double)(total) / (double)inf.Length) * 100);
 
                         if (!_bHybridReIndexStarted)
-                            HybridProgress(originalPath, myvalue, 100);
+                            HybridProgress(originalPath, percentage, 100);
                         else
                         {
                             // During re-indexing, bytes add to the run-wide total instead of
