@@ -832,13 +832,13 @@ namespace Dalvonia.BackupManager
             }
 
             DriveInfo driveInf = null;
-            UInt64 ofbFreespace = 0;
+            UInt64 ulFreeSpace = 0;
             //due to new architecture, test for UNC
             if (Win32.PathIsUNC(st._Configurations.HybridBackupFolder))
             {
                 try
                 {
-                    ofbFreespace = Win32.GetFreeSpaceFromPath(st._Configurations.HybridBackupFolder);
+                    ulFreeSpace = Win32.GetFreeSpaceFromPath(st._Configurations.HybridBackupFolder);
                 }
                 catch (Exception e)
                 {
@@ -853,7 +853,7 @@ namespace Dalvonia.BackupManager
                 try
                 {
                     driveInf = new DriveInfo(strRoot);
-                    ofbFreespace = (ulong)driveInf.TotalFreeSpace;
+                    ulFreeSpace = (ulong)driveInf.TotalFreeSpace;
                 }
                 catch (Exception e)
                 {
@@ -864,7 +864,7 @@ namespace Dalvonia.BackupManager
                 }
             }
 
-            return ofbFreespace;
+            return ulFreeSpace;
         }
 
         /// <summary>
