@@ -100,15 +100,13 @@ namespace Dalvonia.BackupManager
         string sDecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes = System.Convert.FromBase64String(encodedData);
-            string returnValue = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue;
+            return System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         string sEncodeTo64(string data)
         {
             byte[] encData_byte = System.Text.Encoding.UTF8.GetBytes(data);
-            string encodedData = Convert.ToBase64String(encData_byte);
-            return encodedData;
+            return Convert.ToBase64String(encData_byte);
         }
 
         private void vSendXDeltaOPorogress(string sFileName)
