@@ -659,7 +659,7 @@ namespace Dalvonia.BackupManager
                 TimeSpan ts = (DateTime.Now - lastCheckTime);
                 Settings st = Settings.GetInstance();
 
-                string szMinFileSizeCheck = (string)st.GetValue("Hybrid:MinFileSizeCheck", Settings.SettingsType.STGeneral);
+                string szMinFileSizeCheck = st.GetValue("Hybrid:MinFileSizeCheck", Settings.SettingsType.STGeneral);
                 ulong nMinFileSizeCheck = 0;
                 if (!string.IsNullOrEmpty(szMinFileSizeCheck))
                 {
@@ -675,7 +675,7 @@ namespace Dalvonia.BackupManager
                 }
 
                 int nMinSizeCheckSecs = 0;
-                string szMinSizeCheckSecs = (string)st.GetValue("Hybrid:MinSizeCheckSecs", Settings.SettingsType.STGeneral);
+                string szMinSizeCheckSecs = st.GetValue("Hybrid:MinSizeCheckSecs", Settings.SettingsType.STGeneral);
                 if (!string.IsNullOrEmpty(szMinSizeCheckSecs))
                 {
                     try
