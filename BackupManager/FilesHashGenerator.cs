@@ -216,11 +216,11 @@ namespace Dalvonia.BackupManager
                     {
                         // The thumbnail is hashed from its cached file after generation, reusing
                         // the same hash generator once the file hash has been taken.
-                        string original = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(fsiSourceFile.FullName) + ".Sgsthumb");
+                        string thumbnailPath = Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(fsiSourceFile.FullName) + ".Sgsthumb");
                         BririRo.ThumbnailsGenerator oTmbG = new BririRo.ThumbnailsGenerator();
-                        oTmbG.vGenerateThumbnail(fsiSourceFile.FullName, original, 90, 90, 40L, null);
+                        oTmbG.vGenerateThumbnail(fsiSourceFile.FullName, thumbnailPath, 90, 90, 40L, null);
 
-                        FileStream _fs = new FileStream(original, FileMode.Open);
+                        FileStream _fs = new FileStream(thumbnailPath, FileMode.Open);
                         oHashGenerator.byteArrComputeHash(_fs);
 
                         sSmallThumbnailHash = oHashGenerator.ToString();
