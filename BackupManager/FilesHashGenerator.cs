@@ -575,20 +575,20 @@ namespace Dalvonia.BackupManager
                 xeCallbackPath.InnerText = fsiSourceFile.FullName;
 
                 xeMainElement.AppendChild(xeCallbackPath);
-                XmlElement xeSourcePath = xmlDoc.CreateElement("VssPath");
+                XmlElement xeVssPath = xmlDoc.CreateElement("VssPath");
                 // A VSS path is used once and then cleared, so a later record for the same
                 // instance falls back to the live file path unless a VSS call sets it again.
                 if (!string.IsNullOrEmpty(sVssSourcePath))
                 {
-                    xeSourcePath.InnerText = sVssSourcePath;
+                    xeVssPath.InnerText = sVssSourcePath;
                     sVssSourcePath = string.Empty;
                 }
                 else
                 {
-                    xeSourcePath.InnerText = fsiSourceFile.FullName;
+                    xeVssPath.InnerText = fsiSourceFile.FullName;
                 }
 
-                xeMainElement.AppendChild(xeSourcePath);
+                xeMainElement.AppendChild(xeVssPath);
 
                 // No record is written without a file hash. A thumbnail record is saved next to
                 // the given path but named after the thumbnail cache file, with a ".gsxml"
