@@ -441,13 +441,13 @@ namespace Dalvonia.BackupManager
 
                 XmlElement xeMainElement = xmlDoc.CreateElement("GSXml");
                 xeRootElement.AppendChild(xeMainElement);
-                XmlElement savxeSourceElement = xmlDoc.CreateElement("SourcePath");
+                XmlElement xeSourceElement = xmlDoc.CreateElement("SourcePath");
                 // The thumbnail cache name is the hash of the source's full path, so it matches
                 // the name used when the thumbnail was generated.
                 string thumbnailPath = System.IO.Path.Combine(CoreStaticMembers.oSettings.BackupCacheFolderPath, HashGenerator.sComputeHashForString(fsiSourceFile.FullName) + ".Sgsthumb");
-                savxeSourceElement.InnerText = bIsThumbnail == false ? Path.GetFileNameWithoutExtension(sMetaDataFilePath) : thumbnailPath;
+                xeSourceElement.InnerText = bIsThumbnail == false ? Path.GetFileNameWithoutExtension(sMetaDataFilePath) : thumbnailPath;
 
-                xeMainElement.AppendChild(savxeSourceElement);
+                xeMainElement.AppendChild(xeSourceElement);
                 XmlElement xeAppDestinationElement = xmlDoc.CreateElement("DestinationPath");
                 // The destination is the full path with backslashes turned into slashes and the
                 // drive colon removed. For example, C:\Docs\a.txt becomes C/Docs/a.txt, with the
