@@ -631,16 +631,16 @@ namespace Dalvonia.BackupManager
                                                 if (isRsyncDelta && !isDeltaBase)
                                                 {
                                                     var syncman = new RSyncManager();
-                                                    var sigextension = syncman.GetDeltaFilePath(onlineFilename);
+                                                    var deltaFilePath = syncman.GetDeltaFilePath(onlineFilename);
 
-                                                    if (string.IsNullOrEmpty(sigextension) || !File.Exists(sigextension))
+                                                    if (string.IsNullOrEmpty(deltaFilePath) || !File.Exists(deltaFilePath))
                                                     {
                                                         doCopy = false;
                                                     }
                                                     else
                                                     {
                                                         doCopy = true;
-                                                        sourceFilePath = sigextension;
+                                                        sourceFilePath = deltaFilePath;
                                                     }
                                                 }
                                             }
@@ -820,9 +820,9 @@ namespace Dalvonia.BackupManager
                     doc.Load(oSettings._DalvoniaPaths.BackupRunSettingXMLFilePath);
                     // A missing element throws here; the catch logs it and the previous finish
                     // time stays.
-                    string tempStr = doc.GetElementsByTagName("LastBackupDate").Item(0).InnerText;
+                    string lastBackupDate = doc.GetElementsByTagName("LastBackupDate").Item(0).InnerText;
 
-                    this.dtiBackupFinishTime = DateTime.FromFileTime(Convert.ToInt64(tempStr));
+                    this.dtiBackupFinishTime = DateTime.FromFileTime(Convert.ToInt64(lastBackupDate));
                 }
                 else
                 {
