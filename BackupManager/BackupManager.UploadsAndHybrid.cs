@@ -521,7 +521,7 @@ namespace Dalvonia.BackupManager
                         {
                             var hash = HashGenerator.sComputeHashForString(fullName).ToString();
 
-                            var fileFlags = new FileFlags((int)info.nFileFlags);
+                            var fileFlags = new FileFlags(info.nFileFlags);
                             var isSmallThumb = fileFlags.IsSmallThumb;
                             var isLargeThumb = fileFlags.IsLargeThumb;
 
@@ -530,7 +530,7 @@ namespace Dalvonia.BackupManager
                             {
                                 //Get full path from file in the remote server
                                 var onlineFilename = sDecodeFrom64(info.sFileName);
-                                hybridFilePath = GetHybridPath(onlineFilename, (int)info.nFileFlags);                                
+                                hybridFilePath = GetHybridPath(onlineFilename, info.nFileFlags);                                
 
                                 ulong totalHybridSpaceNeeded = 0ul;
                                 // Excluded files return an empty path, which callers treat as
@@ -651,7 +651,7 @@ namespace Dalvonia.BackupManager
                                                 // The record is only written after a successful
                                                 // copy. The hash must parse as a UInt64, or the
                                                 // catch below logs the failure.
-                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, (int)info.nFileFlags, recordFileSize);
+                                                InsertHybridRecord(UInt64.Parse(hash64), onlineFilename, info.nFileFlags, recordFileSize);
                                             }
                                         }
                                     }
@@ -865,8 +865,7 @@ namespace Dalvonia.BackupManager
 
                 if (node != null)
                 {
-                    string filePath = node.InnerText;
-                    return  filePath;
+                    return  node.InnerText;
                 }
                 else
                 {
