@@ -423,7 +423,7 @@ namespace Dalvonia.BackupManager
             {
                 // Falls back to 7 when reading or converting the setting throws. If GetValue
                 // returns null, Convert.ToInt32 gives 0, so every tick qualifies.
-                dayspan = Convert.ToInt32((string)settings.GetValue("AppConfig:ArchiveSpanInDays", Settings.SettingsType.SETTINGS_TYPE_FILE));
+                dayspan = Convert.ToInt32(settings.GetValue("AppConfig:ArchiveSpanInDays", Settings.SettingsType.SETTINGS_TYPE_FILE));
             } catch (Exception ex)
             {
                 dayspan = 7;
