@@ -2,5 +2,5 @@ using DalvoniaSharedLib;
 
 namespace Dalvonia.CommonTypes
 {
-	public delegate void BakupPluginErrorOcurred(DalvoniaErrorCodes p0, string p1);
+	public delegate void BakupPluginErrorOcurred(DalvoniaErrorCodes enumErrorCode, string sErrorMessage);
 }

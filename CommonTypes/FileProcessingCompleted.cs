@@ -2,5 +2,5 @@ using DalvoniaSharedLib;
 
 namespace Dalvonia.CommonTypes
 {
-	public delegate void FileProcessingCompleted(string p0, DalvoniaErrorCodes p1, bool p2);
+	public delegate void FileProcessingCompleted(string sFileName, DalvoniaErrorCodes enumResultErrorCode, bool bIsBlockLevel);
 }

@@ -1,4 +1,4 @@
 namespace Dalvonia.CommonTypes
 {
-	public delegate void ReportProgress(string p0, double p1, double p2);
+	public delegate void ReportProgress(string sFileName, double dPercentage, double dWholePercentage);
 }

@@ -1,4 +1,4 @@
 namespace Dalvonia.CommonTypes
 {
-	public delegate void ReportSpeed(double p0);
+	public delegate void ReportSpeed(double dSpeed);
 }
