@@ -22,10 +22,10 @@ namespace Dalvonia.DataXMlHandler
 
 		#endregion
 
-		public DataXMLHandler(string sPolicyXMLFilePath, BackupList backupList)
+		public DataXMLHandler(string sDataXMLFilePath, BackupList backupList)
 		{
 			XmlDocument xdoc = new XmlDocument();
-			xdoc.Load(sPolicyXMLFilePath);
+			xdoc.Load(sDataXMLFilePath);
 			foreach (XmlElement xeItem in xdoc.SelectNodes("Data/Item"))
 			{
 				string sPath = sGetFullPath(xeItem.GetAttribute("path"));
