@@ -266,11 +266,11 @@ namespace Dalvonia.Versioning
 		/// <summary>
 		/// The renames the scan found; each old file path goes to its new one.
 		/// </summary>
-		public void HandleRenamedItems(List<RenamedPath> lst)
+		public void HandleRenamedItems(List<RenamedPath> lstRenamed)
 		{
 			lock (m_dicCachedDBRecords)
 			{
-				foreach (RenamedPath oRenamed in lst)
+				foreach (RenamedPath oRenamed in lstRenamed)
 				{
 					vRenameRecords(oRenamed.sOldFilePath, oRenamed.sNewFilePath, false);
 				}
