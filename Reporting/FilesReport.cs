@@ -74,9 +74,9 @@ namespace Dalvonia.Reporting
 			CoreStaticMembers.ologger.LogToFile("FilesReport ... failed files report written: " + sReportFilePath, LogActionStatus.Information, LogActionType.Passive);
 		}
 
-		public void SetPendingCount(int n)
+		public void SetPendingCount(int nCount)
 		{
-			nPendingCount = n;
+			nPendingCount = nCount;
 		}
 	}
 }
