@@ -805,7 +805,7 @@ namespace Dalvonia.BackupManager
 
         }
 
-        private void __IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
+        private void _IHashGeneratorPlugin_BakupPluginErrorOcurredEvent(DalvoniaErrorCodes enumErrorCode, string sErrorMessage)
         {
             BackupManagerErrorOcurredEvent(enumErrorCode, sErrorMessage);
         }

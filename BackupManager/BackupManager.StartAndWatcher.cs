@@ -46,7 +46,7 @@ namespace Dalvonia.BackupManager
             _ICompressorBackupPlugin.ReportedSpeedEvent += _ICompressorBackupPlugin_ReportedSpeedEvent;
             _ICompressorBackupPlugin.bSetSettings(xdoc_CompressorPluginSettings);
             _ICompressorBackupPlugin.DicStreamingRulesExtensionsTypes = oCurrentIncludeHandler.DicStreamRulesExtensions;
-            _IHashGeneratorPlugin.BakupPluginErrorOcurredEvent += _ICompressorBackupPlugin_BakupPluginErrorOcurredEvent;
+            _IHashGeneratorPlugin.BakupPluginErrorOcurredEvent += _IHashGeneratorPlugin_BakupPluginErrorOcurredEvent;
             _IHashGeneratorPlugin.FileProcessingCompletedEvent += _IHashGeneratorPlugin_FileProcessingCompletedEvent;
             _IHashGeneratorPlugin.ReportedProgressEvent += _IHashGeneratorPlugin_ReportedProgressEvent;
             _IHashGeneratorPlugin.ReportedSpeedEvent += _IHashGeneratorPlugin_ReportedSpeedEvent;
