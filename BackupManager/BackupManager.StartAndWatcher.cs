@@ -393,7 +393,7 @@ namespace Dalvonia.BackupManager
                 // the last multiply a long, giving 46,170,898,432 bytes.
                 if (lFreeSpaceOnDisk > (43 * 1024 * 1024 * 1024L))  //  if free space on disk > 43 GB
                 {
-                    lCacheMaximumAllowedSize = (43 * 1024 * 1024 * 1024L); //limit set to 43 GB
+                    lCacheMaximumAllowedSize = 43 * 1024 * 1024 * 1024L; //limit set to 43 GB
                 }
 
                 else
